@@ -1,6 +1,7 @@
 using System.Windows;
 using Microsoft.Win32;
 using SpeedTest.Models;
+using ThemeMode = SpeedTest.Models.ThemeMode;
 
 namespace SpeedTest.Services;
 
