@@ -866,3 +866,9 @@ public partial class ChatViewModel : ObservableObject, IDisposable
         GC.SuppressFinalize(this);
     }
 }
+
+public class SlashHint
+{
+    public string Command { get; set; } = "";
+    public string Description { get; set; } = "";
+}

@@ -11,89 +11,11 @@ using OxyPlot.Axes;
 using SpeedTest.Models;
 using SpeedTest.Network;
 using SpeedTest.Services;
-using SpeedTest.Views;
 
 namespace SpeedTest.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-    /// <summary>
-    /// Runs one UDP probe at the given ramp-up and returns its loss percentage. A stream count of
-    /// zero or less is treated as one flow. The result is reported to the server before returning.
-    /// </summary>
-    private async Task<double> RunUdpProbePhasesAsync(int rampUpMs, int probeStreamCount, CancellationToken ct)
-    {
-        ct.ThrowIfCancellationRequested();
-        // The server is told the ramp-up before any probe traffic starts, so both sides use the
-        // same setting for this phase.
-        SendProbeRampUpCommand(rampUpMs);
-        AddLog($"  Probe: rampUp={rampUpMs}ms ...", "");
-
-        var config = BuildProbeTestConfig(rampUpMs);
-        if (probeStreamCount <= 1)
-        {
-            var probeClient = new UdpTestClient();
-            // Client log events come from a background thread, so each one is marshalled to the UI
-            // thread before it touches the log.
-            probeClient.OnLog += msg => Application.Current.Dispatcher.Invoke(() =>
-                AddLog($"    {msg}", ""));
-            var result = await probeClient.RunAsync(config, ct);
-            AddLog($"  Probe result: {result.PacketLossPercent:F2}% loss", "");
-            SendProbeResults(rampUpMs, result.PacketLossPercent);
-            return result.PacketLossPercent;
-        }
-        else
-        {
-            // Multi-stream probe: launch the flows in parallel, staggered by
-            // 100 ms, each with its share of the bandwidth limit. The worst
-            // loss of all flows counts.
-            var tasks = new Task<TestResult>[probeStreamCount];
-            for (int i = 0; i < probeStreamCount; i++)
-            {
-                // The delay runs before a flow starts, not after it, so with 4 flows the last one
-                // starts about 300 ms after the first. Cancelling during the delay throws, and
-                // flows already started keep running on the same token.
-                if (i > 0) await Task.Delay(100, ct);
-                var flowConfig = new TestConfig
-                {
-                    Protocol = TestProtocol.UDP,
-                    Direction = TestDirection.Upload,
-                    Port = config.Port,
-                    Duration = config.Duration,
-                    DataPattern = config.DataPattern,
-                    CustomByte = config.CustomByte,
-                    Host = config.Host,
-                    Streams = 1,
-                    PacketSize = config.PacketSize,
-                    DontFragment = config.DontFragment,
-                    BandwidthLimitBps = config.BandwidthLimitBps > 0
-                        ? config.BandwidthLimitBps / probeStreamCount : 0,
-                    BandwidthLimitUpBps = config.BandwidthLimitUpBps > 0
-                        ? config.BandwidthLimitUpBps / probeStreamCount : 0,
-                    OmitSeconds = 0,
-                    DscpValue = config.DscpValue,
-                    SocketBufferSizeKB = config.SocketBufferSizeKB,
-                    BindAddress = config.BindAddress,
-                    UdpRampUpMs = rampUpMs
-                };
-                var probeClient = new UdpTestClient();
-                // Only the first flow logs, so parallel flows do not interleave duplicate lines.
-                if (i == 0)
-                    probeClient.OnLog += msg => Application.Current.Dispatcher.Invoke(() =>
-                        AddLog($"    {msg}", ""));
-                tasks[i] = probeClient.RunAsync(flowConfig, ct);
-            }
-            // The await ends only after every flow has finished. If any flow faults, this rethrows
-            // and no probe result is sent.
-            var results = await Task.WhenAll(tasks);
-            // The worst flow decides. Flows at 0.5%, 2.1% and 0.0% give 2.1%, not the average.
-            double worstLoss = results.Max(r => r.PacketLossPercent);
-            AddLog($"  Probe result: {worstLoss:F2}% loss (worst of {probeStreamCount} streams)", "");
-            SendProbeResults(rampUpMs, worstLoss);
-            return worstLoss;
-        }
-    }
-
     /// <summary>
     /// Can be called from a non-UI thread. The list is locked because the measurement loop drains
     /// it concurrently.
@@ -175,10 +97,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         int runNumber = _testRunNumber + 1;
                         _currentUploadSeries = StartNewSeries(
                             $"Run {runNumber}: {proto} Upload",
-                            color: OxyColors.MediumSeaGreen, isSampleSeries: true);
+                            explicitColor: OxyColors.MediumSeaGreen, addInitialPoint: true);
                         _currentDownloadSeries = StartNewSeries(
                             $"Run {runNumber}: {proto} Download",
-                            color: OxyColors.DodgerBlue, isSampleSeries: true);
+                            explicitColor: OxyColors.DodgerBlue, addInitialPoint: true);
                         // Bidirectional runs get two series. The generic current series points at
                         // the upload one.
                         _currentSeries = _currentUploadSeries;
@@ -199,7 +121,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                             TestDirection.Download => OxyColors.DodgerBlue,
                             _ => null
                         };
-                        _currentSeries = StartNewSeries(label, color, isSampleSeries: true);
+                        _currentSeries = StartNewSeries(label, color, addInitialPoint: true);
                         AddLog($"--- {label} ({config.DataPattern}) ---", "");
                     }
                 }
@@ -207,10 +129,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 PlotModel.InvalidatePlot(true);
             });
 
-            var result = await RunSingleTest(config, cts.Token, (pct, text) =>
+            var result = await RunTestAsync(config, (pct, text) =>
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     ProgressPercent = pct;
+                    ProgressBarWidth = ProgressBarMaxWidth * (pct / 100.0);
                     StatusText = string.IsNullOrEmpty(text) ? ProgressPercent + "%" : text;
 
                     if (!string.IsNullOrEmpty(text))
@@ -224,7 +147,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         ColoredText = _progressText;
                         VictoryText = "";
                     }
-                }));
+                }), cts.Token);
 
             if (result is not null)
             {
@@ -242,7 +165,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             }
             else if (!cts.Token.IsCancellationRequested)
             {
-                Application.Current.Dispatcher.Invoke(() => HandleFallbackTest(config));
+                Application.Current.Dispatcher.Invoke(() => ReportNoStreamResult(proto.ToString(), config));
             }
 
             Application.Current.Dispatcher.Invoke(() =>
@@ -255,4 +178,17 @@ public partial class MainViewModel : ObservableObject, IDisposable
             });
         }
     }
+
+    // The progress texts the measurement loop shows beside the bar and the gauge.
+    [ObservableProperty]
+    private string _coloredText = "";
+
+    [ObservableProperty]
+    private string _victoryText = "";
+
+    private bool IsGaugeMode => SelectedChartStyle == ChartStyle.Gauge;
+
+    private static string GetVictoryTextBlock() => "Victory!";
+
+    private static string GetProgressTextBlock(string text, bool gaugeBidirectional) => text;
 }

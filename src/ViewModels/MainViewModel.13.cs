@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         private readonly Action<int, string>? _onProgress;
         private readonly CancellationTokenSource _linkedCts;
         private readonly CancellationToken _linkedToken;
-        private readonly object _warnLock = new();
+        internal readonly object _warnLock = new();
         private string? _lastWarnMsg;
         private DateTime _lastWarnTime;
 
@@ -258,7 +258,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             try
             {
-                if (_config.Protocol == ProtocolType.TCP)
+                if (_config.Protocol == TestProtocol.TCP)
                 {
                     var tcp = new TcpTestClient();
                     tcp.OnSample        += onSample;

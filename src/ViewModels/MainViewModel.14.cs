@@ -7,19 +7,10 @@ namespace SpeedTest.ViewModels;
 public partial class MainViewModel : ObservableObject, IDisposable
 {
     /// <summary>
-    /// Starts the test server, or stops and starts it again when it is already running.
+    /// Stops the test server and waits until the listener has ended and cleaned up.
     /// </summary>
-    private async Task RestartServerAsync()
+    private async Task StopServerCoreAsync()
     {
-        if (!IsServerRunning)
-        {
-            await StartServerAsync();
-            return;
-        }
-
-        // Set before cancelling so code observing the server's stop can tell a restart from a
-        // plain stop; cleared only after the new start completes.
-        IsServerRestarting = true;
         _serverCts?.Cancel();
 
         // Polls every 50 ms until the cancelled server reports stopped; loops forever if
@@ -28,7 +19,5 @@ public partial class MainViewModel : ObservableObject, IDisposable
             await Task.Delay(50);
 
         await Task.Delay(200);
-        await StartServerAsync();
-        IsServerRestarting = false;
     }
 }

@@ -55,7 +55,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 // Show timeout — do not block unlock the button.
                 System.Windows.Application.Current.Dispatcher.Invoke(
-                    () => this.AppendLog("Test timed out after 45 seconds -- stream may be unresponsive"));
+                    () => this.AddLog("Test timed out after 45 seconds -- stream may be unresponsive"));
                 // A timed-out single stream yields no result, even if it had partial samples.
                 finalResult = null;
             }
@@ -63,28 +63,19 @@ public partial class MainViewModel : ObservableObject, IDisposable
         else
         {
             // Multi-stream: run N parallel test tasks for aggregate throughput fairness.
-            var streamBps = new double[streamCount];
-            var streamUpBps = new double[streamCount];
-            var streamDnBps = new double[streamCount];
-            var streamLatency = new double[streamCount];
-            var streamJitter = new double[streamCount];
-            var streamIdleLatency = new double[streamCount];
-
             var tasks = new Task<TestResult?>[streamCount];
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            var linkedToken = linkedCts.Token;
+            var run = new ParallelStreamRun(this, config, streamCount, onProgress, linkedCts);
 
             // Capture warnings from parallel streams (thread-safe)
-            string? lastWarnMsg = null;
-            var lastWarnTime = DateTime.MinValue;
-            var warnLock = new object();
-            var capturedWarnings = new List<string>();
+            var warnLock = run._warnLock;
+            var capturedWarnings = run.CapturedWarnings;
 
             for (var idx = 0; idx < streamCount; idx++)
             {
                 // Stagger stream starts by 100ms so each socket gets its own
                 // OS-assigned source port.
-                if (idx > 0 && config.Protocol != ConnectionProtocol.Udp)
+                if (idx > 0 && config.Protocol != TestProtocol.UDP)
                 {
                     await Task.Delay(100);
                 }
@@ -92,9 +83,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // Staggered dispatch: each stream creates its socket at a different
                 // OS-assigned ephemeral port. Task.Run ensures
                 // the socket is created on the worker thread, not the caller thread.
-                tasks[idx] = Task.Run(() => this.RunOneStream(
-                    config, linkedToken,
-                    (pct, msg) => onProgress?.Invoke(pct, msg)),
+                var streamIdx = idx;
+                tasks[idx] = Task.Run(() => run.RunStreamAsync(streamIdx),
                     CancellationToken.None);
             }
 
@@ -129,7 +119,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // finalResult.Warnings when at least one stream succeeds.
                 lock (warnLock) { capturedWarnings.Add("Streams did not complete in time and were cancelled (server unresponsive?)"); }
                 System.Windows.Application.Current.Dispatcher.Invoke(
-                    () => this.AppendLog("Streams did not complete in time and were cancelled (server unresponsive?)"));
+                    () => run.ReportStreamsTimeout());
             }
             catch { }
 

@@ -17,7 +17,6 @@ using SpeedTest.Models;
 using SpeedTest.Network;
 using SpeedTest.Reporting;
 using SpeedTest.Services;
-using SpeedTest.Testing;
 
 namespace SpeedTest.ViewModels;
 
@@ -643,7 +642,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             AddLog($"Ramp-up auto-detect: starting probe tests ({(probeStreamCount > 1 ? $"{probeStreamCount} streams" : "1 stream")})...", "");
 
             // Runs one probe at the given pacing interval and returns the
-            // packets the receiver lost.
+            // receiver's packet loss in percent.
             async Task<double> RunProbe(int rampUpMs)
             {
                 probeNumber++;
@@ -660,20 +659,18 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     Port = Port,
                     Protocol = TestProtocol.UDP,
                     Direction = TestDirection.Download,
-                    Duration = 5,
+                    Duration = TimeSpan.FromSeconds(5),
                     Streams = probeStreamCount,
-                    DataPattern = DataPattern.Chainlink,
+                    DataPattern = SelectedPattern,
+                    CustomByte = CustomByte,
                     PacketSize = Math.Clamp(PacketSize, 68, 65535),
                     DontFragment = DontFragment,
                     UdpRampUpMs = rampUpMs,
                 };
 
-                await using var udpClient = new UdpTestClient();
-                BandwidthShaper? shaper = null;
-                var testResult = await udpClient.RunTest(cfg, shaper, ct);
-                var dl = testResult.DownloadResult;
-                // A missing download result counts as zero loss and ends the search at that step.
-                return dl?.PacketsLost ?? 0;
+                var udpClient = new UdpTestClient();
+                var testResult = await udpClient.RunAsync(cfg, ct);
+                return testResult.PacketLossPercent;
             }
 
             // The loop stops at the first zero-loss value, so the chosen ramp-up is the smallest

@@ -6,7 +6,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using SpeedTest.Helpers;
 using SpeedTest.Models;
 using SpeedTest.Services;
 

@@ -108,23 +108,23 @@ public partial class MainViewModel
 
         // Track connections for UI
         server.OnConnectionAdded += conn => ((DispatcherObject)Application.Current).Dispatcher.Invoke(() => ServerConnections.Add(conn));
-        server.OnConnectionUpdated += (ip, upload, download) =>
+        server.OnConnectionUpdated += (id, bps, totalBytes) =>
         {
             ((DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
             {
-                var conn = ServerConnections.FirstOrDefault(c => c.IpAddress == ip);
+                var conn = ServerConnections.FirstOrDefault(c => c.Id == id);
                 if (conn != null)
                 {
-                    conn.UploadMbps = upload;
-                    conn.DownloadMbps = download;
+                    conn.CurrentBps = bps;
+                    conn.TotalBytes = totalBytes;
                 }
             });
         };
-        server.OnConnectionRemoved += ip =>
+        server.OnConnectionRemoved += id =>
         {
             ((DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
             {
-                var conn = ServerConnections.FirstOrDefault(c => c.IpAddress == ip);
+                var conn = ServerConnections.FirstOrDefault(c => c.Id == id);
                 if (conn != null)
                     ServerConnections.Remove(conn);
             });
@@ -154,7 +154,7 @@ public partial class MainViewModel
 
         // The listener is started last, after every event handler is attached, so no early log,
         // connection or crash event goes unhandled.
-        _ = Task.Run(() => server.ListenAsync(_serverCts.Token));
+        _ = Task.Run(() => server.RunAsync(_serverCts.Token));
     }
 
     private void CheckServerHealth(object? state)

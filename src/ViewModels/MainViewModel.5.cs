@@ -117,7 +117,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         ResultLines.Add(new ResultLine { Text = $"  Omit:        {(OmitSeconds > 0 ? $"{OmitSeconds}s warmup" : "None")}" });
         if (DscpValue > 0) ResultLines.Add(new ResultLine { Text = $"  DSCP:        {DscpHelper.DscpName(DscpValue)} ({DscpValue})" });
         if (SocketBufferSizeKB > 0) ResultLines.Add(new ResultLine { Text = $"  Buffer:      {SocketBufferSizeKB} KB" });
-        if (SelectedTerminationMode != TerminationMode.Time)
+        if (SelectedTerminationMode != TerminationMode.Duration)
             ResultLines.Add(new ResultLine { Text = $"  Terminate:   {SelectedTerminationMode}" });
         if (!string.IsNullOrEmpty(BindAddress) && BindAddress != "All Interfaces")
             ResultLines.Add(new ResultLine { Text = $"  Bind:        {BindAddress}" });
@@ -176,15 +176,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // 90 is passed as the CPU threshold. Alerts arrive on the monitor's thread.
         _clientCpuMonitor = new CpuMonitorService(90);
         var clientCpuWarnings = new List<string>();
-        _clientCpuMonitor.OnHighCpuAlert += (cpuPct) =>
-        {
-            // The warning list is only touched on the UI thread, which keeps the plain List safe
-            // from the monitor's callbacks.
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                clientCpuWarnings.Add($"Client CPU at {cpuPct:F0}% during test");
-            });
-        };
+        _clientCpuMonitor.OnHighCpuAlert += (cpuPct) => RecordClientCpuWarning(clientCpuWarnings, cpuPct);
         _clientCpuMonitor.Start();
 
         var allResults = new List<(TestResult result, TestConfig config)>();
@@ -237,128 +229,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // The token is passed to Task.Run as well. If cancellation happens before the body starts,
         // the await below throws OperationCanceledException and goes through the cancelled path.
-        _runningTestTask = Task.Run(async () =>
-        {
-            for (int p = 0; p < protocols.Length; p++)
-            {
-                var proto = protocols[p];
-                if (isBothRun)
-                {
-                    // Update protocol status on UI thread
-                    if (proto == TestProtocol.TCP)
-                    {
-                        // The loop runs off the UI thread, so every change to a bound property is
-                        // marshalled through the Dispatcher.
-                        Application.Current.Dispatcher.Invoke(() =>
-                        {
-                            ShowBothProtocolStatus = true;
-                            TcpTestStatus = "Running";
-                            UdpTestStatus = "Pending";
-                            StatusText = "Running TCP test...";
-                            LatencyCardState = "Running";
-                            LatencyCardValue = "Running";
-                            JitterCardState = "Running";
-                            JitterCardValue = "Running";
-                            PacketLossCardState = "Running";
-                            ProgressPercent = 0;
-                            ProgressBarWidth = 0;
-                            ProgressText = "";
-                        });
-                    }
-                    else if (proto == TestProtocol.UDP)
-                    {
-                        Application.Current.Dispatcher.Invoke(() =>
-                        {
-                            TcpTestStatus = "Done";
-                            UdpTestStatus = "Running";
-                            StatusText = "Running UDP test...";
-                            LatencyCardState = "Running";
-                            LatencyCardValue = "Running";
-                            JitterCardState = "Running";
-                            JitterCardValue = "Running";
-                            PacketLossCardState = "Running";
-                            ProgressPercent = 0;
-                            ProgressBarWidth = 0;
-                            ProgressText = "";
-                        });
-                    }
-                }
-                // Each protocol gets a fresh config copied from baseConfig with only Protocol
-                // changed. Results are stored with the config they ran with, and no config is
-                // shared between runs.
-                var config = new TestConfig
-                {
-                    Direction = baseConfig.Direction,
-                    Port = baseConfig.Port,
-                    Protocol = proto,
-                    Duration = baseConfig.Duration,
-                    DataPattern = baseConfig.DataPattern,
-                    CustomByte = baseConfig.CustomByte,
-                    PacketSize = baseConfig.PacketSize,
-                    Host = baseConfig.Host,
-                    DontFragment = baseConfig.DontFragment,
-                    Streams = baseConfig.Streams,
-                    BandwidthLimitBps = baseConfig.BandwidthLimitBps,
-                    BandwidthLimitUpBps = baseConfig.BandwidthLimitUpBps,
-                    OmitSeconds = baseConfig.OmitSeconds,
-                    DscpValue = baseConfig.DscpValue,
-                    SocketBufferSizeKB = baseConfig.SocketBufferSizeKB,
-                    TerminationMode = baseConfig.TerminationMode,
-                    TerminationBytes = baseConfig.TerminationBytes,
-                    TerminationPackets = baseConfig.TerminationPackets,
-                    BindAddress = baseConfig.BindAddress,
-                    UdpRampUpMs = baseConfig.UdpRampUpMs
-                };
-
-                var engine = new TestEngine();
-                // proto2 is a per-iteration local captured by the progress handler. That way the
-                // handler reports the protocol it belongs to.
-                var proto2 = proto;
-                engine.ProgressChanged += (percent, message) =>
-                {
-                    Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        var maxWidth = ProgressBarMaxWidth;
-                        // Update current protocol status to Done when test completes
-                        if (isBothRun && percent >= 100)
-                        {
-                            if (proto2 == TestProtocol.TCP) TcpTestStatus = "Done";
-                            if (proto2 == TestProtocol.UDP)
-                            {
-                                UdpTestStatus = "Done";
-                                SingleProtocolStatus = "Done";
-                            }
-                        }
-                        else if (!isBothRun && percent >= 100)
-                        {
-                            SingleProtocolStatus = "Done";
-                        }
-                        // A percent of 100 or more snaps the bar to full width and shows
-                        // "Complete", so rounding in the width formula never leaves a gap.
-                        if (percent >= 100)
-                        {
-                            ProgressPercent = 100;
-                            ProgressBarWidth = maxWidth;
-                            ProgressText = "Complete";
-                        }
-                        else
-                        {
-                            ProgressPercent = percent;
-                            // Example: at 37% with a 400-pixel max width, the bar is 148 pixels
-                            // wide.
-                            ProgressBarWidth = maxWidth * (percent / 100.0);
-                            ProgressText = "";
-                        }
-                        StatusText = message;
-                    });
-                };
-
-                var result = await engine.RunAsync(config, _cts!.Token);
-                // A result is added only after RunAsync returns. An exception in the second
-                // protocol still leaves the first protocol's result in allResults.
-                allResults.Add((result, config));
-            }
-        }, capturedCts.Token);
+        _runningTestTask = Task.Run(() => RunMeasurementLoopAsync(protocols, capturedCts, baseConfig,
+            duration, isBothRun, clientCpuWarnings, allResults), capturedCts.Token);
 
         try
         {
@@ -768,25 +640,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 var configs = allResults.Select(r => r.config).ToList();
                 // Report generation runs off the UI thread. Any failure becomes null, which shows
                 // the manual save link instead of raising an error.
-                var reportPath = await Task.Run(() =>
-                {
-                    try
-                    {
-                        // Use the configured save path directly (consistent with auto-export)
-                        Directory.CreateDirectory(SaveResultsPath);
-                        // File names have one-second resolution. Two reports of the same format
-                        // written in the same second would share a path.
-                        var fileName = $"Litmus_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
-                        var path = Path.Combine(SaveResultsPath, fileName);
-                        var generator = new PdfReportGenerator();
-                        generator.Generate(path, results, configs, Hostname, LicenseInfoText,
-                            includeCharts: true,
-                            performedBy: PerformedBy,
-                            testSetup: TestSetup);
-                        return path;
-                    }
-                    catch { return null; }
-                });
+                var reportPath = await Task.Run(() => SaveBatchReport(results, configs));
                 if (reportPath != null)
                 {
                     _lastReportFilePath = reportPath;

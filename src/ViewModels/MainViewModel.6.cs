@@ -9,7 +9,6 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using SpeedTest.Models;
 using SpeedTest.Reporting;
-using SpeedTest.Testing;
 
 namespace SpeedTest.ViewModels;
 
@@ -194,7 +193,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 string? testError = null;
                 try
                 {
-                    result = await RunSingleTest(config, _cts.Token, (pct, text) =>
+                    result = await RunTestAsync(config, (pct, text) =>
                     {
                         // Overall progress spreads the six tests evenly over 0–100%. Each test
                         // covers one sixth, offset by the tests already finished; for example,
@@ -203,7 +202,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         ProgressPercent = overall;
                         ProgressBarWidth = ProgressBarMaxWidth * overall / 100.0;
                         ProgressText = $"Test {CertifyTestIndex}/6: {protocol} {direction} - {text}";
-                    });
+                    }, _cts.Token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -355,7 +354,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     // results are turned into lists first, so the worker reads its own snapshots.
                     var certReportPath = await Task.Run(() =>
                         SaveReportWithFallback($"Certification_{DateTime.Now:yyyyMMdd_HHmmss}.pdf",
-                            path => PdfReportGenerator.GenerateCertification(certResults, certConfigs, path, ReportDetails)));
+                            path => PdfReportGenerator.GenerateCertification(certResults, certConfigs, path, ReportDetails), false));
 
                     if (certReportPath != null)
                     {
@@ -460,7 +459,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             var certReportPath = await Task.Run(() =>
                 SaveReportWithFallback($"Certification_{DateTime.Now:yyyyMMdd_HHmmss}.pdf",
-                    path => PdfReportGenerator.GenerateCertification(certResults, certConfigs, path, ReportDetails)));
+                    path => PdfReportGenerator.GenerateCertification(certResults, certConfigs, path, ReportDetails), true));
 
             ProgressPercent = 100;
             ProgressBarWidth = ProgressBarMaxWidth;
@@ -490,7 +489,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             var reportPath = await Task.Run(() =>
                 SaveReportWithFallback($"Litmus_{DateTime.Now:yyyyMMdd_HHmmss}.pdf",
-                    path => PdfReportGenerator.Generate(testResults, testConfigs, path, ReportDetails)));
+                    path => PdfReportGenerator.Generate(testResults, testConfigs, path, ReportDetails), true));
 
             ProgressPercent = 100;
             ProgressBarWidth = ProgressBarMaxWidth;

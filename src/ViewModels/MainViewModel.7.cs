@@ -24,6 +24,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private async Task<TestResult?> RunOneStream(TestConfig config, CancellationToken ct, Action<int, string>? onProgress = null)
     {
         var warnings = new List<string>();
+        // The clients raise their events on worker threads; the forwarder hands them to the UI
+        // thread.
+        var events = new RunEventForwarder(this, warnings, onProgress);
 
         TestResult? result;
 
@@ -32,19 +35,19 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var tcpTest = new TcpTestClient();
             // Per-run warnings are collected in a local list and attached to the result only if
             // the run returns one; a null result drops them.
-            tcpTest.OnSample += AddSample;
-            tcpTest.OnLog += msg => AddLog(msg);
-            tcpTest.OnProgress += (p, s) => onProgress?.Invoke(p, s);
-            tcpTest.OnServerWarning += w => warnings.Add(w);
+            tcpTest.OnSample += events.OnSample;
+            tcpTest.OnLog += events.OnLog;
+            tcpTest.OnProgress += events.OnProgress;
+            tcpTest.OnServerWarning += events.OnServerWarning;
             result = await tcpTest.RunAsync(config, ct);
         }
         else
         {
             var udpTest = new UdpTestClient();
-            udpTest.OnSample += AddSample;
-            udpTest.OnLog += msg => AddLog(msg);
-            udpTest.OnProgress += (p, s) => onProgress?.Invoke(p, s);
-            udpTest.OnServerWarning += w => warnings.Add(w);
+            udpTest.OnSample += events.OnSample;
+            udpTest.OnLog += events.OnLog;
+            udpTest.OnProgress += events.OnProgress;
+            udpTest.OnServerWarning += events.OnServerWarning;
             result = await udpTest.RunAsync(config, ct);
         }
 

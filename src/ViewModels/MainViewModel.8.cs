@@ -18,8 +18,6 @@ using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
 using SpeedTest.Models;
 using SpeedTest.Network;
 using SpeedTest.Services;
@@ -60,7 +58,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (latAll.Count > 0)
             result.AverageLatencyMs = latAll.Average();
 
-        var jitterAll = keeper.Where(s => s.RawJitterMs >= 0).Select(s => s.RawJitterMs).ToList();
+        var jitterAll = keeper.Where(s => s.JitterMs >= 0).Select(s => s.JitterMs).ToList();
         if (jitterAll.Count > 0)
             result.JitterMs = jitterAll.Average();
 
@@ -82,12 +80,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 var omitCutoff = originalStart + TimeSpan.FromSeconds(omitSeconds);
 
                 // Filter events that start at or after the omit cutoff
-                var totalLostBeforeFilter = result.PacketLossEvents.Sum(e => e.LostCount);
+                var totalLostBeforeFilter = result.PacketLossEvents.Sum(e => e.Count);
                 result.PacketLossEvents = result.PacketLossEvents
                     .Where(e => e.Timestamp >= omitCutoff)
                     .ToList();
 
-                var totalActualLostAfterFilter = result.PacketLossEvents.Sum(e => e.LostCount);
+                var totalActualLostAfterFilter = result.PacketLossEvents.Sum(e => e.Count);
 
                 // Proportion retained based on events within kept window
                 // This is an approximation — exact per-packet timing isn't available.
@@ -535,41 +533,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // Surface an unusable log folder once rather than as three mystery failures below.
         string? dirError = null;
-        // If the folder can't be created, each enabled log reports that error instead of
-        // attempting a write.
+        // If the folder can't be created, each enabled log goes to the fallback folder and its
+        // log line names that error.
         try { Directory.CreateDirectory(SaveResultsPath); }
         catch (Exception ex) { dirError = ex.Message; }
 
-        void WriteIfEnabled(bool enabled, string label, Func<IEnumerable<string>> buildLines, int countHintIfKnownFromLines)
-        {
-            if (!enabled) return;
-
-            try
-            {
-                // The lines are built inside the try, so a failure while enumerating is logged as
-                // a warning like a write failure. An empty source is reported as "no data
-                // available" and no file is written.
-                var lines = buildLines().ToList();
-                if (dirError != null || lines.Count == 0)
-                {
-                    AddLog($"Could not save {label} log to {SaveResultsPath}: {dirError ?? "no data available"}", "Warning");
-                    return;
-                }
-
-                var safeLabel = label.ToLowerInvariant();
-                var filePath = Path.Combine(SaveResultsPath, $"litmus_{safeLabel}_log_{timestamp}.log");
-                File.WriteAllLines(filePath, lines, Encoding.UTF8);
-                AddLog($"Saved {label.ToLowerInvariant()} log: {filePath}");
-            }
-            catch (Exception ex)
-            {
-                AddLog($"Could not save {label} log: {ex.Message}", "Warning");
-            }
-        }
-
-        WriteIfEnabled(LogResults, "Results", () => from r in ResultLines select r.Text, ResultLines.Count);
-        WriteIfEnabled(LogActivity, "Activity", () => from l in LogMessages select $"[{l.Timestamp:HH:mm:ss}] [{l.Level}] {l.Message}", LogMessages.Count);
-        WriteIfEnabled(LogChat, "Chat", () => from m in Chat.Messages select $"[{m.Timestamp:HH:mm:ss}] [{(m.IsLocalMachine ? "Local Machine" : "Remote Machine")}] {m.Text}", Chat.Messages.Count);
+        WriteTextLog(dirError, timestamp, LogResults, "Results", ResultLineTexts, ResultLines.Count);
+        WriteTextLog(dirError, timestamp, LogActivity, "Activity", LogMessageTexts, LogMessages.Count);
+        WriteTextLog(dirError, timestamp, LogChat, "Chat", ChatMessageTexts, Chat.Messages.Count);
     }
 
     #endregion

@@ -17,20 +17,20 @@ public partial class MainViewModel
     /// </summary>
     private void AttachServerEvents(TestServer server, AppSettings settings)
     {
-        server.Log += msg => Application.Current.Dispatcher.Invoke(() => AddLog(msg, ""));
-        server.ClientConnected += label =>
+        server.OnLog += msg => Application.Current.Dispatcher.Invoke(() => AddLog(msg, ""));
+        server.OnClientConnected += label =>
             Application.Current.Dispatcher.Invoke(() =>
                 AddLog($"--- Client connected: {label} ---", ""));
-        server.Crashed += msg => Application.Current.Dispatcher.Invoke(() =>
+        server.OnCrash += msg => Application.Current.Dispatcher.Invoke(() =>
         {
             AddLog($"Server crash detected: {msg}", "");
             // A crash both logs and starts the auto-restart path. RunServerAsync's finally block
-            // may also call StopServer afterwards.
+            // may also call OnServerStopped afterwards.
             FireAutoRestartServer();
         });
-        server.ConnectionStarted += conn =>
+        server.OnConnectionAdded += conn =>
             Application.Current.Dispatcher.Invoke(() => ServerConnections.Add(conn));
-        server.ConnectionUpdated += (id, bps, totalBytes) =>
+        server.OnConnectionUpdated += (id, bps, totalBytes) =>
             Application.Current.Dispatcher.Invoke(() =>
             {
                 var conn = ServerConnections.FirstOrDefault(c => c.Id == id);
@@ -40,7 +40,7 @@ public partial class MainViewModel
                     conn.TotalBytes = totalBytes;
                 }
             });
-        server.ConnectionCompleted += id =>
+        server.OnConnectionRemoved += id =>
             Application.Current.Dispatcher.Invoke(() =>
             {
                 var conn = ServerConnections.FirstOrDefault(c => c.Id == id);
@@ -49,19 +49,12 @@ public partial class MainViewModel
                     conn.IsActive = false;
                     // A completed connection stays visible, marked inactive, for about 2 seconds
                     // and is then removed. The removal holds a reference to the object rather than
-                    // the id, so it has no effect if StopServer already cleared the list.
+                    // the id, so it has no effect if OnServerStopped already cleared the list.
                     _ = Task.Delay(2000).ContinueWith(t =>
                         Application.Current.Dispatcher.Invoke(() =>
                             ServerConnections.Remove(conn)));
                 }
             });
-        server.CpuReading += cpu =>
-            Application.Current.Dispatcher.Invoke(() => UpdateCpuDisplay(cpu));
-        server.HighCpuAlert += cpu =>
-            Application.Current.Dispatcher.Invoke(() =>
-                HandleHighCpuAlert(cpu, settings.CpuAlertBroadcastEnabled));
-        server.CpuNormalized += () =>
-            Application.Current.Dispatcher.Invoke(HandleCpuNormalized);
     }
 
     private async Task RunServerAsync(TestServer server)
@@ -88,11 +81,11 @@ public partial class MainViewModel
         {
             // This cleanup runs on every exit path, including cancellation and the error path that
             // has just requested a restart.
-            Application.Current.Dispatcher.Invoke(() => StopServer());
+            Application.Current.Dispatcher.Invoke(() => OnServerStopped());
         }
     }
 
-    private void StopServer()
+    private void OnServerStopped()
     {
         _serverHealthTimer?.Dispose();
         _serverHealthTimer = null;

@@ -12,7 +12,6 @@ using OxyPlot.Axes;
 using SpeedTest.Models;
 using SpeedTest.Network;
 using SpeedTest.Services;
-using SpeedTest.Views;
 
 namespace SpeedTest.ViewModels;
 

@@ -15,10 +15,7 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using SpeedTest.Models;
 using SpeedTest.Network;
-using SpeedTest.Protocols.Tcp;
-using SpeedTest.Protocols.Udp;
 using SpeedTest.Reporting;
-using SpeedTest.StressMode;
 using SpeedTest.Services;
 
 namespace SpeedTest.ViewModels;
