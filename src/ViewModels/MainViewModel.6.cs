@@ -218,6 +218,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     // this test.
                     testError = ex.Message;
                 }
+                // A stopped multi-stream run returns no result rather than throwing; it is a
+                // cancellation too, not a failed test.
+                if (result == null && _cts.Token.IsCancellationRequested) { wasCancelled = true; break; }
 
                 if (result != null)
                 {
