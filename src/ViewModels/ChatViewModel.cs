@@ -412,7 +412,7 @@ public partial class ChatViewModel : ObservableObject, IDisposable
 
         AddMessage($"[{FormatLocalName()}] {text}", _settings.ChatColor);
         _multicast?.SendText(text);
-        var direct = new ChatMessage(_localIp, text, DateTime.UtcNow, ChatMessageType.Text, false, 7201,
+        var direct = new ChatMessage(_localIp, text, DateTime.UtcNow, ChatMessageType.Text, _isServer, _serverPort,
             _settings.ChatDisplayName, _settings.ChatColor, _settings.ChatEmoji, "");
         _direct?.SendToAll(direct);
     }
@@ -581,7 +581,7 @@ public partial class ChatViewModel : ObservableObject, IDisposable
                     var action = $"* {FormatLocalName()} {arg}";
                     AddMessage(action, _settings.ChatColor);
                     _multicast?.SendText(action);
-                    var meDirect = new ChatMessage(_localIp, action, DateTime.UtcNow, ChatMessageType.Text, false, 7201,
+                    var meDirect = new ChatMessage(_localIp, action, DateTime.UtcNow, ChatMessageType.Text, _isServer, _serverPort,
                         _settings.ChatDisplayName, _settings.ChatColor, _settings.ChatEmoji, "");
                     _direct?.SendToAll(meDirect);
                 }

@@ -510,7 +510,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         return FormatShapingBps(downBps);
     }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task AutoDetectMtu()
     {
         // While detection is running, the same command acts as a cancel button.
@@ -602,7 +602,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// zero packet loss.  UdpRampUpMs is set to that value, or to 2000 ms when
     /// every probe lost packets.
     /// </summary>
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task AutoDetectRampUp()
     {
         // Stop button: cancel the running probe; otherwise start a fresh run

@@ -102,33 +102,7 @@ public partial class MainViewModel
         // Published before the timers start so CheckServerHealth and HandleHighCpuAlert read this
         // instance and not the previous one.
         Volatile.Write(ref _activeServer, server);
-        server.OnLog += msg => ((DispatcherObject)Application.Current).Dispatcher.Invoke(() => AddLog(msg, ""));
-        server.OnClientConnected += msg => ((DispatcherObject)Application.Current).Dispatcher.Invoke(() => { });
-        server.OnCrash += msg => ((DispatcherObject)Application.Current).Dispatcher.Invoke(() => { AddLog(msg, ""); });
-
-        // Track connections for UI
-        server.OnConnectionAdded += conn => ((DispatcherObject)Application.Current).Dispatcher.Invoke(() => ServerConnections.Add(conn));
-        server.OnConnectionUpdated += (id, bps, totalBytes) =>
-        {
-            ((DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
-            {
-                var conn = ServerConnections.FirstOrDefault(c => c.Id == id);
-                if (conn != null)
-                {
-                    conn.CurrentBps = bps;
-                    conn.TotalBytes = totalBytes;
-                }
-            });
-        };
-        server.OnConnectionRemoved += id =>
-        {
-            ((DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
-            {
-                var conn = ServerConnections.FirstOrDefault(c => c.Id == id);
-                if (conn != null)
-                    ServerConnections.Remove(conn);
-            });
-        };
+        AttachServerEvents(server);
 
         _serverHealthTimer?.Dispose();
         // First health check runs after 5 seconds and then every 5 seconds, on a thread-pool
@@ -154,7 +128,7 @@ public partial class MainViewModel
 
         // The listener is started last, after every event handler is attached, so no early log,
         // connection or crash event goes unhandled.
-        _ = Task.Run(() => server.RunAsync(_serverCts.Token));
+        _ = Task.Run(() => RunServerAsync(server));
     }
 
     private void CheckServerHealth(object? state)
@@ -285,8 +259,8 @@ public partial class MainViewModel
         _cpuMonitor?.Dispose();
         _cpuMonitor = null;
         ResetCpuDisplay();
-        // This only cancels; IsServerRunning is not cleared here, so StartServerAsync still
-        // returns early until something else clears the flag.
+        // This only cancels; IsServerRunning is cleared by OnServerStopped once RunServerAsync's
+        // listener has ended, and StartServerAsync returns early until then.
         _serverCts?.Cancel();
         ServerConnections.Clear();
     }
@@ -294,10 +268,7 @@ public partial class MainViewModel
     [RelayCommand]
     private async Task RestartServer()
     {
-        StopServer();
-        // Give OS time to release the TCP listener socket before rebinding
-        await Task.Delay(1500);
-        await StartServerAsync();
+        await AutoRestartServerAsync();
     }
 
     private void UpdateCpuDisplay(double cpu)

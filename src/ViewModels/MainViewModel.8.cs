@@ -385,6 +385,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         _integrityThreshold = Math.Max(0, settings.IntegrityThreshold);
         _certThresholds = CertThresholds.FromSettings(settings);
         UpdateMetricThresholdLines();
+        ShapingValue = settings.ShapingValue;
+        UploadShapingValue = settings.UploadShapingValue;
+        SelectedShapingUnit = string.IsNullOrEmpty(settings.SelectedShapingUnit) ? "Mbit" : settings.SelectedShapingUnit;
+        UpdateShapingThresholdNote();
         SelectedChartStyle = settings.ChartStyle;
         AdvancedExpanded = settings.AdvancedExpanded;
         OmitSeconds = settings.OmitSeconds;

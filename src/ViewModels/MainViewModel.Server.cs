@@ -15,7 +15,7 @@ public partial class MainViewModel
     /// Every server event is raised off the UI thread, so each handler marshals through the
     /// dispatcher before touching observable state.
     /// </summary>
-    private void AttachServerEvents(TestServer server, AppSettings settings)
+    private void AttachServerEvents(TestServer server)
     {
         server.OnLog += msg => Application.Current.Dispatcher.Invoke(() => AddLog(msg, ""));
         server.OnClientConnected += label =>
