@@ -62,7 +62,8 @@ public class PlotView : Control, IPlotView
     public void InvalidatePlot(bool updateData = true)
     {
         if (Interlocked.Exchange(ref _renderQueued, 1) == 1) return;
-        Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(Render));
+        // Below input, so a model that redraws often never holds up the keyboard and mouse.
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Render));
     }
 
     private void Render()
