@@ -19,37 +19,6 @@ namespace SpeedTest.Reporting;
 public static class PdfReportGenerator
 {
     /// <summary>
-    /// A full colour set for one theme. Every colour the layout uses comes from here, apart from a
-    /// few fixed highlight colours passed as RGB values.
-    /// </summary>
-    private record ReportColors(
-        string PageBg,
-        string Primary,
-        string Accent,
-        string TextDark,
-        string TextMed,
-        string TextLight,
-        string TextMuted,
-        string MutedLighter,
-        string CardBorder,
-        string CardBg,
-        string HeroBg,
-        string HeaderBg,
-        string TileBg,
-        string TableHeaderBg,
-        string RowStripe,
-        string DividerColor,
-        string PassGreen,
-        string FailRed,
-        string WarnOrange,
-        string AccentLine);
-
-    /// <summary>
-    /// Pairs a sample with the 2.5 Mbps band it falls in, for the stream breakdown tables.
-    /// </summary>
-    private sealed record TableBucket(BandwidthSample Sample, double MinBps, double MaxBps);
-
-    /// <summary>
     /// Builds and writes the whole PDF in one pass. The results are materialised once, and all
     /// chart files are read before layout starts. Chart, detail, threshold and config inputs may
     /// each be null. Every section except the header, criteria, summary, notes and footer is added

@@ -264,7 +264,7 @@ namespace SpeedTest.Reporting
         }
 
 
-        private static List<(string Name, string Value, bool IsPass, bool IsWarning, double Score)> ComputeQualityMetrics(
+        private static List<(string label, string value, bool pass, bool warn, double score)> ComputeQualityMetrics(
             List<TestResult> results, double lossThreshold, int corruptThreshold,
             double latencyThreshold, double jitterThreshold,
             double latencyWarn, double jitterWarn, double lossWarn, int corruptWarn)
@@ -369,7 +369,7 @@ namespace SpeedTest.Reporting
 
             // The row order here is the order of the returned list, and the first row's name
             // depends on hasLoad.
-            return new List<(string Name, string Value, bool IsPass, bool IsWarning, double Score)>
+            return new List<(string label, string value, bool pass, bool warn, double score)>
             {
                 (hasLoad ? "Idle / Loaded" : "Latency", latValue, latPass, latWarn, latScore),
                 ("Latency Increase", incValue, incPass, incWarn, incScore),

@@ -131,7 +131,7 @@ namespace SpeedTest.Reporting
             // max(max(40, 25) * 1.2, 30 * 1.5) = max(48, 45) = 48.
             var yMax = System.Math.Max(
                 System.Math.Max(
-                    ComputeChartCeiling(nonOmittedSamplesForAxis.Select(s => s.LatencyMs).ToList()),
+                    ComputeChartCeiling(nonOmittedSamplesForAxis.Select(s => s.LatencyMs).ToList(), 0),
                     System.Math.Max(avgLatency, 0.0)) * 1.2,
                 idleLatency * 1.5);
             // Guard against a zero Y range, which would leave the axis degenerate.

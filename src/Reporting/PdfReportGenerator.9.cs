@@ -182,7 +182,7 @@ public static partial class PdfReportGenerator
     }
 
     private static long PacketsLost(TestResult r) =>
-        r.PacketLossEvents.Sum(e => CalculateMissingPackets(e.ExpectedSequenceNumber, e.ReceivedSequenceNumber));
+        r.PacketLossEvents.Sum(e => (long)e.Count);
 
 
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Text.RegularExpressions;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -25,6 +26,31 @@ public static partial class PdfReportGenerator
     private const string IconPacketLossPath = "<path d=\"M21 16V8a2 2 0 0 0-1-1.73l-7-4a2 2 0 0 0-2 0l-7 4A2 2 0 0 0 3 8v8a2 2 0 0 0 1 1.73l7 4a2 2 0 0 0 2 0l7-4A2 2 0 0 0 21 16z\"/><line x1=\"9\" y1=\"9\" x2=\"15\" y2=\"15\"/><line x1=\"15\" y1=\"9\" x2=\"9\" y2=\"15\"/>";
     private const string IconIntegrityPath = "<path d=\"M12 22s8-4 8-10V5l-8-3-8 3v7c0 6 8 10 8 10z\"/><polyline points=\"9 12 11 14 15 10\"/>";
     private const double StableThroughputScore = 80.0;
+
+    // ── Placeholder icon and badge art ──
+    // The icon drawings are not in the sources, so every icon is a plain ring in the accent colour
+    // that RecolorIcon swaps. The calendar and document icons carry the colours the header replaces
+    // literally (#546E7A, #78909C); a badge is a rounded box with its label.
+    private const string IconPlaceholder = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 24 24\"><circle cx=\"12\" cy=\"12\" r=\"8\" fill=\"none\" stroke=\"#1565C0\" stroke-width=\"3\"/></svg>";
+    private const string IconProtocol = IconPlaceholder, IconDirection = IconPlaceholder, IconPattern = IconPlaceholder,
+        IconStreams = IconPlaceholder, IconPacketSize = IconPlaceholder, IconDfBit = IconPlaceholder,
+        IconCustomByte = IconPlaceholder, IconOmit = IconPlaceholder, IconDscp = IconPlaceholder, IconBuffer = IconPlaceholder,
+        IconPort = IconPlaceholder, IconBind = IconPlaceholder, IconTermination = IconPlaceholder, IconHost = IconPlaceholder,
+        IconBandwidth = IconPlaceholder, IconDuration = IconPlaceholder, BoltIconSvg = IconPlaceholder, FooterBoltSvg = IconPlaceholder;
+    private const string CalendarIconSvg = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 24 24\"><rect x=\"3\" y=\"5\" width=\"18\" height=\"16\" rx=\"2\" fill=\"none\" stroke=\"#546E7A\" stroke-width=\"2\"/></svg>";
+    private const string DocIconSvg = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 24 24\"><rect x=\"5\" y=\"3\" width=\"14\" height=\"18\" rx=\"2\" fill=\"none\" stroke=\"#78909C\" stroke-width=\"2\"/></svg>";
+    private const string BadgeSvgPass = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 58 20\"><rect width=\"58\" height=\"20\" rx=\"4\" fill=\"#2E7D32\"/><text x=\"29\" y=\"14\" text-anchor=\"middle\" font-family=\"Arial, sans-serif\" font-size=\"11\" font-weight=\"bold\" fill=\"white\">PASS</text></svg>";
+    private const string BadgeSvgWarn = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 58 20\"><rect width=\"58\" height=\"20\" rx=\"4\" fill=\"#F57C00\"/><text x=\"29\" y=\"14\" text-anchor=\"middle\" font-family=\"Arial, sans-serif\" font-size=\"11\" font-weight=\"bold\" fill=\"white\">WARN</text></svg>";
+    private const string BadgeSvgFail = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 58 20\"><rect width=\"58\" height=\"20\" rx=\"4\" fill=\"#C62828\"/><text x=\"29\" y=\"14\" text-anchor=\"middle\" font-family=\"Arial, sans-serif\" font-size=\"11\" font-weight=\"bold\" fill=\"white\">FAIL</text></svg>";
+    private static readonly Regex _iconAccentRegex = new("#1565C0", RegexOptions.IgnoreCase);
+    private static readonly char[] LineBreakChars = ['\r', '\n'];
+
+    // Chart colours, the same as the live charts in the main window.
+    private static readonly OxyColor UploadColor = OxyColors.MediumSeaGreen;
+    private static readonly OxyColor DownloadColor = OxyColors.DodgerBlue;
+    private static readonly OxyColor LatencyColor = OxyColor.FromRgb(66, 133, 244);
+    private static readonly OxyColor IdleLatencyColor = OxyColors.Gray;
+    private static readonly OxyColor[] ChartColors = [OxyColors.DodgerBlue, OxyColors.OrangeRed, OxyColors.MediumSeaGreen, OxyColors.DarkOrchid];
 
     private static ReportColors LightColors => new(
         "#FFFFFF", "#1A237E", "#1565C0",
@@ -454,6 +480,744 @@ public static partial class PdfReportGenerator
         WritePdf(doc, filePath);
     }
 
+    /// <summary>
+    /// Lays out the whole report: page set-up, header and footer, then the certification or
+    /// monitoring body, the configuration, the sample tables and the packet-loss events.
+    /// </summary>
+    private static void ComposeDocument(IDocumentContainer container, List<TestResult> results, List<TestConfig> configs,
+        bool isCertification, string reportDetails, ReportColors c,
+        double lossThreshold, int corruptThreshold, double latencyThreshold, double jitterThreshold,
+        double latencyWarn, double jitterWarn, double lossWarn, int corruptWarn, CertThresholds certThresholds,
+        List<byte[]?> chartImages, List<byte[]?> latencyChartImages, List<byte[]?> jitterChartImages)
+    {
+        string appVersion = GetAppVersion();
+        // Local time is captured once so the header badge and the report identifier show the same
+        // moment even if rendering is slow.
+        DateTime reportTime = DateTime.Now;
+        string reportId = reportTime.ToString("yyyyMMddHHmmss");
+        // configs[0] is read here, and later for the packet warning and the pattern reference,
+        // so configs must hold at least one entry.
+        var config0 = configs[0];
+        // The first non-blank source address among the results is used. It is an empty string
+        // when none has one.
+        var sourceAddr = results.Select(r => r.SourceAddress).FirstOrDefault(s => !string.IsNullOrWhiteSpace(s)) ?? "";
+
+        container.Page(page =>
+        {
+            page.Size(PageSizes.A4);
+            // The page has no margin so the header rule and page background run edge to edge.
+            // Content and footer add their own padding instead.
+            page.Margin(0);
+            page.DefaultTextStyle(t => t.FontSize(9).FontFamily("Segoe UI").FontColor(c.TextDark));
+            page.PageColor(c.PageBg);
+
+            page.Header().Column(header =>
+            {
+                header.Item().PaddingHorizontal(40).PaddingTop(16).Row(row =>
+                {
+                    row.ConstantItem(32).AlignMiddle().Width(32).Height(32).Svg(RecolorIcon(BoltIconSvg, c));
+                    row.RelativeItem().PaddingLeft(8).Column(col =>
+                    {
+                        col.Item().Text("LITMUS").ExtraBold().FontSize(24).FontColor(c.Primary).LetterSpacing(0.06f);
+                        string subtitle = isCertification ? "Network Certification" : "Network Performance Report";
+                        col.Item().Text(subtitle).FontSize(11).FontColor(c.TextMed);
+                        col.Item().PaddingTop(1).Text("v" + appVersion).FontSize(7).FontColor(c.TextMuted);
+                    });
+                    row.ConstantItem(170).AlignRight().AlignMiddle().Container().Background(c.CardBg).Padding(8).Column(badge =>
+                    {
+                        badge.Item().Row(dtRow =>
+                        {
+                            // The calendar icon is recoloured by literal replacement of this
+                            // hex value, so the SVG constant must contain exactly that string
+                            // for the recolour to work.
+                            dtRow.ConstantItem(14).AlignMiddle().Width(14).Height(14).Svg(CalendarIconSvg.Replace("#546E7A", c.TextMed));
+                            dtRow.RelativeItem().PaddingLeft(5).AlignMiddle().Text($"{reportTime:yyyy-MM-dd}  {reportTime:HH:mm:ss}")
+                                .FontSize(8).FontFamily("Consolas").FontColor(c.TextDark);
+                        });
+                        badge.Item().PaddingVertical(3).LineHorizontal(0.5f).LineColor(c.CardBorder);
+                        badge.Item().Row(idRow =>
+                        {
+                            // Fixed 14pt slot; the colour string is swapped into the SVG markup, so the icon
+                            // tints only if DocIconSvg contains exactly "#78909C".
+                            idRow.ConstantItem(14).AlignMiddle().Width(14).Height(14).Svg(DocIconSvg.Replace("#78909C", c.TextLight));
+                            // Takes the remaining row width after the icon.
+                            idRow.RelativeItem().PaddingLeft(5).AlignMiddle().Text("RPT-" + reportId)
+                                .FontSize(8).FontFamily("Consolas").FontColor(c.TextLight);
+                        });
+                    });
+                });
+                header.Item().PaddingTop(8).LineHorizontal(2.5f).LineColor(c.AccentLine);
+            });
+
+            page.Content().PaddingHorizontal(40).PaddingVertical(14).Column(col =>
+            {
+                col.Spacing(4);
+
+                // ════════════════════════════════════════════════════════════════════════
+                // CONTENT
+                // ════════════════════════════════════════════════════════════════════════
+                if (isCertification)
+                {
+                    // ── Certification layout: PASS/FAIL banner + KPIs + punch list ──
+                    col.Item().PaddingTop(8).Container().Border(0).Background(c.TileBg)
+                        .Row(row =>
+                        {
+                            // PASS/FAIL verdict banner computed from the user's configured
+                            // Certification thresholds. Displayed at the very top of the report so
+                            // an inspector can recognise the outcome immediately.
+                            void Banner(string overall, QuestPDF.Infrastructure.Color bgColor, QuestPDF.Infrastructure.Color textColor, string subtitle)
+                            {
+                                row.RelativeItem().Background(bgColor).Padding(10).Column(line =>
+                                {
+                                    line.Item().Text("OVERALL: " + overall).FontSize(16).Bold().FontColor(textColor);
+                                    line.Item().PaddingTop(2).Text(subtitle).FontSize(8.5f).FontColor(textColor);
+                                });
+                            }
+
+                            string PassFailSummary()
+                            {
+                                var parts = new List<string>();
+                                // The tests are listed in the order they ran, which sets the
+                                // order of the summary text.
+                                foreach (var t in results)
+                                {
+                                    string r = CertificationVerdict.IsTestPass(t, certThresholds) ? "PASS" : "FAIL";
+                                    parts.Add($"{t.Protocol} {t.Direction}: {r}");
+                                }
+                                // Example output: "TCP Download: PASS  ·  TCP Upload: FAIL  ·  …", with one entry per
+                                // test.
+                                return string.Join("  ·  ", parts);
+                            }
+
+                            // The suite plans six tests. A run that executed fewer is always shown as
+                            // INCOMPLETE and never as PASS or FAIL.
+                            int passedTests = results.Count(r => CertificationVerdict.IsTestPass(r, certThresholds));
+                            int failedTests = results.Count - passedTests;
+                            if (results.Count < 6)
+                                Banner("INCOMPLETE", c.TableHeaderBg, Colors.White, $"Aborted on {results.Count}/6 — {failedTests} of {results.Count} test(s) below certification thresholds");
+                            else if (failedTests == 0)
+                                Banner("PASS", c.PassGreen, Colors.White, $"{PassFailSummary()} — {passedTests}/{results.Count} test(s) meet certification thresholds");
+                            else
+                                Banner("FAIL", c.FailRed, Colors.White, $"{PassFailSummary()} — {failedTests}/{results.Count} test(s) below certification thresholds");
+                        });
+
+                    // Summary section header
+                    col.Item()
+                        .PaddingTop(12)
+                        .Text("OVERALL QUALITY SUMMARY")
+                        .FontSize(13)
+                        .Bold()
+                        .FontColor(c.Primary);
+
+                    RenderQualitySummary(col, results, lossThreshold, corruptThreshold, latencyThreshold, jitterThreshold, latencyWarn, jitterWarn, lossWarn, corruptWarn, c);
+
+                    // Test results overview table
+                    col.Item()
+                        .PaddingTop(12)
+                        .Text("TEST RESULTS OVERVIEW")
+                        .FontSize(13)
+                        .Bold()
+                        .FontColor(c.Primary);
+
+                    col.Item().PaddingTop(4).Table(overviewTable =>
+                    {
+                        overviewTable.ColumnsDefinition(c =>
+                        {
+                            c.ConstantColumn(50);
+                            c.RelativeColumn(1.2f);
+                            c.RelativeColumn(1.4f);
+                            c.RelativeColumn(1.5f);
+                            c.RelativeColumn(1.2f);
+                            c.ConstantColumn(66);
+                        });
+
+                        TableHeader(overviewTable, "Test", c);
+                        TableHeader(overviewTable, "Protocol", c);
+                        TableHeader(overviewTable, "Direction", c);
+                        TableHeader(overviewTable, "Avg Throughput", c);
+                        TableHeader(overviewTable, "Latency", c);
+                        TableHeader(overviewTable, "Result", c);
+
+                        for (int i = 0; i < results.Count; i++)
+                        {
+                            var r = results[i];
+                            // FAIL takes precedence over WARN: the warning check only runs for
+                            // tests that pass, so a failing test with quality warnings still shows
+                            // FAIL.
+                            string verdict = !CertificationVerdict.IsTestPass(r, certThresholds) ? "FAIL"
+                                : CertificationVerdict.HasQualityWarning(r, certThresholds) ? "WARN" : "PASS";
+                            // Row striping follows the zero-based index, so the first row uses the
+                            // page background.
+                            string rowBg = i % 2 == 0 ? c.PageBg : c.RowStripe;
+
+                            overviewTable.Cell().Background(rowBg).BorderBottom(0.5f).BorderColor(c.DividerColor).Padding(5)
+                                .AlignCenter().AlignMiddle().Text($"{i + 1}").Bold().FontSize(10).FontColor(c.TextDark);
+
+                            // The protocol pill uses fixed colours independent of the theme, with
+                            // white text on either.
+                            string protocolColor = r.Protocol == TestProtocol.TCP ? "#1565C0" : "#6A1B9A";
+                            overviewTable.Cell().Background(rowBg).BorderBottom(0.5f).BorderColor(c.DividerColor).PaddingVertical(4).PaddingHorizontal(6)
+                                .AlignCenter().AlignMiddle().Container().Background(protocolColor).PaddingVertical(2).PaddingHorizontal(8)
+                                .Text(r.Protocol.ToString()).Bold().FontSize(8).FontColor("#FFFFFF");
+
+                            string dirArrow = r.Direction == TestDirection.Upload ? "↑ " : r.Direction == TestDirection.Download ? "↓ " : "↑↓ ";
+                            overviewTable.Cell().Background(rowBg).BorderBottom(0.5f).BorderColor(c.DividerColor).Padding(5)
+                                .AlignCenter().AlignMiddle().Text(t =>
+                                {
+                                    t.Span(dirArrow).FontSize(10).FontColor(r.Direction == TestDirection.Upload ? c.PassGreen
+                                        : r.Direction == TestDirection.Download ? c.Accent : "#6A1B9A");
+                                    t.Span(r.Direction.ToString()).FontSize(10).FontColor(c.TextDark);
+                                });
+
+                            // For bidirectional tests the average is taken over the raw samples
+                            // rather than AverageBitsPerSecond. With no samples it falls back to
+                            // the stored average instead of calling Average on an empty sequence,
+                            // which would throw.
+                            double avgBps = r.Direction == TestDirection.Bidirectional && r.Samples.Count > 0
+                                ? r.Samples.Average(s => s.BitsPerSecond)
+                                : r.AverageBitsPerSecond;
+                            overviewTable.Cell().Background(rowBg).BorderBottom(0.5f).BorderColor(c.DividerColor).Padding(5)
+                                .AlignCenter().AlignMiddle().Text(FormatBps(avgBps)).Bold().FontSize(10).FontColor(c.TextDark);
+
+                            // A latency of zero or less is treated as not measured and shown as
+                            // N/A. Its colour check uses the strict threshold only, so a value
+                            // equal to the threshold stays in normal text colour.
+                            string latencyText = r.AverageLatencyMs > 0 ? $"{r.AverageLatencyMs:F1} ms" : "N/A";
+                            string latencyColor = r.AverageLatencyMs > latencyThreshold ? c.FailRed : c.TextDark;
+                            overviewTable.Cell().Background(rowBg).BorderBottom(0.5f).BorderColor(c.DividerColor).Padding(5)
+                                .AlignCenter().AlignMiddle().Text(latencyText).FontSize(10).FontColor(latencyColor);
+
+                            overviewTable.Cell().Background(rowBg).BorderBottom(0.5f).BorderColor(c.DividerColor).PaddingVertical(4)
+                                .AlignCenter().AlignMiddle().Width(58).Height(20).Svg(GetBadgeSvg(verdict));
+                        }
+                    });
+
+                    // Per-Test Results
+                    for (int i = 0; i < results.Count; i++)
+                    {
+                        var result = results[i];
+                        var config = configs[i];
+                        var testNum = i + 1;
+
+                        // Each test's status is recomputed from certThresholds. It does not come from the
+                        // overall verdict.
+                        var passStatus = CertificationVerdict.IsTestPass(result, certThresholds) ? "PASS" : "FAIL";
+
+                        // Every per-test section starts on a new page.
+                        col.Item().PageBreak();
+
+                        col.Item().PaddingTop(5).Row(row => ComposeTestTitleRow(row, testNum, result, passStatus, c));
+
+                        col.Item().PaddingTop(4).Table(table => ComposeTestConfigTiles(table, result, config, c));
+
+                        // Thresholds are passed in this order, latency before loss. Keep it in step with
+                        // RenderTestResults' parameter order.
+                        RenderTestResults(col, result, config,
+                                          latencyThreshold, lossThreshold, c);
+
+                        // The chart lists are indexed in step with results but may be shorter or hold
+                        // nulls. Each image is drawn only when both checks pass.
+                        if (i < chartImages.Count && chartImages[i] != null)
+                            col.Item().PaddingTop(5).Image(chartImages[i]);
+                        if (i < latencyChartImages.Count && latencyChartImages[i] != null)
+                            col.Item().PaddingTop(2).Image(latencyChartImages[i]);
+                        if (i < jitterChartImages.Count && jitterChartImages[i] != null)
+                            col.Item().PaddingTop(2).Image(jitterChartImages[i]);
+                    }
+                }
+                else
+                {
+                    // ── Monitoring layout: hero banner + per-test blocks ──
+
+                    // Hero banner (avg Mbps / max Mbps / uptime for each test)
+                    RenderHeroBanner(col, results, lossThreshold, corruptThreshold, latencyThreshold, jitterThreshold, latencyWarn, jitterWarn, c);
+                    col.Item().AlignRight().Text("Duration: " + HeroDurationText(config0, results)).FontSize(9).FontColor(c.TextLight);
+
+                    col.Item().PaddingTop(6).Row(row =>
+                    {
+                        void Banner(string overall, QuestPDF.Infrastructure.Color bgColor, QuestPDF.Infrastructure.Color textColor, string subtitle)
+                        {
+                            row.RelativeItem().Background(bgColor).Padding(10).Column(line =>
+                            {
+                                line.Item().Text("OVERALL: " + overall).FontSize(16).Bold().FontColor(textColor);
+                                line.Item().PaddingTop(2).Text(subtitle).FontSize(8.5f).FontColor(textColor);
+                            });
+                        }
+
+                        // This lists the upper-cased protocol of every test that fails its certification
+                        // check, comma-separated.
+                        string failedTests = string.Join(", ", results
+                            .Where((r, i) => !CertificationVerdict.IsTestPass(r, certThresholds))
+                            .Select(r => r.Protocol.ToString().ToUpper()));
+
+                        // The monitoring banner shows PASS when at least one test passes. FAIL is shown
+                        // only when none do.
+                        if (results.Any(r => CertificationVerdict.IsTestPass(r, certThresholds)))
+                            Banner("PASS", c.PassGreen, Colors.White, "Test Results mostly meet certification thresholds.");
+                        else
+                            Banner("FAIL", c.FailRed, Colors.White, $"{failedTests} Test{(failedTests.Contains(',') ? "s" : "")} Result{(failedTests.Contains(',') ? "s" : "")} below certification thresholds");
+                    });
+
+                    // Page break before detailed per-test results
+                    col.Item().PageBreak();
+
+                    for (int i = 0; i < results.Count; i++)
+                    {
+                        var result = results[i];
+                        string protoStr = result.Protocol.ToString();
+                        string suffix = result.Direction == TestDirection.Bidirectional ? " (Bidirectional)" : "";
+                        // Only bidirectional runs get a suffix. Upload and Download tests share the plain
+                        // protocol heading.
+                        col.Item().PaddingTop(10).Text($"{protoStr}{suffix} THROUGHPUT RESULTS")
+                            .FontSize(13).Bold().FontColor(c.Primary);
+
+                        RenderTestResults(col, result, configs[i],
+                                          latencyThreshold, lossThreshold, c);
+
+                        if (i < chartImages.Count && chartImages[i] != null)
+                            col.Item().PaddingTop(5).Image(chartImages[i]);
+                        if (i < latencyChartImages.Count && latencyChartImages[i] != null)
+                            col.Item().PaddingTop(2).Image(latencyChartImages[i]);
+                        if (i < jitterChartImages.Count && jitterChartImages[i] != null)
+                            col.Item().PaddingTop(2).Image(jitterChartImages[i]);
+                    }
+                }
+
+                // The small-datagram note appears only when a first config exists and its
+                // packet size is under 1400 bytes. Later configs are not checked.
+                if (configs.Count > 0 && configs[0].PacketSize < 1400)
+                {
+                    col.Item().PaddingTop(16).Column(noteCol =>
+                    {
+                        noteCol.Item().Text("UDP PERFORMANCE NOTE").Bold().FontSize(10).FontColor(c.WarnOrange);
+                        noteCol.Item().PaddingTop(4).Text($"This test used {configs[0].PacketSize}-byte UDP datagrams. Small packet sizes significantly increase " +
+                            "per-packet overhead and CPU load, which may reduce measured throughput compared to larger packets. For accurate throughput benchmarking, consider using 1400-byte packets (the default) or larger.")
+                            .FontSize(8).FontColor(c.TextDark);
+                    });
+                }
+
+                // ── Issues & Recommendations ────────────────────────────────────
+                // Issues, recommendations and full metrics are NOT included in certification reports.
+                if (!isCertification)
+                {
+                // Issues are deduplicated by their text across all tests, and the first occurrence
+                // is kept.
+                var allIssues = results.SelectMany(r => DetectIssues(r, latencyThreshold, jitterThreshold, lossThreshold)).GroupBy(i => i.Text).Select(g => g.First()).ToList();
+                // The worst test is the one with the lowest average throughput. First() throws on an empty list,
+                // so results must not be empty here.
+                var worstResult = results.OrderBy(r => r.AverageBitsPerSecond).First();
+
+                // Recommendations are generated from that single worst test only.
+                var recommendations = GenerateRecommendations(worstResult, latencyWarn);
+
+                // ── Analysis & Recommendations ──────────────────────────────────────
+                col.Item().PageBreak();
+                if (allIssues.Count > 0)
+                {
+                    col.Item().Column(analysis => ComposeDiagnosis(analysis, allIssues, worstResult, c));
+                }
+
+                if (recommendations.Count > 0)
+                {
+                    // ShowEntire keeps the recommendation block on one page and does not let it split.
+                    col.Item().ShowEntire().Column(analysis => ComposeRecommendations(analysis, recommendations, c));
+                }
+
+                // Test method details
+                col.Item().PaddingTop(10).Text("FULL METRICS").FontSize(11).Bold().FontColor(c.Primary);
+
+
+                for (int i = 0; i < results.Count; i++)
+                {
+                    // The index is copied to a local so the lambda captures this iteration's value.
+                    var miLocal = i;
+                    col.Item().ShowEntire().Column(methodCol =>
+                    {
+                        var result = results[miLocal];
+
+                        // Tile-style box (PDF version of the HTML .metric-section).
+                        // Each test's metrics live in their own bordered card with a
+                        // subtle background so they read as a discrete unit even on a
+                        // multi-page report.
+                        methodCol.Item().Container()
+                            .Background(c.TileBg)
+                            .Border(0)
+                            .Padding(10)
+                            .Column(card =>
+                            {
+                                // Header: test name + position badge
+                                card.Item().Row(header =>
+                                {
+                                    header.RelativeItem().Text($"{result.Protocol} {result.Direction}")
+                                        .FontSize(11).Bold().FontColor(c.Primary);
+                                    // The badge shows the test's 1-based position, always on a green
+                                    // background.
+                                    header.AutoItem().AlignRight().Width(50).AlignCenter().Background(c.PassGreen).Padding(3).Text($"#{miLocal + 1}").Bold().FontSize(11).FontColor(Colors.White);
+                                });
+
+                                // Configuration row (duration + thresholds)
+                                card.Item().PaddingTop(6).Row(metricsRow =>
+                                {
+                                    metricsRow.RelativeItem().Text($"Duration: {result.Duration:hh\\:mm\\:ss}").FontSize(7.5f).FontColor(c.TextMed);
+                                    metricsRow.RelativeItem().Text($"Latency Threshold: {latencyThreshold}ms").FontSize(7.5f).FontColor(c.TextMed);
+                                    metricsRow.RelativeItem().Text($"Loss Threshold: {lossThreshold}%").FontSize(7.5f).FontColor(c.TextMed);
+                                });
+
+                                // Throughput row
+                                card.Item().PaddingTop(2).Row(tpRow =>
+                                {
+                                    tpRow.RelativeItem().Text($"Average Throughput: {CertificationVerdict.ThroughputMbps(result):F1} Mbps").FontSize(8).Bold().FontColor(c.TextDark);
+                                    tpRow.RelativeItem().Text($"Peak Throughput: {result.MaxBitsPerSecond / 1_000_000.0:F1} Mbps").FontSize(8).Bold().FontColor(c.TextDark);
+                                });
+
+                                // Protocol-specific rows
+                                if (result.Protocol == TestProtocol.TCP)
+                                {
+                                    card.Item().Row(tcpRow =>
+                                    {
+                                        tcpRow.RelativeItem().Text($"Total Retransmits: {result.TcpRetransmits}").FontSize(8).FontColor(c.TextDark);
+                                        tcpRow.RelativeItem().Text($"Check Phone Link offload: adb shell dumpsys wifi | grep -i offload").FontSize(8).FontColor(c.TextMed);
+                                    });
+                                }
+                                else
+                                {
+                                    card.Item().Row(udpRow =>
+                                    {
+                                        udpRow.RelativeItem().Text($"Latency (Avg): {result.AverageLatencyMs:F1} ms").FontSize(8).FontColor(c.TextDark);
+                                        udpRow.RelativeItem().Text($"Packet Loss: {result.PacketLossPercent:F2}%").FontSize(8).FontColor(c.TextDark);
+                                        udpRow.RelativeItem().Text($"Corrupt Packets: {result.CorruptPackets}").FontSize(8).FontColor(c.TextDark);
+                                    });
+                                }
+                            });
+                    });
+                }
+                }
+
+                // Certification block — punch list + acknowledgement.
+                // Only present for Certification reports.
+                if (isCertification)
+                {
+                    // The punch list always starts on a fresh page.
+                    col.Item().PageBreak();
+
+                    col.Item().PaddingTop(8).Text("PUNCH LIST").FontSize(13).Bold().FontColor(c.Primary);
+                    var punchItems = BuildCertificationPunchList(results, lossThreshold, corruptThreshold,
+                        latencyThreshold, jitterThreshold, latencyWarn, jitterWarn, certThresholds);
+                    col.Item().PaddingTop(6).Table(jt =>
+                    {
+                        jt.ColumnsDefinition(cd =>
+                        {
+                            cd.ConstantColumn(40); // Status
+                            cd.ConstantColumn(160); // Item
+                            cd.RelativeColumn(3);  // Detail
+                        });
+
+                        jt.Header(hdr =>
+                        {
+                            hdr.Cell().Background(c.TableHeaderBg).Padding(5).Text("Sev").FontSize(9).Bold().FontColor(Colors.White);
+                            hdr.Cell().Background(c.TableHeaderBg).Padding(5).Text("Item").FontSize(9).Bold().FontColor(Colors.White);
+                            hdr.Cell().Background(c.TableHeaderBg).Padding(5).Text("Detail").FontSize(9).Bold().FontColor(Colors.White);
+                        });
+
+                        for (int j = 0; j < punchItems.Count; j++)
+                        {
+                            var pi = punchItems[j];
+                            // Even-indexed punch rows get the tile background, starting with the first
+                            // row.
+                            var bg = (j % 2 == 0) ? c.TileBg : c.PageBg;
+                            // Status colour: FAIL is red, WARN is orange, and any other value
+                            // uses the medium text colour.
+                            var sevColor = pi.Status == "FAIL" ? c.FailRed : (pi.Status == "WARN" ? c.WarnOrange : c.TextMed);
+
+                            jt.Cell().Background(bg).Padding(5).Text(pi.Status).FontSize(8.5f).Bold().FontColor(sevColor);
+                            jt.Cell().Background(bg).Padding(5).Text(pi.Label).FontSize(8.5f).FontColor(c.TextDark);
+                            jt.Cell().Background(bg).Padding(5).Text(pi.Detail).FontSize(8.5f).FontColor(c.TextMed);
+                        }
+                    });
+
+                    col.Item().PaddingTop(20).LineHorizontal(1).LineColor(c.DividerColor);
+                    col.Item().PaddingTop(12).PaddingHorizontal(16).Text("Both parties acknowledge that the above test results have been reviewed and accepted as an accurate representation of network performance at the time of testing.")
+                        .FontSize(9).Italic().LineHeight(1.4f).FontColor(c.TextMed);
+
+                    col.Item().PaddingTop(16).Row(sigRow =>
+                    {
+                        sigRow.RelativeItem().PaddingRight(8).Element(c1 => RenderSignatureBlock(c1, "PARTY A"));
+                        sigRow.RelativeItem().PaddingLeft(8).Element(c2 => RenderSignatureBlock(c2, "PARTY B"));
+                    });
+                }
+
+                // The configuration, pattern reference and sample data come after the layout-specific
+                // content, so both report types include them.
+                col.Item().ShowEntire().Column(ComposeTestConfiguration);
+
+                col.Item().PaddingTop(8).Text("DATA PATTERN REFERENCE").FontSize(9).Bold().FontColor(c.Primary);
+                // The pattern reference describes only the first config's data pattern.
+                col.Item().Text(GetPatternReference(configs[0].DataPattern)).FontSize(7.5f).FontColor(c.TextLight);
+
+                // Sample data always starts on a new page.
+                col.Item().PageBreak();
+                col.Item().PaddingTop(10).Text("SAMPLE DATA").FontSize(13).Bold().FontColor(c.Primary);
+                for (int idx = 0; idx < results.Count; idx++)
+                {
+                    var result = results[idx];
+                    // Results with no samples get no heading and no table at all.
+                    if (result.Samples.Count == 0) continue;
+
+                    // Pick the largest grouping that still keeps the table to a
+                    // manageable size — ~96 rows max per direction.
+                    var (tableRows, interval) = GetTableSamples(result.Samples);
+                    var tableOmitSeconds = configs[idx].OmitSeconds;
+
+                    // A label is added only when there are several results. A single result's table stands
+                    // alone.
+                    if (results.Count > 1)
+                    {
+                        // Verification reports label each block with its position in the
+                        // 6-test plan (e.g. "Test 2/6: TCP Download") because the user is
+                        // comparing runs and need to know which headerless table belongs to
+                        // which protocol. Monitoring reports only show the protocol.
+                        var sampleLabel = isCertification
+                            ? $"Test {idx + 1}/6: {result.Protocol} {result.Direction}"
+                            : $"{result.Protocol}";
+                        col.Item().PaddingTop(6).Text(sampleLabel)
+                           .FontSize(11).Bold().FontColor(c.TextDark);
+                    }
+
+                    col.Item().PaddingTop(2).Text("Each row aggregates " + FormatInterval(interval) + " of samples: average throughput with min–max range.")
+                       .FontSize(7.5f).FontColor(c.TextLight).Italic();
+                    var isUdp = result.Protocol == TestProtocol.UDP;
+                    // Bidirectional runs get one table per direction, so Up and Down never share
+                    // a row.
+                    bool isBidir = result.Direction == TestDirection.Bidirectional;
+                    var latencyHeader = "Latency (ms)";
+
+                    if (isBidir)
+                    {
+                        var uploadRows   = tableRows.Where(r => r.Sample.Direction == TestDirection.Upload).ToList();
+                        var downloadRows = tableRows.Where(r => r.Sample.Direction == TestDirection.Download).ToList();
+                        var panels = new (string Label, List<TableBucket> Rows)[]
+                        {
+                            ("Upload",   uploadRows),
+                            ("Download", downloadRows),
+                        };
+
+                        foreach (var (dirLabel, dirRows) in panels)
+                        {
+                            // A direction with no rows gets neither a heading nor a table.
+                            if (dirRows.Count == 0) continue;
+
+                            var arrow = dirLabel == "Upload" ? "↑" : "↓";
+                            var arrowColor = dirLabel == "Upload" ? c.PassGreen : c.Accent;
+
+                            col.Item().PaddingTop(4).Row(headRow =>
+                            {
+                                headRow.AutoItem().Text(arrow).Bold().FontSize(11).FontColor(arrowColor);
+                                headRow.AutoItem().PaddingLeft(4).Text(dirLabel + " history").Bold().FontSize(10).FontColor(c.TextDark);
+                            });
+
+                            col.Item().Table(table =>
+                            {
+                                ComposeSampleTableHeader(table, isUdp, latencyHeader, c);
+                                foreach (var r in dirRows)
+                                    ComposeSampleRow(table, r, isUdp, tableOmitSeconds, latencyThreshold, jitterThreshold, c);
+                            });
+                        }
+                    }
+                    else
+                    {
+                        // Any non-Upload direction reaching here is shown as Download.
+                        var dirLabel = result.Direction == TestDirection.Upload ? "Upload" : "Download";
+                        var arrow = result.Direction == TestDirection.Upload ? "↑" : "↓";
+                        var arrowColor = result.Direction == TestDirection.Upload ? c.PassGreen : c.Accent;
+
+                        col.Item().PaddingTop(4).Row(headRow =>
+                        {
+                            headRow.AutoItem().Text(arrow).Bold().FontSize(11).FontColor(arrowColor);
+                            headRow.AutoItem().PaddingLeft(4).Text(dirLabel + " history").Bold().FontSize(10).FontColor(c.TextDark);
+                        });
+
+                        col.Item().Table(table =>
+                        {
+                            ComposeSampleTableHeader(table, isUdp, latencyHeader, c);
+                            foreach (var r in tableRows)
+                                ComposeSampleRow(table, r, isUdp, tableOmitSeconds, latencyThreshold, jitterThreshold, c);
+                        });
+                    }
+                }
+
+                // Packet loss events — grouped in time buckets per protocol so bursty
+                // loss reads as compact rows instead of one row per dropped packet.
+                // Sub-second packet gaps were producing effectively-duplicate rows
+                // with identical numbers; this collapses them and keeps the table
+                // bounded even on long sessions with thousands of events.
+                var lossEvents = results
+                    .SelectMany(r => r.PacketLossEvents.Select(e => new { Ev = e, r.Protocol, r.Direction }))
+                    .ToList();
+
+                if (lossEvents.Count > 0)
+                {
+                    // Loss events are listed only when at least one result is UDP. They then include
+                    // events from every result, TCP ones too.
+                    if (results.Any(r => r.Protocol == TestProtocol.UDP))
+                    {
+                        // For Bi-Dir reports, Direction + Protocol is part of the group key so
+                        // Upload/Download traffic doesn't share a slot.
+
+                        var hasMultipleStreams = lossEvents.Any(e => e.Direction == TestDirection.Bidirectional);
+                        // The span runs from the earliest to the latest loss event across all results. It
+                        // is not a test duration.
+                        var duration = lossEvents.Max(e => e.Ev.Timestamp) - lossEvents.Min(e => e.Ev.Timestamp);
+
+                        // The number of distinct protocol and direction pairs is passed in with the time
+                        // span, so the bucket width can scale with how many flows share the table.
+                        var protectDirCount = lossEvents.Select(e => (e.Protocol, e.Direction)).Distinct().Count();
+                        var lossBucketSeconds = ChooseLossBucketSeconds(duration.TotalSeconds, protectDirCount);
+                        var lossBucketTicks = (long)(lossBucketSeconds * TimeSpan.TicksPerSecond);
+
+                        // Events in the same bucket and flow share a row. Count records how many
+                        // were merged and Lost sums the packets they lost.
+                        var groupedEvents = lossEvents
+                            .GroupBy(e => new
+                            {
+                                Bucket = new DateTime(e.Ev.Timestamp.Ticks / lossBucketTicks * lossBucketTicks),
+                                e.Protocol,
+                                e.Direction,
+                            })
+                            .Select(g => new
+                            {
+                                First = g.Min(x => x.Ev.Timestamp),
+                                Count = g.Count(),
+                                g.Key.Protocol,
+                                g.Key.Direction,
+                                Lost = g.Sum(x => (long)x.Ev.Count)
+                            })
+                            .OrderBy(g => g.First)
+                            .ToList();
+
+                        col.Item().PaddingTop(8).Text("PACKET LOSS EVENTS").FontSize(11).Bold().FontColor(c.FailRed);
+                        // The window text reflects the bucket width chosen above.
+                        col.Item().PaddingTop(2).Text("Each row aggregates lost packets within a " + FormatLossWindow(lossBucketSeconds) + " window.")
+                           .FontSize(7.5f).FontColor(c.TextLight).Italic();
+
+                        // The number of grouped rows drawn is capped so the table stays bounded on long
+                        // sessions.
+                        const int maxVisible = 240;
+                        col.Item().Table(table =>
+                        {
+                            table.ColumnsDefinition(columns =>
+                            {
+                                columns.ConstantColumn(70); // Timestamp
+                                // The Flow column exists only when some event comes from a bidirectional
+                                // run. The header and each row add their Flow cell under the same
+                                // condition, so the cell count stays aligned with the columns.
+                                if (hasMultipleStreams) columns.ConstantColumn(35); // Multi Stream Indication
+                                columns.RelativeColumn(3); // Packets Lost
+                            });
+
+                            table.Header(header =>
+                            {
+                                header.Cell().Background(c.Primary).Padding(5).Text("Timestamp").FontSize(8).FontColor(Colors.White).Bold();
+                                if (hasMultipleStreams) header.Cell().Background(c.Primary).Padding(5).AlignCenter().Text("Flow").FontSize(8).FontColor(Colors.White).Bold();
+                                header.Cell().Background(c.Primary).Padding(5).AlignCenter().Text("Packets Lost").FontSize(8).FontColor(Colors.White).Bold();
+                            });
+
+                            int displayed = 0;
+                            foreach (var ev in groupedEvents)
+                            {
+                                // The counter goes up before the comparison, so exactly maxVisible rows
+                                // are drawn. The first row sees displayed = 1, so the shading starts on
+                                // RowStripe.
+                                if (displayed++ >= maxVisible) break;
+
+                                // The counter has already been incremented, so shading alternates starting
+                                // from RowStripe.
+                                bool grayRow = displayed % 2 == 0;
+                                var bg = grayRow ? c.PageBg : c.RowStripe;
+                                // A multi-event row spans from its earliest event to that time plus the
+                                // bucket length minus 999 ms. With a 5 s bucket and a first event at
+                                // 12:00:05.200, it reads 12:00:05.200–12:00:09.201. The span is anchored
+                                // on the first event, not on the bucket start.
+                                var pktCell = ev.Count > 1
+                                    ? $"{ev.First:HH:mm:ss.fff}–{ev.First.AddSeconds(lossBucketSeconds).AddMilliseconds(-999):HH:mm:ss.fff}"
+                                    : $"{ev.First:HH:mm:ss.fff}";
+
+                                table.Cell().Background(bg).Padding(4).Text(pktCell).FontSize(7.5f);
+                                if (hasMultipleStreams)
+                                    table.Cell().Background(bg).Padding(4).AlignCenter().Text($"{ev.Direction}").FontSize(7.5f);
+                                table.Cell().Background(bg).Padding(4).AlignCenter().Text($"{ev.Lost:N0} lost").FontSize(8).FontColor(c.FailRed).SemiBold();
+                            }
+                        });
+
+                        // This note counts grouped rows, not raw events. It matches the 240-row cap
+                        // applied above.
+                        if (groupedEvents.Count > maxVisible)
+                        {
+                            col.Item().Text($"... and {groupedEvents.Count - maxVisible} more rows (grouped at {FormatLossWindow(lossBucketSeconds)} intervals)")
+                               .FontSize(9).Italic().FontColor(c.TextMuted);
+                        }
+                    }
+                }
+            });
+
+            page.Footer().Column(footer =>
+            {
+                footer.Item().LineHorizontal(1.5f).LineColor(c.AccentLine);
+                footer.Item().PaddingTop(4).PaddingHorizontal(40).PaddingBottom(10).Row(row =>
+                {
+                    row.AutoItem().AlignMiddle().Row(footerLeft =>
+                    {
+                        footerLeft.ConstantItem(12).AlignMiddle().Width(12).Height(12).Svg(RecolorIcon(FooterBoltSvg, c));
+                    });
+
+                    // Whitespace-only details are treated as absent. An empty relative item is
+                    // still added so the page counter stays pinned to the right.
+                    if (!string.IsNullOrWhiteSpace(reportDetails))
+                        row.RelativeItem().AlignCenter().AlignMiddle().Text(reportDetails).FontSize(7).FontColor(c.TextLight).Italic();
+                    else
+                        row.RelativeItem();
+
+                    row.ConstantItem(100).AlignRight().AlignMiddle().Text(t =>
+                    {
+                        t.Span("Page ").FontSize(8).FontColor(c.TextLight);
+                        // CurrentPageNumber and TotalPages are resolved by QuestPDF at layout
+                        // time, so the footer reads correctly however many pages the content
+                        // spans.
+                        t.CurrentPageNumber().FontSize(8).FontColor(c.TextLight);
+                        t.Span(" of ").FontSize(8).FontColor(c.TextLight);
+                        t.TotalPages().FontSize(8).FontColor(c.TextLight);
+                    });
+                });
+            });
+        });
+
+        // The configuration tiles sit on the left; the quality summary, pass criteria and metric
+        // breakdown on the right.
+        void ComposeTestConfiguration(ColumnDescriptor cfgCol)
+        {
+            cfgCol.Item().PaddingTop(10).Row(row => ComposeConfigurationRow(row, config0, sourceAddr, results, c, right =>
+            {
+                RenderQualitySummaryVertical(right, results, lossThreshold, corruptThreshold, latencyThreshold, jitterThreshold, latencyWarn, jitterWarn, lossWarn, corruptWarn, c);
+                RenderPassCriteria(right, certThresholds, configs.Count > 0 ? configs[0].BandwidthLimitBps : 0, configs.Count > 0 ? configs[0].EffectiveUploadBps : 0, c);
+                RenderMetricBreakdownText(right, results, lossThreshold, corruptThreshold, latencyThreshold, jitterThreshold, latencyWarn, jitterWarn, c);
+            }));
+        }
+
+        // This is a local function so it can capture the palette c.
+        void RenderSignatureBlock(IContainer container, string partyLabel)
+        {
+            container.Container().Background(c.TileBg).Border(0.5f).BorderColor(c.CardBorder).Padding(16).Column(sig =>
+            {
+                sig.Item().Text(partyLabel).Bold().FontSize(10).FontColor(c.Primary);
+                SigField("Name");
+                SigField("Signature");
+                SigField("Date");
+
+                // Each field is a label followed by a blank ruled line for handwriting.
+                void SigField(string label) => SignatureRow(sig, label);
+            });
+        }
+    }
+
     /// <summary>Writes PDF via temp file + atomic move so the original is not corrupted on failure.</summary>
     private static void WritePdf(IDocument document, string filePath)
     {
@@ -467,11 +1231,12 @@ public static partial class PdfReportGenerator
 
     private static void TableHeader(TableDescriptor table, string text, ReportColors c)
     {
-        table.Cell()
+        // Header cells repeat at the top of every page the table runs onto.
+        table.Header(header => header.Cell()
             .Background(c.TableHeaderBg)
             .Padding(4)
             .AlignCenter()
-            .Text(text).Bold().FontSize(9).FontColor(Colors.White);
+            .Text(text).Bold().FontSize(9).FontColor(Colors.White));
     }
 
     private static void TableHeaderLeft(TableDescriptor table, string text, ReportColors c)
@@ -529,4 +1294,120 @@ public static partial class PdfReportGenerator
             .Padding(3)
             .Text(text).FontSize(9).FontColor(color);
     }
+
+    // ---------- SAMPLE TABLE ----------
+    static void ComposeSampleTableHeader(TableDescriptor table, bool isUdp, string latencyHeader, ReportColors c)
+    {
+        // UDP tables add a fifth Jitter column. The header and ComposeSampleRow must agree on
+        // isUdp, because the table fills cells in order and a mismatch shifts every later cell.
+        if (isUdp)
+        {
+            table.ColumnsDefinition(cd =>
+            {
+                cd.RelativeColumn(1.2f);
+                cd.RelativeColumn(1f);
+                cd.RelativeColumn(1.3f);
+                cd.RelativeColumn(0.8f);
+                cd.RelativeColumn(0.8f);
+            });
+            TableHeader(table, "Timestamp", c);
+            TableHeader(table, "Avg Throughput", c);
+            TableHeader(table, "Min – Max", c);
+            TableHeader(table, latencyHeader, c);
+            TableHeader(table, "Jitter (ms)", c);
+            return;
+        }
+
+        table.ColumnsDefinition(cd =>
+        {
+            cd.RelativeColumn(1.2f);
+            cd.RelativeColumn(1f);
+            cd.RelativeColumn(1.3f);
+            cd.RelativeColumn(0.8f);
+        });
+        TableHeader(table, "Timestamp", c);
+        TableHeader(table, "Avg Throughput", c);
+        TableHeader(table, "Min – Max", c);
+        TableHeader(table, latencyHeader, c);
+    }
+
+    static void ComposeSampleRow(
+        TableDescriptor table,
+        TableBucket rowData,
+        bool isUdp,
+        int tableOmitSeconds,
+        double latencyThreshold,
+        double jitterThreshold,
+        ReportColors c)
+    {
+        BandwidthSample sample = rowData.Sample;
+        // Samples inside the first tableOmitSeconds seconds are still listed but styled as
+        // omitted, and they never get the over-threshold highlight. A value of 0 or less marks
+        // none.
+        bool omitted = tableOmitSeconds > 0 && sample.ElapsedSeconds < tableOmitSeconds;
+        string timeLabel = sample.Timestamp.HasValue
+            ? $"{sample.Timestamp:HH:mm:ss}  {FormatElapsed(sample.ElapsedSeconds)}"
+            : FormatElapsed(sample.ElapsedSeconds);
+        SampleCell(table, timeLabel, c, false, omitted);
+        SampleCell(table, FormatBps(sample.BitsPerSecond), c, false, omitted);
+        SampleCell(table, FormatBpsRange(rowData.MinBps, rowData.MaxBps), c, false, omitted);
+        // A latency of zero or less prints as "-", meaning not measured; jitter below follows the
+        // same rule.
+        string latency = sample.LatencyMs > 0 ? $"{sample.LatencyMs:F2}" : "-";
+        // The highlight uses strict greater-than, so a value exactly equal to the threshold is not
+        // flagged, matching the findings checks.
+        SampleCell(table, latency, c, sample.LatencyMs > latencyThreshold && !omitted, omitted);
+        if (isUdp)
+        {
+            SampleCell(table, sample.JitterMs > 0 ? $"{sample.JitterMs:F4}" : "-", c,
+                sample.JitterMs > jitterThreshold && !omitted, omitted);
+        }
+    }
+
+    // ---------- SIGNATURE ROW ----------
+    static void SignatureRow(ColumnDescriptor col, string label)
+    {
+        col.Item().PaddingTop(10).Table(table =>
+        {
+            table.ColumnsDefinition(c =>
+            {
+                c.ConstantColumn(80);
+                c.RelativeColumn();
+            });
+            table.Cell().AlignMiddle().Text(label + ":").FontSize(9).Bold();
+            // An empty cell with only a bottom border draws the blank line to write on.
+            table.Cell().BorderBottom(1).Padding(2).Text("").FontSize(9);
+        });
+    }
+
+    /// <summary>
+    /// A full colour set for one theme. Every colour the layout uses comes from here, apart from a
+    /// few fixed highlight colours passed as RGB values.
+    /// </summary>
+    private record ReportColors(
+        string PageBg,
+        string Primary,
+        string Accent,
+        string TextDark,
+        string TextMed,
+        string TextLight,
+        string TextMuted,
+        string MutedLighter,
+        string CardBorder,
+        string CardBg,
+        string HeroBg,
+        string HeaderBg,
+        string TileBg,
+        string TableHeaderBg,
+        string RowStripe,
+        string DividerColor,
+        string PassGreen,
+        string FailRed,
+        string WarnOrange,
+        string AccentLine);
+
+    /// <summary>
+    /// A sample-table row: the bucket's averaged sample with the lowest and highest half-second rate in it.
+    /// </summary>
+    private sealed record TableBucket(BandwidthSample Sample, double MinBps, double MaxBps);
 }
