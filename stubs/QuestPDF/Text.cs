@@ -1,0 +1,231 @@
+// Stand-in for QuestPDF, written for this project: text blocks (spans with their own styles,
+// page numbers, word wrapping, line clamping), laid out with the fonts SkiaSharp finds.
+using QuestPDF.Infrastructure;
+using SkiaSharp;
+
+namespace QuestPDF.Drawing;
+
+internal enum TextSpanKind { Plain, PageNumber, TotalPages }
+
+internal sealed class TextSpan(string text, TextSpanKind kind)
+{
+    public string Text { get; } = text;
+    public TextSpanKind Kind { get; } = kind;
+    public TextStyle Style { get; set; } = TextStyle.Empty;
+}
+
+/// <summary>A piece of one line in one style.</summary>
+internal sealed record TextRun(string Text, SKFont Font, SKColor Color, float Spacing, float Width);
+
+internal sealed class TextLine
+{
+    public List<TextRun> Runs { get; } = new();
+    public float Width => Runs.Sum(r => r.Width);
+    public float Height;
+    public float Ascent;
+}
+
+internal sealed class TextElement : Element
+{
+    public List<TextSpan> Spans { get; } = new();
+    public int? MaxLines;
+    public string Ellipsis = "\u2026";
+    /// <summary>-1 start, 0 centre, 1 end; set by the alignment around the text.</summary>
+    public int Alignment = -1;
+    private int _first;
+
+    private static readonly Dictionary<(string?, int, bool), SKTypeface> Typefaces = new();
+
+    protected override void ResetSelf() => _first = 0;
+
+    private static SKTypeface Typeface(string? family, int weight, bool italic)
+    {
+        lock (Typefaces)
+        {
+            if (!Typefaces.TryGetValue((family, weight, italic), out var typeface))
+            {
+                var style = new SKFontStyle(weight, (int)SKFontStyleWidth.Normal, italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
+                // A family the machine lacks (e.g. Segoe UI off Windows) falls back to its default.
+                typeface = (family == null ? null : SKFontManager.Default.MatchFamily(family, style))
+                    ?? SKTypeface.FromFamilyName(null, style) ?? SKTypeface.Default;
+                Typefaces[(family, weight, italic)] = typeface;
+            }
+            return typeface;
+        }
+    }
+
+    private static float Measure(string text, SKFont font, float spacing) =>
+        font.MeasureText(text) + spacing * text.Length;
+
+    /// <summary>Breaks the spans into lines no wider than <paramref name="width"/>.</summary>
+    private List<TextLine> Lines(Ctx ctx, float width)
+    {
+        var lines = new List<TextLine>();
+        var line = new TextLine();
+        float x = 0;
+        bool hasWord = false;
+
+        void Finish()
+        {
+            while (line.Runs.Count > 0 && string.IsNullOrWhiteSpace(line.Runs[^1].Text))
+                line.Runs.RemoveAt(line.Runs.Count - 1);
+            lines.Add(line);
+            line = new TextLine();
+            x = 0;
+            hasWord = false;
+        }
+
+        TextLine? lastStyled = null;
+        foreach (var span in Spans)
+        {
+            var style = ctx.Style.With(span.Style);
+            float size = style.Size ?? 12;
+            var font = new SKFont(Typeface(style.Family, style.Weight ?? 400, style.IsItalic ?? false), size);
+            float spacing = (style.Spacing ?? 0) * size;
+            var color = (style.Color ?? "#000000").ToSK();
+            font.GetFontMetrics(out var metrics);
+            float lineHeight = font.Spacing * (style.Height ?? 1);
+            float ascent = -metrics.Ascent + (lineHeight - font.Spacing) / 2;
+
+            string text = span.Kind switch
+            {
+                TextSpanKind.PageNumber => ctx.PageNumber.ToString(),
+                TextSpanKind.TotalPages => ctx.TotalPages.ToString(),
+                _ => span.Text.Replace("\r\n", "\n"),
+            };
+
+            void Add(string piece, float w)
+            {
+                // Pieces of one span next to each other on a line are merged into one run.
+                if (line.Runs.Count > 0 && line.Runs[^1].Font == font && lastStyled == line)
+                    line.Runs[^1] = line.Runs[^1] with { Text = line.Runs[^1].Text + piece, Width = line.Runs[^1].Width + w };
+                else
+                    line.Runs.Add(new TextRun(piece, font, color, spacing, w));
+                lastStyled = line;
+                line.Height = Math.Max(line.Height, lineHeight);
+                line.Ascent = Math.Max(line.Ascent, ascent);
+                x += w;
+            }
+
+            int i = 0;
+            while (i < text.Length)
+            {
+                if (text[i] == '\n')
+                {
+                    if (line.Height == 0)
+                    {
+                        line.Height = lineHeight;
+                        line.Ascent = ascent;
+                    }
+                    Finish();
+                    i++;
+                    continue;
+                }
+                int start = i;
+                bool space = char.IsWhiteSpace(text[i]);
+                while (i < text.Length && text[i] != '\n' && char.IsWhiteSpace(text[i]) == space)
+                    i++;
+                var piece = text[start..i];
+                float w = Measure(piece, font, spacing);
+                if (space)
+                {
+                    if (hasWord)
+                        Add(piece, w);
+                    continue;
+                }
+                if (x + w > width + 0.01f && hasWord)
+                    Finish();
+                // A word wider than the whole line is broken where it reaches the edge.
+                while (w > width - x + 0.01f && piece.Length > 1)
+                {
+                    int n = piece.Length - 1;
+                    while (n > 1 && Measure(piece[..n], font, spacing) > width - x + 0.01f)
+                        n--;
+                    Add(piece[..n], Measure(piece[..n], font, spacing));
+                    Finish();
+                    piece = piece[n..];
+                    w = Measure(piece, font, spacing);
+                }
+                Add(piece, w);
+                hasWord = true;
+            }
+        }
+        if (line.Runs.Count > 0 || lines.Count == 0 && line.Height > 0)
+            Finish();
+
+        if (MaxLines is int max && lines.Count > max)
+        {
+            lines.RemoveRange(max, lines.Count - max);
+            var last = lines[^1];
+            if (last.Runs.Count > 0)
+            {
+                var run = last.Runs[^1];
+                float ellipsisWidth = Measure(Ellipsis, run.Font, run.Spacing);
+                string t = run.Text;
+                float other = last.Width - run.Width;
+                while (t.Length > 0 && other + Measure(t, run.Font, run.Spacing) + ellipsisWidth > width)
+                    t = t[..^1];
+                t = t.TrimEnd() + Ellipsis;
+                last.Runs[^1] = run with { Text = t, Width = Measure(t, run.Font, run.Spacing) };
+            }
+        }
+        return lines;
+    }
+
+    /// <summary>How many lines from the first undrawn one fit in <paramref name="height"/>.</summary>
+    private static int Fitting(List<TextLine> lines, int first, float height, out float used)
+    {
+        used = 0;
+        int n = first;
+        while (n < lines.Count && used + lines[n].Height <= height + 0.01f)
+            used += lines[n++].Height;
+        return n - first;
+    }
+
+    public override Plan Measure(Ctx ctx, float width, float height)
+    {
+        if (width <= 0)
+            return Plan.Wrap;
+        var lines = Lines(ctx, width);
+        if (_first >= lines.Count)
+            return Plan.Empty;
+        int n = Fitting(lines, _first, height, out float used);
+        if (n == 0)
+            return Plan.Wrap;
+        float w = lines.Skip(_first).Take(n).Max(l => l.Width);
+        return new Plan(_first + n < lines.Count ? Fit.Partial : Fit.Full, w, used);
+    }
+
+    public override void Draw(Ctx ctx, float x, float y, float width, float height)
+    {
+        if (width <= 0)
+            return;
+        var lines = Lines(ctx, width);
+        int n = Fitting(lines, _first, height, out _);
+        using var paint = new SKPaint { IsAntialias = true };
+        foreach (var line in lines.Skip(_first).Take(n))
+        {
+            float lx = x + Alignment switch { 0 => (width - line.Width) / 2, 1 => width - line.Width, _ => 0 };
+            float baseline = y + line.Ascent;
+            foreach (var run in line.Runs)
+            {
+                paint.Color = run.Color;
+                if (run.Spacing == 0)
+                    ctx.Canvas.DrawText(run.Text, lx, baseline, SKTextAlign.Left, run.Font, paint);
+                else
+                {
+                    float cx = lx;
+                    foreach (var ch in run.Text)
+                    {
+                        var s = ch.ToString();
+                        ctx.Canvas.DrawText(s, cx, baseline, SKTextAlign.Left, run.Font, paint);
+                        cx += run.Font.MeasureText(s) + run.Spacing;
+                    }
+                }
+                lx += run.Width;
+            }
+            y += line.Height;
+        }
+        _first += n;
+    }
+}
