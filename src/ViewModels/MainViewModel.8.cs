@@ -18,6 +18,8 @@ using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
+using QuestPDF.Fluent;
+using QuestPDF.Helpers;
 using SpeedTest.Models;
 using SpeedTest.Network;
 using SpeedTest.Services;
