@@ -103,15 +103,15 @@ internal sealed class PaddingElement : Box
 
     public override Plan Measure(Ctx ctx, float width, float height)
     {
-        float w = width - Left - Right, h = height - Top - Bottom;
-        if (w < 0 || h < 0)
+        float w = Math.Max(0, width - Left - Right), h = height - Top - Bottom;
+        if (h < 0)
             return Plan.Wrap;
         var p = base.Measure(ctx, w, h);
         return p.Fit == Fit.Wrap ? p : new Plan(p.Fit, p.Width + Left + Right, p.Height + Top + Bottom);
     }
 
     public override void Draw(Ctx ctx, float x, float y, float width, float height) =>
-        base.Draw(ctx, x + Left, y + Top, width - Left - Right, height - Top - Bottom);
+        base.Draw(ctx, x + Left, y + Top, Math.Max(0, width - Left - Right), height - Top - Bottom);
 }
 
 internal sealed class BackgroundElement : Box
@@ -150,7 +150,11 @@ internal sealed class AlignElement : Box
 
     public override void Draw(Ctx ctx, float x, float y, float width, float height)
     {
-        if (Child is TextElement text && Horizontal != null)
+        // Text lines take the alignment too, through the single-child elements in between.
+        var inner = Child;
+        while (inner is Box box && inner is not AlignElement)
+            inner = box.Child;
+        if (inner is TextElement text && Horizontal != null)
             text.Alignment = Horizontal.Value;
         var p = base.Measure(ctx, width, height);
         if (p.Fit == Fit.Wrap)
@@ -169,14 +173,15 @@ internal sealed class SizeElement : Box
 
     public override Plan Measure(Ctx ctx, float width, float height)
     {
-        if (Width > width + 0.01f || Height > height + 0.01f)
+        if ((Width > width + 0.01f || Height > height + 0.01f) && !ctx.Lenient)
             return Plan.Wrap;
-        var p = base.Measure(ctx, Width ?? width, Height ?? height);
-        return p.Fit == Fit.Wrap ? p : new Plan(p.Fit, Width ?? p.Width, Height ?? p.Height);
+        float w = Math.Min(Width ?? width, width), h = Math.Min(Height ?? height, height);
+        var p = base.Measure(ctx, w, h);
+        return p.Fit == Fit.Wrap ? p : new Plan(p.Fit, Width == null ? p.Width : w, Height == null ? p.Height : h);
     }
 
     public override void Draw(Ctx ctx, float x, float y, float width, float height) =>
-        base.Draw(ctx, x, y, Width ?? width, Height ?? height);
+        base.Draw(ctx, x, y, Math.Min(Width ?? width, width), Math.Min(Height ?? height, height));
 }
 
 internal sealed class ShowEntireElement : Box

@@ -32,6 +32,8 @@ internal static class PdfWriter
             while (true)
             {
                 ctx.PageNumber = ++pageNumber;
+                if (pageNumber > 10000)
+                    throw new InvalidOperationException("The layout makes no progress: more than 10000 pages.");
                 using var noDraw = pdf == null ? new SKNoDrawCanvas((int)width, (int)height) : null;
                 ctx.Canvas = pdf?.BeginPage(width, height) ?? noDraw!;
                 if (page.Background is Color background)

@@ -34,28 +34,30 @@ internal sealed class TextElement : Element
     public int Alignment = -1;
     private int _first;
 
-    private static readonly Dictionary<(string?, int, bool), SKTypeface> Typefaces = new();
+    private static readonly Dictionary<(string?, int, bool, float), SKFont> Fonts = new();
 
     protected override void ResetSelf() => _first = 0;
 
-    private static SKTypeface Typeface(string? family, int weight, bool italic)
+    private static SKFont Font(string? family, int weight, bool italic, float size)
     {
-        lock (Typefaces)
+        lock (Fonts)
         {
-            if (!Typefaces.TryGetValue((family, weight, italic), out var typeface))
+            if (!Fonts.TryGetValue((family, weight, italic, size), out var font))
             {
                 var style = new SKFontStyle(weight, (int)SKFontStyleWidth.Normal, italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
                 // A family the machine lacks (e.g. Segoe UI off Windows) falls back to its default.
-                typeface = (family == null ? null : SKFontManager.Default.MatchFamily(family, style))
+                var typeface = (family == null ? null : SKFontManager.Default.MatchFamily(family, style))
                     ?? SKTypeface.FromFamilyName(null, style) ?? SKTypeface.Default;
-                Typefaces[(family, weight, italic)] = typeface;
+                // Unhinted metrics, as the PDF keeps the font's own glyph widths.
+                font = new SKFont(typeface, size) { Hinting = SKFontHinting.None, Subpixel = true, LinearMetrics = true };
+                Fonts[(family, weight, italic, size)] = font;
             }
-            return typeface;
+            return font;
         }
     }
 
     private static float Measure(string text, SKFont font, float spacing) =>
-        font.MeasureText(text) + spacing * text.Length;
+        font.MeasureText(text) + (spacing == 0 ? 0 : spacing * font.GetGlyphs(text).Length);
 
     /// <summary>Breaks the spans into lines no wider than <paramref name="width"/>.</summary>
     private List<TextLine> Lines(Ctx ctx, float width)
@@ -80,7 +82,7 @@ internal sealed class TextElement : Element
         {
             var style = ctx.Style.With(span.Style);
             float size = style.Size ?? 12;
-            var font = new SKFont(Typeface(style.Family, style.Weight ?? 400, style.IsItalic ?? false), size);
+            var font = Font(style.Family, style.Weight ?? 400, style.IsItalic ?? false, size);
             float spacing = (style.Spacing ?? 0) * size;
             var color = (style.Color ?? "#000000").ToSK();
             font.GetFontMetrics(out var metrics);
@@ -214,13 +216,23 @@ internal sealed class TextElement : Element
                     ctx.Canvas.DrawText(run.Text, lx, baseline, SKTextAlign.Left, run.Font, paint);
                 else
                 {
-                    float cx = lx;
-                    foreach (var ch in run.Text)
+                    // Letter spacing: the glyphs are placed one by one, in one piece of text.
+                    var glyphs = run.Font.GetGlyphs(run.Text);
+                    var widths = run.Font.GetGlyphWidths(glyphs);
+                    var positions = new SKPoint[glyphs.Length];
+                    float cx = 0;
+                    for (int g = 0; g < glyphs.Length; g++)
                     {
-                        var s = ch.ToString();
-                        ctx.Canvas.DrawText(s, cx, baseline, SKTextAlign.Left, run.Font, paint);
-                        cx += run.Font.MeasureText(s) + run.Spacing;
+                        positions[g] = new SKPoint(cx, 0);
+                        cx += widths[g] + run.Spacing;
                     }
+                    using var builder = new SKTextBlobBuilder();
+                    var buffer = builder.AllocatePositionedRun(run.Font, glyphs.Length);
+                    buffer.SetGlyphs(glyphs);
+                    buffer.SetPositions(positions);
+                    using var blob = builder.Build();
+                    if (blob != null)
+                        ctx.Canvas.DrawText(blob, lx, baseline, paint);
                 }
                 lx += run.Width;
             }
