@@ -439,22 +439,26 @@ internal sealed class LineElement : Leaf
 /// <summary>A PNG (or other encoded image) scaled to the width it is given.</summary>
 internal sealed class ImageElement(byte[] data) : Leaf
 {
-    private readonly SKImage _image = SKImage.FromEncodedData(data);
+    private readonly SKImage? _image = SKImage.FromEncodedData(data);
 
     private (float W, float H) Size(Ctx ctx, float width, float height)
     {
-        float h = width * _image.Height / _image.Width;
+        float h = width * _image!.Height / _image.Width;
         return h <= height || !ctx.Lenient ? (width, h) : (height * _image.Width / _image.Height, height);
     }
 
     protected override Plan MeasureLeaf(Ctx ctx, float width, float height)
     {
+        if (_image == null)
+            return Plan.Empty;
         var (w, h) = Size(ctx, width, height);
         return h > height ? Plan.Wrap : new Plan(Fit.Full, w, h);
     }
 
     protected override void DrawLeaf(Ctx ctx, float x, float y, float width, float height)
     {
+        if (_image == null)
+            return;
         var (w, h) = Size(ctx, width, height);
         ctx.Canvas.DrawImage(_image, SKRect.Create(x, y, w, h), new SKSamplingOptions(SKFilterMode.Linear));
     }
@@ -463,13 +467,10 @@ internal sealed class ImageElement(byte[] data) : Leaf
 /// <summary>SVG markup, drawn as vectors and scaled to fit the space it is given.</summary>
 internal sealed class SvgElement : Leaf
 {
+    private readonly SKSvg _svg = new();
     private readonly SKPicture? _picture;
 
-    public SvgElement(string markup)
-    {
-        var svg = new SKSvg();
-        _picture = svg.FromSvg(markup);
-    }
+    public SvgElement(string markup) => _picture = _svg.FromSvg(markup);
 
     private float Scale(float width, float height)
     {

@@ -15,7 +15,7 @@ internal sealed class TextSpan(string text, TextSpanKind kind)
 }
 
 /// <summary>A piece of one line in one style.</summary>
-internal sealed record TextRun(string Text, SKFont Font, SKColor Color, float Spacing, float Width);
+internal sealed record TextRun(TextSpan Span, string Text, SKFont Font, SKColor Color, float Spacing, float Width);
 
 internal sealed class TextLine
 {
@@ -77,7 +77,6 @@ internal sealed class TextElement : Element
             hasWord = false;
         }
 
-        TextLine? lastStyled = null;
         foreach (var span in Spans)
         {
             var style = ctx.Style.With(span.Style);
@@ -99,11 +98,10 @@ internal sealed class TextElement : Element
             void Add(string piece, float w)
             {
                 // Pieces of one span next to each other on a line are merged into one run.
-                if (line.Runs.Count > 0 && line.Runs[^1].Font == font && lastStyled == line)
+                if (line.Runs.Count > 0 && line.Runs[^1].Span == span)
                     line.Runs[^1] = line.Runs[^1] with { Text = line.Runs[^1].Text + piece, Width = line.Runs[^1].Width + w };
                 else
-                    line.Runs.Add(new TextRun(piece, font, color, spacing, w));
-                lastStyled = line;
+                    line.Runs.Add(new TextRun(span, piece, font, color, spacing, w));
                 line.Height = Math.Max(line.Height, lineHeight);
                 line.Ascent = Math.Max(line.Ascent, ascent);
                 x += w;
@@ -186,8 +184,9 @@ internal sealed class TextElement : Element
 
     public override Plan Measure(Ctx ctx, float width, float height)
     {
+        // A zero-width column (kept only to keep a table's cell count) shows no text.
         if (width <= 0)
-            return Plan.Wrap;
+            return Plan.Empty;
         var lines = Lines(ctx, width);
         if (_first >= lines.Count)
             return Plan.Empty;
