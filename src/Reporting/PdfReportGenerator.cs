@@ -506,7 +506,7 @@ public static partial class PdfReportGenerator
         {
             page.Size(PageSizes.A4);
             // The page has no margin so the header rule and page background run edge to edge.
-            // Content and footer add their own padding instead.
+            // The header row, content and footer row add their own padding instead.
             page.Margin(0);
             page.DefaultTextStyle(t => t.FontSize(9).FontFamily("Segoe UI").FontColor(c.TextDark));
             page.PageColor(c.PageBg);
