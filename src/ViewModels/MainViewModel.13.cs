@@ -77,6 +77,43 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     private IEnumerable<string> ChatMessageTexts() => Chat.Messages.Select(m => m.Text);
 
+    private async Task CyclePortAsync()
+    {
+        const int maxAttempts = 50;
+        var rng = new Random();
+        int port = 0;
+        int attempt;
+        for (attempt = 0; attempt < maxAttempts; attempt++)
+        {
+            // Next has an exclusive upper bound, so candidates fall between 10000 and 59999. If a
+            // port passes on the final attempt, the loop breaks with attempt below maxAttempts,
+            // and that still counts as success.
+            port = rng.Next(10000, 60000);
+            if (IsPortAvailable(port)) break;
+        }
+        if (attempt >= maxAttempts)
+        {
+            StatusText = "Could not find free port";
+            AddLog($"Cycle port failed: no free port found after {maxAttempts} attempts", "");
+            return;
+        }
+
+        // The new port is stored even when the server is stopped, so the next start uses it.
+        ServerPort = port;
+        if (!IsServerRunning) return;
+
+        IsServerRestarting = true;
+        _serverCts?.Cancel();
+        // This waits until the cancelled server actually reports that it has stopped before
+        // restarting. The extra 100 ms gives the old socket time to be released. The loop has no
+        // upper bound.
+        while (IsServerRunning)
+            await Task.Delay(50);
+        await Task.Delay(100);
+        await StartServerCoreAsync(false);
+        IsServerRestarting = false;
+    }
+
     private sealed class RunEventForwarder
     {
         private readonly MainViewModel _owner;

@@ -316,6 +316,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
             ResultLines.Add(new ResultLine { Text = "--- Test Results ---", ColorKey = "ResultHeader" });
             ResultLines.Add(new ResultLine { Text = "" });
 
+            foreach (var (result, _) in allResults)
+                ApplyOmitFilter(result, OmitSeconds);
+
             var first = true;
             foreach (var (result, config) in allResults)
             {
@@ -482,9 +485,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
             if (OmitSeconds > 0)
             {
-                foreach (var (result, _) in allResults)
-                    ApplyOmitFilter(result, OmitSeconds);
-
                 if (SelectedChartStyle != ChartStyle.Gauge)
                 {
                     PlotModel.Annotations.Add(new RectangleAnnotation
