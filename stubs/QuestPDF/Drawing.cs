@@ -210,13 +210,18 @@ internal sealed class ColumnElement(ColumnDescriptor column) : Element
     public override IEnumerable<Element> Children => column.Items;
     protected override void ResetSelf() => _first = 0;
 
+    // Spacing goes between items, but not before a page break: it takes no room, and pushed to
+    // the next page it would leave that page empty.
+    private float Top(int i, float used, bool any) =>
+        any && column.Items[i].Child is not PageBreakElement ? used + column.SpacingValue : used;
+
     public override Plan Measure(Ctx ctx, float width, float height)
     {
         float used = 0, maxWidth = 0;
         bool any = false;
         for (int i = _first; i < column.Items.Count; i++)
         {
-            float top = any ? used + column.SpacingValue : used;
+            float top = Top(i, used, any);
             var p = height - top < 0 ? Plan.Wrap : column.Items[i].Measure(ctx, width, height - top);
             if (p.Fit == Fit.Wrap)
                 return any ? new Plan(Fit.Partial, maxWidth, used) : Plan.Wrap;
@@ -235,7 +240,7 @@ internal sealed class ColumnElement(ColumnDescriptor column) : Element
         bool any = false;
         for (; _first < column.Items.Count; _first++)
         {
-            float top = any ? used + column.SpacingValue : used;
+            float top = Top(_first, used, any);
             var item = column.Items[_first];
             var p = height - top < 0 ? Plan.Wrap : item.Measure(ctx, width, height - top);
             if (p.Fit == Fit.Wrap)

@@ -25,5 +25,4 @@ public static class PageSizes
 public static class Colors
 {
     public static Color White => "#FFFFFF";
-    public static Color Red => "#F44336";
 }

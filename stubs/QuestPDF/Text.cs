@@ -23,6 +23,8 @@ internal sealed class TextLine
     public float Width => Runs.Sum(r => r.Width);
     public float Height;
     public float Ascent;
+    /// <summary>Where the line starts: span index and character index in that span.</summary>
+    public (int Span, int Char) Start;
 }
 
 internal sealed class TextElement : Element
@@ -32,11 +34,14 @@ internal sealed class TextElement : Element
     public string Ellipsis = "\u2026";
     /// <summary>-1 start, 0 centre, 1 end; set by the alignment around the text.</summary>
     public int Alignment = -1;
-    private int _first;
+    // Where the undrawn text starts, and how many lines are drawn: kept as a text position, not a
+    // line number, so text that goes on at another width on the next page loses nothing.
+    private (int Span, int Char) _from;
+    private int _drawn;
 
     private static readonly Dictionary<(string?, int, bool, float), SKFont> Fonts = new();
 
-    protected override void ResetSelf() => _first = 0;
+    protected override void ResetSelf() => (_from, _drawn) = ((0, 0), 0);
 
     private static SKFont Font(string? family, int weight, bool italic, float size)
     {
@@ -59,7 +64,7 @@ internal sealed class TextElement : Element
     private static float Measure(string text, SKFont font, float spacing) =>
         font.MeasureText(text) + (spacing == 0 ? 0 : spacing * font.GetGlyphs(text).Length);
 
-    /// <summary>Breaks the spans into lines no wider than <paramref name="width"/>.</summary>
+    /// <summary>Breaks the undrawn text into lines no wider than <paramref name="width"/>.</summary>
     private List<TextLine> Lines(Ctx ctx, float width)
     {
         var lines = new List<TextLine>();
@@ -71,14 +76,18 @@ internal sealed class TextElement : Element
         {
             while (line.Runs.Count > 0 && string.IsNullOrWhiteSpace(line.Runs[^1].Text))
                 line.Runs.RemoveAt(line.Runs.Count - 1);
+            // The space a line broke at is no part of its width, so centred and right-aligned lines line up.
+            if (line.Runs.Count > 0 && line.Runs[^1] is var last && last.Text.TrimEnd() is var kept && kept != last.Text)
+                line.Runs[^1] = last with { Text = kept, Width = Measure(kept, last.Font, last.Spacing) };
             lines.Add(line);
             line = new TextLine();
             x = 0;
             hasWord = false;
         }
 
-        foreach (var span in Spans)
+        for (int si = _from.Span; si < Spans.Count; si++)
         {
+            var span = Spans[si];
             var style = ctx.Style.With(span.Style);
             float size = style.Size ?? 12;
             var font = Font(style.Family, style.Weight ?? 400, style.IsItalic ?? false, size);
@@ -95,8 +104,10 @@ internal sealed class TextElement : Element
                 _ => span.Text.Replace("\r\n", "\n"),
             };
 
-            void Add(string piece, float w)
+            void Add(string piece, float w, int at)
             {
+                if (line.Runs.Count == 0)
+                    line.Start = (si, at);
                 // Pieces of one span next to each other on a line are merged into one run.
                 if (line.Runs.Count > 0 && line.Runs[^1].Span == span)
                     line.Runs[^1] = line.Runs[^1] with { Text = line.Runs[^1].Text + piece, Width = line.Runs[^1].Width + w };
@@ -107,7 +118,7 @@ internal sealed class TextElement : Element
                 x += w;
             }
 
-            int i = 0;
+            int i = si == _from.Span ? _from.Char : 0;
             while (i < text.Length)
             {
                 if (text[i] == '\n')
@@ -116,6 +127,7 @@ internal sealed class TextElement : Element
                     {
                         line.Height = lineHeight;
                         line.Ascent = ascent;
+                        line.Start = (si, i);
                     }
                     Finish();
                     i++;
@@ -130,32 +142,34 @@ internal sealed class TextElement : Element
                 if (space)
                 {
                     if (hasWord)
-                        Add(piece, w);
+                        Add(piece, w, start);
                     continue;
                 }
                 if (x + w > width + 0.01f && hasWord)
                     Finish();
                 // A word wider than the whole line is broken where it reaches the edge.
+                int at = start;
                 while (w > width - x + 0.01f && piece.Length > 1)
                 {
                     int n = piece.Length - 1;
                     while (n > 1 && Measure(piece[..n], font, spacing) > width - x + 0.01f)
                         n--;
-                    Add(piece[..n], Measure(piece[..n], font, spacing));
+                    Add(piece[..n], Measure(piece[..n], font, spacing), at);
                     Finish();
                     piece = piece[n..];
+                    at += n;
                     w = Measure(piece, font, spacing);
                 }
-                Add(piece, w);
+                Add(piece, w, at);
                 hasWord = true;
             }
         }
         if (line.Runs.Count > 0 || lines.Count == 0 && line.Height > 0)
             Finish();
 
-        if (MaxLines is int max && lines.Count > max)
+        if (MaxLines is int max && lines.Count > max - _drawn)
         {
-            lines.RemoveRange(max, lines.Count - max);
+            lines.RemoveRange(max - _drawn, lines.Count - max + _drawn);
             var last = lines[^1];
             if (last.Runs.Count > 0)
             {
@@ -172,14 +186,14 @@ internal sealed class TextElement : Element
         return lines;
     }
 
-    /// <summary>How many lines from the first undrawn one fit in <paramref name="height"/>.</summary>
-    private static int Fitting(List<TextLine> lines, int first, float height, out float used)
+    /// <summary>How many of the undrawn lines fit in <paramref name="height"/>.</summary>
+    private static int Fitting(List<TextLine> lines, float height, out float used)
     {
         used = 0;
-        int n = first;
+        int n = 0;
         while (n < lines.Count && used + lines[n].Height <= height + 0.01f)
             used += lines[n++].Height;
-        return n - first;
+        return n;
     }
 
     public override Plan Measure(Ctx ctx, float width, float height)
@@ -188,13 +202,13 @@ internal sealed class TextElement : Element
         if (width <= 0)
             return Plan.Empty;
         var lines = Lines(ctx, width);
-        if (_first >= lines.Count)
+        if (lines.Count == 0)
             return Plan.Empty;
-        int n = Fitting(lines, _first, height, out float used);
+        int n = Fitting(lines, height, out float used);
         if (n == 0)
             return Plan.Wrap;
-        float w = lines.Skip(_first).Take(n).Max(l => l.Width);
-        return new Plan(_first + n < lines.Count ? Fit.Partial : Fit.Full, w, used);
+        float w = lines.Take(n).Max(l => l.Width);
+        return new Plan(n < lines.Count ? Fit.Partial : Fit.Full, w, used);
     }
 
     public override void Draw(Ctx ctx, float x, float y, float width, float height)
@@ -202,9 +216,9 @@ internal sealed class TextElement : Element
         if (width <= 0)
             return;
         var lines = Lines(ctx, width);
-        int n = Fitting(lines, _first, height, out _);
+        int n = Fitting(lines, height, out _);
         using var paint = new SKPaint { IsAntialias = true };
-        foreach (var line in lines.Skip(_first).Take(n))
+        foreach (var line in lines.Take(n))
         {
             float lx = x + Alignment switch { 0 => (width - line.Width) / 2, 1 => width - line.Width, _ => 0 };
             float baseline = y + line.Ascent;
@@ -237,6 +251,7 @@ internal sealed class TextElement : Element
             }
             y += line.Height;
         }
-        _first += n;
+        _drawn += n;
+        _from = n < lines.Count ? lines[n].Start : (Spans.Count, 0);
     }
 }
