@@ -1116,9 +1116,9 @@ public static partial class PdfReportGenerator
 
                             table.Header(header =>
                             {
-                                header.Cell().Background(c.Primary).Padding(5).Text("Timestamp").FontSize(8).FontColor(Colors.White).Bold();
-                                if (hasMultipleStreams) header.Cell().Background(c.Primary).Padding(5).AlignCenter().Text("Flow").FontSize(8).FontColor(Colors.White).Bold();
-                                header.Cell().Background(c.Primary).Padding(5).AlignCenter().Text("Packets Lost").FontSize(8).FontColor(Colors.White).Bold();
+                                header.Cell().Background(c.Primary).Padding(5).Text("Timestamp").FontSize(8).FontColor(c.PageBg).Bold();
+                                if (hasMultipleStreams) header.Cell().Background(c.Primary).Padding(5).AlignCenter().Text("Flow").FontSize(8).FontColor(c.PageBg).Bold();
+                                header.Cell().Background(c.Primary).Padding(5).AlignCenter().Text("Packets Lost").FontSize(8).FontColor(c.PageBg).Bold();
                             });
 
                             int displayed = 0;
