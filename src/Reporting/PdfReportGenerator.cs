@@ -539,10 +539,15 @@ public static partial class PdfReportGenerator
                         {
                             // Fixed 14pt slot; the colour string is swapped into the SVG markup, so the icon
                             // tints only if DocIconSvg contains exactly "#78909C".
-                            idRow.ConstantItem(14).AlignMiddle().Width(14).Height(14).Svg(DocIconSvg.Replace("#78909C", c.TextLight));
+                            idRow.ConstantItem(14f, Unit.Point).AlignMiddle().Width(14f, Unit.Point)
+                                .Height(14f, Unit.Point)
+                                .Svg(PdfReportGenerator.DocIconSvg.Replace("#78909C", c.TextLight));
                             // Takes the remaining row width after the icon.
-                            idRow.RelativeItem().PaddingLeft(5).AlignMiddle().Text("RPT-" + reportId)
-                                .FontSize(8).FontFamily("Consolas").FontColor(c.TextLight);
+                            idRow.RelativeItem(1f).PaddingLeft(5f, Unit.Point).AlignMiddle().Text(
+                                    "RPT-" + reportId)
+                                .FontSize(8f)
+                                .FontFamily("Consolas")
+                                .FontColor(c.TextLight);
                         });
                     });
                 });
