@@ -1,0 +1,160 @@
+using System.Diagnostics;
+using SpeedTest.Models;
+using SpeedTest.Network;
+using Xunit;
+
+namespace SpeedTest.Tests;
+
+/// <summary>TestServer and the clients over 127.0.0.1, one test at a time so rates are not shared.</summary>
+[Collection("Loopback engine")]
+public class EngineTests
+{
+    static double Mbps(TestResult r, TestDirection d) => CertificationVerdict.ThroughputMbps(r, d);
+
+    [Fact]
+    public async Task Tcp_download_moves_data_and_checks_its_pattern()
+    {
+        await using var lo = new Loopback();
+        var cfg = lo.Config(TestProtocol.TCP, TestDirection.Download);
+        cfg.DataPattern = DataPattern.Incrementing;
+
+        var r = await Loopback.Run(cfg);
+
+        Assert.True(r.TotalBytes > 0 && r.AverageBitsPerSecond > 0);
+        Assert.True(r.TotalPacketsChecked > 0);
+        Assert.Equal(0, r.CorruptPackets);
+    }
+
+    [Fact]
+    public async Task Tcp_upload_moves_data_and_carries_the_servers_integrity_counts()
+    {
+        await using var lo = new Loopback();
+        var cfg = lo.Config(TestProtocol.TCP, TestDirection.Upload);
+        cfg.DataPattern = DataPattern.Incrementing;
+
+        var r = await Loopback.Run(cfg);
+
+        Assert.True(r.TotalBytes > 0 && r.AverageBitsPerSecond > 0);
+        // Only the server sees the uploaded bytes, so any check in the result is the server's.
+        Assert.True(r.TotalPacketsChecked > 0);
+        Assert.Equal(0, r.CorruptPackets);
+    }
+
+    [Fact]
+    public async Task Tcp_bidirectional_moves_data_both_ways()
+    {
+        await using var lo = new Loopback();
+
+        var r = await Loopback.Run(lo.Config(TestProtocol.TCP, TestDirection.Bidirectional));
+
+        Assert.True(r.TotalBytes > 0);
+        Assert.True(Mbps(r, TestDirection.Upload) > 0 && Mbps(r, TestDirection.Download) > 0);
+    }
+
+    [Fact]
+    public async Task Udp_download_moves_checked_datagrams()
+    {
+        await using var lo = new Loopback();
+
+        var r = await Loopback.Run(lo.Config(TestProtocol.UDP, TestDirection.Download));
+
+        Assert.True(r.TotalBytes > 0 && r.AverageBitsPerSecond > 0);
+        Assert.True(r.TotalPacketsChecked > 0);
+        Assert.Equal(0, r.CorruptPackets);
+    }
+
+    [Fact]
+    public async Task Udp_upload_moves_data_and_ends_when_the_client_says_stop()
+    {
+        await using var lo = new Loopback();
+        var sw = Stopwatch.StartNew();
+
+        var r = await Loopback.Run(lo.Config(TestProtocol.UDP, TestDirection.Upload));
+
+        Assert.True(r.TotalBytes > 0 && r.AverageBitsPerSecond > 0);
+        Assert.True(r.TotalPacketsChecked > 0);
+        Assert.Empty(r.Warnings);
+        // 2 s of traffic plus set-up and latency probes; the server's own limit is 2 + 10 s.
+        Assert.True(sw.Elapsed < TimeSpan.FromSeconds(6), $"took {sw.Elapsed.TotalSeconds:F1} s");
+    }
+
+    [Fact]
+    public async Task Udp_bidirectional_total_counts_both_directions()
+    {
+        await using var lo = new Loopback();
+        var cfg = lo.Config(TestProtocol.UDP, TestDirection.Bidirectional);
+        cfg.BandwidthLimitBps = 8_000_000; // both ways, so each carries about 1 MB/s
+
+        var r = await Loopback.Run(cfg);
+
+        Assert.Empty(r.Warnings); // the server's stats did arrive
+        var bothWays = 2 * cfg.BandwidthLimitBps / 8 * r.Duration.TotalSeconds;
+        Assert.InRange(r.TotalBytes, 0.75 * bothWays, 1.25 * bothWays);
+    }
+
+    [Fact]
+    public async Task Shaped_download_stays_near_its_set_rate()
+    {
+        await using var lo = new Loopback();
+        var cfg = lo.Config(TestProtocol.TCP, TestDirection.Download);
+        cfg.BandwidthLimitBps = 20_000_000;
+
+        var r = await Loopback.Run(cfg);
+
+        Assert.InRange(r.AverageBitsPerSecond, 17_000_000, 23_000_000);
+    }
+
+    [Fact]
+    public async Task Shaped_tcp_sends_continue_the_pattern_across_chunks()
+    {
+        // 20 Mbit/s sends 25000-byte chunks, not a whole number of 256-byte Incrementing periods.
+        // The program's log handlers wait on the UI thread; when one is slow the receiver starts
+        // late, its first read takes in several chunks, and the joins between them are checked.
+        await using var lo = new Loopback();
+        var down = lo.Config(TestProtocol.TCP, TestDirection.Download);
+        down.DataPattern = DataPattern.Incrementing;
+        down.BandwidthLimitBps = 20_000_000;
+        var client = new TcpTestClient();
+        client.OnLog += _ => Thread.Sleep(100);
+
+        var r = await client.RunAsync(down, CancellationToken.None);
+
+        Assert.True(r.TotalPacketsChecked > 0);
+        Assert.True(r.CorruptPackets == 0, $"server sends: {r.CorruptPackets} corrupt");
+
+        // The server logs its DSCP note after accepting the data connection, before it reads.
+        var up = lo.Config(TestProtocol.TCP, TestDirection.Upload);
+        up.DataPattern = DataPattern.Incrementing;
+        up.BandwidthLimitBps = 20_000_000;
+        up.DscpValue = 46;
+        lo.Server.OnLog += _ => Thread.Sleep(100);
+
+        r = await Loopback.Run(up);
+
+        Assert.True(r.TotalPacketsChecked > 0);
+        Assert.True(r.CorruptPackets == 0, $"client sends: {r.CorruptPackets} corrupt");
+    }
+
+    [Fact]
+    public async Task ServerProbe_tells_a_live_server_from_a_closed_port()
+    {
+        await using var lo = new Loopback();
+
+        Assert.True(await ServerProbe.IsServerRunningAsync("127.0.0.1", lo.Port));
+        Assert.False(await ServerProbe.IsServerRunningAsync("127.0.0.1", Loopback.FreePort()));
+    }
+
+    [Fact]
+    public async Task Server_clamps_a_clients_config()
+    {
+        await using var lo = new Loopback();
+        var log = new List<string>();
+        lo.Server.OnLog += m => { lock (log) log.Add(m); };
+        var cfg = lo.Config(TestProtocol.TCP, TestDirection.Upload, seconds: 0);
+        cfg.Streams = 50;
+
+        await Loopback.Run(cfg);
+
+        lock (log) Assert.Contains(log, m => m.Contains("streams=8 ") && m.Contains("duration=1s"));
+    }
+}
