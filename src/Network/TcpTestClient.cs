@@ -285,6 +285,7 @@ public class TcpTestClient
 
                 OnProgress?.Invoke(97, "Measuring post-test latency...");
                 var postIdleLatency = await MeasurePostIdleLatencyAsync(latencyProbe, ct);
+                var server = await ReadServerChecksAsync(dataClient, lineReader, config, ct);
 
                 OnProgress?.Invoke(98, "Computing results...");
 
@@ -323,8 +324,8 @@ public class TcpTestClient
                     AverageLatencyMs = avgLatency,
                     Duration = TimeSpan.FromSeconds(Math.Max(uploadTracker.ElapsedSeconds,
                         downloadTracker.ElapsedSeconds)),
-                    CorruptPackets = integrity.CorruptPackets,
-                    TotalPacketsChecked = integrity.TotalPacketsChecked,
+                    CorruptPackets = integrity.CorruptPackets + server.CorruptPackets,
+                    TotalPacketsChecked = integrity.TotalPacketsChecked + server.TotalPacketsChecked,
                     TcpRetransmits = Interlocked.Read(ref tcpRetransmitCount),
                     TcpConnectionTimeMs = tcpConnectionTimeMs,
                     SourceAddress = sourceAddress,
@@ -359,6 +360,7 @@ public class TcpTestClient
 
             OnProgress?.Invoke(97, "Measuring post-test latency...");
             var postIdleLatencyMs = await MeasurePostIdleLatencyAsync(latencyProbe, ct);
+            var serverChecks = await ReadServerChecksAsync(dataClient, lineReader, config, ct);
 
             OnProgress?.Invoke(98, "Computing results...");
 
@@ -390,8 +392,8 @@ public class TcpTestClient
                 PostIdleLatencyMs = postIdleLatencyMs,
                 AverageLatencyMs = averageLatency,
                 Duration = TimeSpan.FromSeconds(tracker.ElapsedSeconds),
-                CorruptPackets = integrity.CorruptPackets,
-                TotalPacketsChecked = integrity.TotalPacketsChecked,
+                CorruptPackets = integrity.CorruptPackets + serverChecks.CorruptPackets,
+                TotalPacketsChecked = integrity.TotalPacketsChecked + serverChecks.TotalPacketsChecked,
                 TcpRetransmits = Interlocked.Read(ref tcpRetransmitCount),
                 TcpConnectionTimeMs = tcpConnectionTimeMs,
                 SourceAddress = sourceAddress,
@@ -418,6 +420,22 @@ public class TcpTestClient
             // still propagates.
             return 0; // Timeout — treat post-test latency as unavailable
         }
+    }
+
+    /// <summary>For Upload and Bidirectional, closes the data socket so the server's receive ends,
+    /// then reads the server's TestResult line with its integrity counts of the upload, as the UDP
+    /// upload reads its server stats. Zero counts when there are none.</summary>
+    private static async Task<TestResult> ReadServerChecksAsync(TcpClient dataClient, LineReader lineReader, TestConfig config, CancellationToken ct)
+    {
+        if (config.Direction == TestDirection.Download) return new TestResult();
+        dataClient.Dispose();
+        try
+        {
+            using var statsCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            statsCts.CancelAfter(TimeSpan.FromSeconds(10));
+            return JsonSerializer.Deserialize<TestResult>(await lineReader.ReadLineAsync(statsCts.Token)) ?? new TestResult();
+        }
+        catch { return new TestResult(); }
     }
 
     /// <summary>Minimum and maximum over per-direction half-second slot means rather
@@ -496,8 +514,9 @@ public class TcpTestClient
 
                 // 10ms of data at target rate. Smaller chunks let the limiter
                 // pace at fine granularity, eliminating burst-pause patterns.
+                // Whole 256-byte pattern periods, so each chunk carries the pattern on from the last.
                 int chunkSize = Math.Clamp(
-                    (int)(effectiveLimit / 800), 1400, buffer.Length);
+                    (int)(effectiveLimit / 800), 1400, buffer.Length) / 256 * 256;
 
                 long sent = 0;
                 while (!ct.IsCancellationRequested)

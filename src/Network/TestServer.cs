@@ -267,7 +267,7 @@ public class TestServer
         {
             _isRunning = false;
 
-            // Wait for active test handlers to finish so SyncReport isn't cut off mid-flight.
+            // Wait for active test handlers to finish so a result line isn't cut off mid-flight.
             Task[] handlers;
             lock (_handlersLock)
             {
@@ -526,6 +526,16 @@ public class TestServer
                     var sendBuf = new byte[262144];
                     PatternGenerator.FillBuffer(sendBuf, config.DataPattern, config.CustomByte);
                     await SendTcpAsync(dataStream, sendBuf, config, tracker, ct, connTracker, seededGen);
+                }
+
+                // What the server checked of the client's upload goes back as a TestResult line,
+                // under the write lock so it cannot interleave with a PONG or a WARN.
+                if (config.Direction != TestDirection.Download)
+                {
+                    var json = JsonSerializer.Serialize(new TestResult { CorruptPackets = integrity.CorruptPackets, TotalPacketsChecked = integrity.TotalPacketsChecked });
+                    if (writeLock != null) await writeLock.WaitAsync(ct);
+                    try { await WriteLineAsync(controlStream, json, CancellationToken.None); }
+                    finally { writeLock?.Release(); }
                 }
             }
             catch (OperationCanceledException) { }
@@ -1147,8 +1157,9 @@ public class TestServer
                 using var limiter = new BandwidthLimiter(config.BandwidthLimitBps, TestProtocol.TCP);
                 // Cap chunk size when a bandwidth limit is active, otherwise the
                 // TokenBucket busy-waits waiting for enough tokens to drain a multi-MB buffer.
-                // chunkSize targets ~10ms of data per chunk at the configured limit.
-                int chunkSize = Math.Clamp((int)(config.BandwidthLimitBps / 800), 1400, buffer.Length);
+                // chunkSize targets ~10ms of data per chunk at the configured limit, in whole
+                // 256-byte pattern periods so each chunk carries the pattern on from the last.
+                int chunkSize = Math.Clamp((int)(config.BandwidthLimitBps / 800), 1400, buffer.Length) / 256 * 256;
 
                 try
                 {

@@ -111,7 +111,7 @@ public class EngineTests
         // The program's log handlers wait on the UI thread; when one is slow the receiver starts
         // late, its first read takes in several chunks, and the joins between them are checked.
         await using var lo = new Loopback();
-        var down = lo.Config(TestProtocol.TCP, TestDirection.Download);
+        var down = lo.Config(TestProtocol.TCP, TestDirection.Download, seconds: 1);
         down.DataPattern = DataPattern.Incrementing;
         down.BandwidthLimitBps = 20_000_000;
         var client = new TcpTestClient();
@@ -123,7 +123,7 @@ public class EngineTests
         Assert.True(r.CorruptPackets == 0, $"server sends: {r.CorruptPackets} corrupt");
 
         // The server logs its DSCP note after accepting the data connection, before it reads.
-        var up = lo.Config(TestProtocol.TCP, TestDirection.Upload);
+        var up = lo.Config(TestProtocol.TCP, TestDirection.Upload, seconds: 1);
         up.DataPattern = DataPattern.Incrementing;
         up.BandwidthLimitBps = 20_000_000;
         up.DscpValue = 46;
