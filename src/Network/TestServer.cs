@@ -688,6 +688,7 @@ public class TestServer
             // One-way tests: server is either receiving or sending
             if (config.Direction == TestDirection.Upload)
             {
+                using var stopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 _ = Task.Run(async () =>
                 {
                     try
@@ -695,6 +696,7 @@ public class TestServer
                         while (!ct.IsCancellationRequested)
                         {
                             var ping = await lineReader.ReadLineAsync(ct);
+                            if (ping == "STOP") { stopCts.Cancel(); return; }
                             if (ping != "PING") break;
                             if (writeLock != null) await writeLock.WaitAsync(ct);
                             try { await WriteLineAsync(controlStream, "PONG", ct); }
@@ -704,7 +706,7 @@ public class TestServer
                     catch { /* ping socket closed */ }
                 });
 
-                var result = await ReceiveUdpAsync(udpSocket, config, ct, connTracker);
+                var result = await ReceiveUdpAsync(udpSocket, config, stopCts.Token, connTracker);
                 var json = JsonSerializer.Serialize(result);
                 try
                 {

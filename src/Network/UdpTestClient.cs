@@ -262,13 +262,10 @@ public class UdpTestClient
             NetQosPolicyHelper.Remove(udpPort);
         }
 
-        // Send STOP to end the server's download stream; errors are ignored.
-        if (config.Direction == TestDirection.Download || config.Direction == TestDirection.Bidirectional)
-        {
-            // No token is passed, so STOP is still sent after the test token has fired.
-            try { await WriteLineAsync(controlStream, "STOP", CancellationToken.None); }
-            catch { }
-        }
+        // Send STOP to end the server's side of the test in every direction; errors are ignored.
+        // No token is passed, so STOP is still sent after the test token has fired.
+        try { await WriteLineAsync(controlStream, "STOP", CancellationToken.None); }
+        catch { }
 
         OnProgress?.Invoke(97, "Measuring post-test latency...");
         // The post-test measurement has its own 15 s limit. It returns 0 on that timeout, but user
