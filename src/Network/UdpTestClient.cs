@@ -144,6 +144,7 @@ public class UdpTestClient
 
         double trackerElapsed;
         long trackerTotalBytes;
+        long downloadBytes = 0;
 
         try
         {
@@ -202,6 +203,7 @@ public class UdpTestClient
                     // byte totals of both directions are added together.
                     trackerElapsed = Math.Max(uploadTracker.ElapsedSeconds, downloadTracker.ElapsedSeconds);
                     trackerTotalBytes = uploadTracker.TotalBytes + downloadTracker.TotalBytes;
+                    downloadBytes = downloadTracker.TotalBytes;
                 }
                 finally
                 {
@@ -344,10 +346,13 @@ public class UdpTestClient
         result.Direction = config.Direction;
         result.DataPattern = config.DataPattern;
         result.SourceAddress = sourceAddress;
-        // The server's byte count takes precedence. Tracker bytes are used only when the server
-        // reported none.
+        // The server's byte count takes precedence for the upload; Bidirectional adds the bytes
+        // received here, as TCP Bidirectional counts both directions. Tracker bytes are used only
+        // when the server reported none.
         if (result.TotalBytes == 0)
             result.TotalBytes = trackerTotalBytes;
+        else
+            result.TotalBytes += downloadBytes;
         result.IdleLatencyMs = idleLatencyMs;
         result.PostIdleLatencyMs = postIdleLatencyMs;
 
