@@ -144,6 +144,7 @@ public class UdpTestClient
 
         double trackerElapsed;
         long trackerTotalBytes;
+        long downloadBytes = 0;
 
         try
         {
@@ -202,6 +203,7 @@ public class UdpTestClient
                     // byte totals of both directions are added together.
                     trackerElapsed = Math.Max(uploadTracker.ElapsedSeconds, downloadTracker.ElapsedSeconds);
                     trackerTotalBytes = uploadTracker.TotalBytes + downloadTracker.TotalBytes;
+                    downloadBytes = downloadTracker.TotalBytes;
                 }
                 finally
                 {
@@ -262,13 +264,10 @@ public class UdpTestClient
             NetQosPolicyHelper.Remove(udpPort);
         }
 
-        // Send STOP to end the server's download stream; errors are ignored.
-        if (config.Direction == TestDirection.Download || config.Direction == TestDirection.Bidirectional)
-        {
-            // No token is passed, so STOP is still sent after the test token has fired.
-            try { await WriteLineAsync(controlStream, "STOP", CancellationToken.None); }
-            catch { }
-        }
+        // Send STOP to end the server's side of the test in every direction; errors are ignored.
+        // No token is passed, so STOP is still sent after the test token has fired.
+        try { await WriteLineAsync(controlStream, "STOP", CancellationToken.None); }
+        catch { }
 
         OnProgress?.Invoke(97, "Measuring post-test latency...");
         // The post-test measurement has its own 15 s limit. It returns 0 on that timeout, but user
@@ -347,10 +346,13 @@ public class UdpTestClient
         result.Direction = config.Direction;
         result.DataPattern = config.DataPattern;
         result.SourceAddress = sourceAddress;
-        // The server's byte count takes precedence. Tracker bytes are used only when the server
-        // reported none.
+        // The server's byte count takes precedence for the upload; Bidirectional adds the bytes
+        // received here, as TCP Bidirectional counts both directions. Tracker bytes are used only
+        // when the server reported none.
         if (result.TotalBytes == 0)
             result.TotalBytes = trackerTotalBytes;
+        else
+            result.TotalBytes += downloadBytes;
         result.IdleLatencyMs = idleLatencyMs;
         result.PostIdleLatencyMs = postIdleLatencyMs;
 
