@@ -197,7 +197,8 @@ public class TestServer
         lock (_portLock)
         {
             // The first free port in the range is taken. It is only reserved here; binding can
-            // still fail, and callers then release it and try again.
+            // still fail, and callers keep such a port reserved until they have bound another, so
+            // the next pick moves on.
             for (int p = PortRangeStart; p <= PortRangeEnd; p++)
             {
                 if (!_allocatedPorts.Contains(p))
@@ -409,6 +410,7 @@ public class TestServer
         try
         {
             // Bind the data listener to a port from the configured range instead of OS-allocated.
+            var failedPorts = new List<int>();
             while (dataListener == null)
             {
                 int port = AllocatePortInRange();
@@ -430,10 +432,11 @@ public class TestServer
                 }
                 catch (SocketException ex)
                 {
-                    ReleasePort(port);
+                    failedPorts.Add(port);
                     OnLog?.Invoke($"TCP port {port} bind failed ({ex.SocketErrorCode}), trying next...");
                 }
             }
+            failedPorts.ForEach(ReleasePort);
 
             // The real bound port is read back so the OS-assigned case reports a usable number.
             // dataPort stays the value to release, because ReleasePort for an unreserved port just
@@ -567,6 +570,7 @@ public class TestServer
         try
         {
             // Bind to the server-assigned port. If that fails, try the next port in range.
+            var failedPorts = new List<int>();
             while (udpSocket == null)
             {
                 int port = AllocatePortInRange();
@@ -585,10 +589,11 @@ public class TestServer
                 }
                 catch (SocketException ex)
                 {
-                    ReleasePort(port);
+                    failedPorts.Add(port);
                     OnLog?.Invoke($"UDP port {port} bind failed ({ex.SocketErrorCode}), trying next...");
                 }
             }
+            failedPorts.ForEach(ReleasePort);
             udpSocket.Client.ReceiveBufferSize = 16 * 1024 * 1024;
             udpSocket.Client.SendBufferSize = 256 * 1024;
             try { udpSocket.DontFragment = config.DontFragment; }

@@ -172,7 +172,7 @@ public class UdpTestClient
                     try
                     {
                         var recvReady = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                        var recvTask = ReceiveUdpAsync(udpClient, downloadTracker, cts.Token, recvReady);
+                        var recvTask = ReceiveUdpAsync(udpClient, config, downloadTracker, cts.Token, recvReady);
                         // The receive loop signals readiness before its first receive. Waiting for
                         // that signal means the one-byte punch packet goes out only once the
                         // receiver is running.
@@ -232,7 +232,7 @@ public class UdpTestClient
                         else if (config.Direction == TestDirection.Download)
                         {
                             var recvReady = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                            var recvTask = ReceiveUdpAsync(udpClient, tracker, cts.Token, recvReady);
+                            var recvTask = ReceiveUdpAsync(udpClient, config, tracker, cts.Token, recvReady);
                             await recvReady.Task;
                             await udpClient.SendAsync(new byte[1], 1);
                             (localCorrupt, localChecked, localPacketLoss, localLossEvents) = await recvTask;
@@ -556,7 +556,7 @@ public class UdpTestClient
     }
 
     private static async Task<(long, long, double, List<PacketLossEvent>)> ReceiveUdpAsync(
-        UdpClient udpClient, BandwidthTracker tracker, CancellationToken ct,
+        UdpClient udpClient, TestConfig config, BandwidthTracker tracker, CancellationToken ct,
         TaskCompletionSource<bool>? readySignal = null)
     {
         double jitter = 0;
@@ -677,6 +677,13 @@ public class UdpTestClient
                         lastTransit = ms;
                     }
                 }
+
+                // Packet/byte termination, as the send loop counts them
+                if ((config.TerminationMode == TerminationMode.Packets && config.TerminationPackets > 0 &&
+                     totalPackets >= config.TerminationPackets) ||
+                    (config.TerminationMode == TerminationMode.Bytes && config.TerminationBytes > 0 &&
+                     tracker.TotalBytes >= config.TerminationBytes))
+                    break;
             }
 
             // Loss is lost / (received + lost). With 990 received and 10 lost, it is 1.0%. If no

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using SpeedTest.Models;
 using SpeedTest.Network;
 using Xunit;
@@ -156,5 +158,67 @@ public class EngineTests
         await Loopback.Run(cfg);
 
         lock (log) Assert.Contains(log, m => m.Contains("streams=8 ") && m.Contains("duration=1s"));
+    }
+
+    [Fact]
+    public async Task A_taken_port_in_the_range_is_passed_over()
+    {
+        await using var lo = new Loopback();
+        int first;
+        TcpListener heldTcp;
+        UdpClient heldUdp;
+        // The first port of a two-port range is held by another listener, TCP and UDP.
+        while (true)
+        {
+            first = Loopback.FreePort();
+            try
+            {
+                using var probe = new TcpListener(IPAddress.Any, first + 1);
+                probe.Start();
+                probe.Stop();
+                heldTcp = new TcpListener(IPAddress.Any, first);
+                heldTcp.Start();
+                heldUdp = new UdpClient(first);
+                break;
+            }
+            catch (SocketException) { }
+        }
+        lo.Server.PortRangeStart = first;
+        lo.Server.PortRangeEnd = first + 1;
+        var log = new List<string>();
+        lo.Server.OnLog += m => { lock (log) log.Add(m); };
+
+        try
+        {
+            foreach (var protocol in new[] { TestProtocol.TCP, TestProtocol.UDP })
+            {
+                var r = await Loopback.Run(lo.Config(protocol, TestDirection.Download, seconds: 1));
+                Assert.True(r.TotalBytes > 0, $"{protocol} moved no data");
+            }
+        }
+        finally { heldTcp.Stop(); heldUdp.Dispose(); }
+
+        lock (log) Assert.Equal(2, log.Count(m => m.Contains("bind failed")));
+    }
+
+    [Fact]
+    public async Task Udp_download_stops_after_its_packet_or_byte_count()
+    {
+        await using var lo = new Loopback();
+        var packets = lo.Config(TestProtocol.UDP, TestDirection.Download, seconds: 4);
+        packets.TerminationMode = TerminationMode.Packets;
+        packets.TerminationPackets = 500;
+        var bytes = lo.Config(TestProtocol.UDP, TestDirection.Download, seconds: 4);
+        bytes.TerminationMode = TerminationMode.Bytes;
+        bytes.TerminationBytes = 500_000;
+
+        var sw = Stopwatch.StartNew();
+        var r = await Loopback.Run(packets);
+        Assert.Equal(500, r.TotalPacketsChecked);
+        r = await Loopback.Run(bytes);
+        Assert.InRange(r.TotalBytes, 500_000, 510_000);
+
+        // Two runs of 4 s each had they run their whole duration.
+        Assert.True(sw.Elapsed < TimeSpan.FromSeconds(6), $"took {sw.Elapsed.TotalSeconds:F1} s");
     }
 }
