@@ -70,8 +70,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 if (SelectedChartStyle == ChartStyle.Gauge)
                 {
-                    SetupGaugeMode();
                     _gaugeMaxValue = 1000.0;
+                    SetupGaugeMode();
 
                     AddLog($"--- Run {_testRunNumber + 1}: {proto} {config.Direction} ({config.DataPattern}) ---", "");
                     // In gauge mode the run number is advanced here. The chart branch reads it

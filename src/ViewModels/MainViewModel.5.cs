@@ -44,6 +44,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         StatusText = "Starting...";
         ShowSaveReportLink = false;
         ShowOpenReportLink = false;
+        // This run is now the latest, so Save Report no longer offers an earlier certification.
+        _lastCertificationResults = null;
 
         // Cancel and wait for any previous test to finish
         if (_runningTestTask != null)
@@ -337,8 +339,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // Bidirectional: show separate upload/download lines when samples contain both directions
                 if (config.Direction == TestDirection.Bidirectional && result.Samples.Count > 0)
                 {
-                    var uploadSamples = result.Samples.Where(s => s.Direction == TestDirection.Upload).ToList();
-                    var downloadSamples = result.Samples.Where(s => s.Direction == TestDirection.Download).ToList();
+                    var uploadSamples = result.Samples.Where(IsMeasuredUploadSample).ToList();
+                    var downloadSamples = result.Samples.Where(IsMeasuredDownloadSample).ToList();
 
                     var upValues = uploadSamples.Select(s => s.BitsPerSecond).ToList();
                     double upAvg = upValues.Count > 0 ? upValues.Average() : 0;
@@ -394,8 +396,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 var logLines = new List<string>();
                 if (config.Direction == TestDirection.Bidirectional && result.Samples.Count > 0)
                 {
-                    var us = result.Samples.Where(s => s.Direction == TestDirection.Upload).ToList();
-                    var ds = result.Samples.Where(s => s.Direction == TestDirection.Download).ToList();
+                    var us = result.Samples.Where(IsMeasuredUploadSample).ToList();
+                    var ds = result.Samples.Where(IsMeasuredDownloadSample).ToList();
                     var uv = us.Select(s => s.BitsPerSecond).ToList();
                     var dv = ds.Select(s => s.BitsPerSecond).ToList();
                     double logUpAvg = uv.Count > 0 ? uv.Average() : 0;
@@ -512,8 +514,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     if (config.Direction == TestDirection.Bidirectional && result.Samples.Count > 0)
                     {
                         // Upload intervals and download intervals separately
-                        var ulSamples = result.Samples.Where(s => s.Direction == TestDirection.Upload).ToList();
-                        var dlSamples = result.Samples.Where(s => s.Direction == TestDirection.Download).ToList();
+                        var ulSamples = result.Samples.Where(IsMeasuredUploadSample).ToList();
+                        var dlSamples = result.Samples.Where(IsMeasuredDownloadSample).ToList();
 
                         // -1 marks "no samples in this direction". The > 0 checks below then skip
                         // that line, and a direction that averaged exactly 0 is also skipped.
@@ -566,8 +568,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     }
                     else if (result.Samples.Count > 0)
                     {
-                        // Samples with negative throughput are left out of the average line.
-                        var validSamples = result.Samples.Where(s => s.BitsPerSecond >= 0).ToList();
+                        // Samples with negative throughput, and the warm-up, are left out of the
+                        // average line.
+                        var validSamples = result.Samples.Where(s => s.BitsPerSecond >= 0 && IsMeasuredSample(s)).ToList();
                         if (validSamples.Count > 0)
                         {
                             double avgMbps = validSamples.Average(s => s.BitsPerSecond) / 1_000_000.0;
@@ -686,7 +689,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Trim ResultLines to 2000
             while (ResultLines.Count > 2000) ResultLines.RemoveAt(0);
 
-            UpdateCleanupProgress(100, "Test complete");
+            if (wasCancelled) UpdateCleanupProgress(0, "Test cancelled — partial results kept");
+            else UpdateCleanupProgress(100, "Test complete");
         }
 
         void AddResultLine(string text, string colorKey)

@@ -142,9 +142,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 if (SelectedChartStyle == ChartStyle.Gauge)
                 {
-                    SetupGaugeMode();
-                    // Each test in gauge mode starts from a fixed scale of 1000.
+                    // Each test in gauge mode starts from a fixed scale of 1000, set before the
+                    // dial's labels are drawn from it.
                     _gaugeMaxValue = 1000;
+                    SetupGaugeMode();
                     AddLog($"--- Certify {CertifyTestIndex}/6: {protocol} {direction} ({config.DataPattern}) ---");
                     _testRunNumber++;
 
@@ -193,16 +194,20 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 string? testError = null;
                 try
                 {
-                    result = await RunTestAsync(config, (pct, text) =>
-                    {
-                        // Overall progress spreads the six tests evenly over 0–100%. Each test
-                        // covers one sixth, offset by the tests already finished; for example,
-                        // test 3 at 50% gives ((3 - 1) * 100 + 50) / 6 ≈ 41.7%.
-                        var overall = ((CertifyTestIndex - 1) * 100.0 + pct) / 6.0;
-                        ProgressPercent = overall;
-                        ProgressBarWidth = ProgressBarMaxWidth * overall / 100.0;
-                        ProgressText = $"Test {CertifyTestIndex}/6: {protocol} {direction} - {text}";
-                    }, _cts.Token);
+                    // The engine runs off the UI thread, as Start Test's does, and hands its
+                    // progress to the dispatcher.
+                    var token = _cts.Token;
+                    result = await Task.Run(() => RunTestAsync(config, (pct, text) =>
+                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            // Overall progress spreads the six tests evenly over 0–100%. Each test
+                            // covers one sixth, offset by the tests already finished; for example,
+                            // test 3 at 50% gives ((3 - 1) * 100 + 50) / 6 ≈ 41.7%.
+                            var overall = ((CertifyTestIndex - 1) * 100.0 + pct) / 6.0;
+                            ProgressPercent = overall;
+                            ProgressBarWidth = ProgressBarMaxWidth * overall / 100.0;
+                            ProgressText = $"Test {CertifyTestIndex}/6: {protocol} {direction} - {text}";
+                        }), token));
                 }
                 catch (OperationCanceledException)
                 {

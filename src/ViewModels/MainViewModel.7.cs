@@ -52,7 +52,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
 
         if (result != null)
-            result.Warnings = warnings;
+            result.Warnings.AddRange(warnings);
 
         return result;
     }

@@ -237,9 +237,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var results = _lastTestResults.Select(r => new JsonResult(
             r.Result.Protocol,
             r.Result.Direction,
-            r.Result.AverageBitsPerSecond,
-            r.Result.MinBitsPerSecond,
-            r.Result.MaxBitsPerSecond,
+            r.Result.AverageBitsPerSecond / 1_000_000.0,
+            r.Result.MinBitsPerSecond / 1_000_000.0,
+            r.Result.MaxBitsPerSecond / 1_000_000.0,
             r.Result.TotalBytes,
             r.Result.IdleLatencyMs,
             r.Result.AverageLatencyMs,
@@ -257,7 +257,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 r.Config.Host, r.Config.Port, r.Config.Streams, r.Config.PacketSize,
                 r.Config.DataPattern, r.Config.Duration.TotalSeconds),
             r.Result.Samples.Select(s => new JsonSample(
-                s.ElapsedSeconds, s.BitsPerSecond, s.Direction,
+                s.ElapsedSeconds, s.BitsPerSecond / 1_000_000.0, s.Direction,
                 s.LatencyMs, s.JitterMs, s.TcpRetransmits))
         )).ToList();
 
