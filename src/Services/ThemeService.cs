@@ -50,9 +50,9 @@ public sealed class ThemeService : IDisposable
 
     public void ToggleTheme()
     {
-        // From System mode the toggle always goes to Dark, whatever the system look is at the
-        // time.
-        _currentMode = _currentMode == ThemeMode.Dark ? ThemeMode.Light : ThemeMode.Dark;
+        // The toggle switches away from the look that is showing, so from System mode it goes to
+        // the opposite of the system look.
+        _currentMode = _isDarkTheme ? ThemeMode.Light : ThemeMode.Dark;
         ApplyTheme();
     }
     

@@ -434,6 +434,7 @@ public partial class ChatViewModel : ObservableObject, IDisposable
                     AddSystemMessage("Please wait before changing profile again.");
                 else
                 {
+                    _settings = AppSettings.Load();
                     _settings.ChatDisplayName = arg;
                     _settings.Save();
                     SyncProfileToMulticast();
@@ -458,6 +459,7 @@ public partial class ChatViewModel : ObservableObject, IDisposable
                         AddSystemMessage($"White is not allowed as a chat color (invisible on white background).");
                     else
                     {
+                        _settings = AppSettings.Load();
                         _settings.ChatColor = resolvedColor;
                         _settings.Save();
                         SyncProfileToMulticast();
@@ -473,6 +475,7 @@ public partial class ChatViewModel : ObservableObject, IDisposable
                     AddSystemMessage("Please wait before changing profile again.");
                 else
                 {
+                    _settings = AppSettings.Load();
                     _settings.ChatEmoji = arg;
                     _settings.Save();
                     SyncProfileToMulticast();
@@ -494,6 +497,7 @@ public partial class ChatViewModel : ObservableObject, IDisposable
                     _multicast?.AddUnicastPeer(arg, 45678);
                     // The peer is added to the live service even when it is already saved; the
                     // saved list holds each exact string once.
+                    _settings = AppSettings.Load();
                     if (!_settings.UnicastPeers.Contains(arg))
                     {
                         _settings.UnicastPeers.Add(arg);
@@ -510,6 +514,7 @@ public partial class ChatViewModel : ObservableObject, IDisposable
                 {
                     _multicast?.RemoveUnicastPeer(arg, 45678);
                     // The saved list is rewritten even when the string was not present.
+                    _settings = AppSettings.Load();
                     _settings.UnicastPeers.Remove(arg);
                     _settings.Save();
                     AddSystemMessage($"Removed unicast peer: {arg}");

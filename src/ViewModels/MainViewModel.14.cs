@@ -11,6 +11,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     private async Task StopServerCoreAsync()
     {
+        // The health timer is stopped first, as StopServer does, so no health tick starts an
+        // auto-restart beside this stop.
+        _serverHealthTimer?.Dispose();
+        _serverHealthTimer = null;
         _serverCts?.Cancel();
 
         // Polls every 50 ms until the cancelled server reports stopped; loops forever if

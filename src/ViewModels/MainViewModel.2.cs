@@ -670,6 +670,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
                 var udpClient = new UdpTestClient();
                 var testResult = await udpClient.RunAsync(cfg, ct);
+                // RunAsync returns normally when cancelled; its half-measured loss must not land.
+                ct.ThrowIfCancellationRequested();
                 return testResult.PacketLossPercent;
             }
 
