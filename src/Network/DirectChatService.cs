@@ -73,7 +73,10 @@ public class DirectChatService : IDisposable
         {
             while (!ct.IsCancellationRequested)
             {
-                var client = await _listener!.AcceptTcpClientAsync(ct);
+                TcpClient client;
+                // A failed accept (e.g. a peer that reset before it was taken) ends only that accept.
+                try { client = await _listener!.AcceptTcpClientAsync(ct); }
+                catch (SocketException) { continue; }
                 // Enforce connection limits
                 var ep = (IPEndPoint?)client.Client.RemoteEndPoint;
                 bool reject;

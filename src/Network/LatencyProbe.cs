@@ -240,6 +240,8 @@ public class LatencyProbe : IDisposable
                     }
                 }
             }
+            // A PONG slower than the 2 s bound skips this reading; the next ping drains it.
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
             catch { break; }
 
             try { await Task.Delay(_intervalMs, ct).ConfigureAwait(false); }

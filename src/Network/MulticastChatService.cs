@@ -18,7 +18,7 @@ public class MulticastChatService : IDisposable
 
     private Socket? _recvSocket; // recv only - no send after init
     private readonly IPAddress _multicastGroupAddr = IPAddress.Parse(MulticastGroup);
-    private readonly Dictionary<int, Socket> _sendSockets = new(); // per-interface send sockets
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, Socket> _sendSockets = new(); // per-interface send sockets
     private readonly List<InterfaceInfo> _interfaces = new();
     private readonly HashSet<string> _localIps = new();
     private readonly string _localIp;
@@ -95,16 +95,17 @@ public class MulticastChatService : IDisposable
 
             // Send socket per interface: bound to interface, with multicast send options
             if (_sendSockets.ContainsKey(iface.InterfaceIndex)) continue; // skip duplicates
+            Socket? sendSock = null;
             try
             {
-                var sendSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                sendSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 sendSock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 sendSock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface,
                     ifaceAddr.GetAddressBytes());
                 sendSock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
                 _sendSockets[iface.InterfaceIndex] = sendSock;
             }
-            catch { }
+            catch { sendSock?.Dispose(); }
         }
 
         // Start heartbeat

@@ -166,7 +166,7 @@ internal static class Win32ErrorHelper
         87 => $"invalid parameter ({code})",
         1062 => $"service not started ({code})",
         1168 => $"element not found ({code})",
-        1753 => $"no network ({code})",
+        1222 => $"no network ({code})",
         _ => $"error {code}"
     };
 }

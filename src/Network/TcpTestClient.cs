@@ -84,7 +84,7 @@ public class TcpTestClient
             SocketOptionName.TcpKeepAliveTime, 30);
 
         client.Client.SetSocketOption(SocketOptionLevel.Tcp,
-            SocketOptionName.BlockSource, 5);
+            SocketOptionName.TcpKeepAliveInterval, 5);
 
         var stream = client.GetStream();
 
@@ -215,7 +215,7 @@ public class TcpTestClient
 
             // Poll TCP_INFO for retransmit count
             long tcpRetransmitCount = 0;
-            var retransmitTimer = new Timer(_ =>
+            using var retransmitTimer = new Timer(_ =>
             {
                 var info = TcpInfoHelper.GetTcpInfo(dataClient.Client);
                 // Retransmits are a running total, so the latest reading replaces the stored value

@@ -793,7 +793,7 @@ public class TestServer
         long lostPackets = 0;
         long corruptPackets = 0;
         double jitter = 0;
-        long lastTransitTime = 0;
+        long lastTransitTime = long.MinValue;
         bool firstPacket = true;
 
         var lossEvents = new List<PacketLossEvent>(1000);
@@ -883,9 +883,9 @@ public class TestServer
                         }
 
                         // firstPacket is always false by this point because it is cleared on the
-                        // first datagram, so only lastTransitTime > 0 holds back the first jitter
-                        // update.
-                        if (!firstPacket && lastTransitTime > 0)
+                        // first datagram, so only a missing lastTransitTime holds back the first
+                        // jitter update. A transit below zero (sender clock ahead) still counts.
+                        if (!firstPacket && lastTransitTime != long.MinValue)
                         {
                             var diffTransit = Math.Abs(transitTime - lastTransitTime);
                             // Jitter is a running average that moves 1/16 of the way toward each

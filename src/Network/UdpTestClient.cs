@@ -35,7 +35,7 @@ public class UdpTestClient
 
         controlClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
         controlClient.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 30);
-        controlClient.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, 5);
+        controlClient.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 5);
 
         var controlStream = controlClient.GetStream();
 
@@ -665,7 +665,7 @@ public class UdpTestClient
                         // differences, so a constant clock offset cancels out.
                         long ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - sent;
                         if (ms > 0 && ms < 30_000) tracker.AddLatencySample(ms);
-                        if (!first && lastTransit > 0)
+                        if (!first)
                         {
                             long diff = Math.Abs(ms - lastTransit);
                             // This is an exponential smoothing with gain 1/16. From 0, a 16 ms

@@ -1,6 +1,9 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
 using SpeedTest.Models;
 using SpeedTest.Network;
 using Xunit;
@@ -220,5 +223,103 @@ public class EngineTests
 
         // Two runs of 4 s each had they run their whole duration.
         Assert.True(sw.Elapsed < TimeSpan.FromSeconds(6), $"took {sw.Elapsed.TotalSeconds:F1} s");
+    }
+
+    /// <summary>2,000 datagrams stamped 10 s ahead of this clock, every other hundred 20 ms further.</summary>
+    static async Task SendAheadOfTheClock(UdpClient udp, IPEndPoint? to = null)
+    {
+        for (uint seq = 0; seq < 2000; seq++)
+        {
+            var b = new byte[64];
+            BinaryPrimitives.WriteUInt32BigEndian(b, seq);
+            BinaryPrimitives.WriteInt64BigEndian(b.AsSpan(4), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10_000 + seq / 100 % 2 * 20);
+            BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(12), Crc32.Compute(b.AsSpan(0, 12), b.AsSpan(16)));
+            await udp.SendAsync(b, to);
+            if (seq % 50 == 0) await Task.Delay(20);
+        }
+    }
+
+    [Fact]
+    public async Task Udp_jitter_survives_a_clock_offset_between_the_hosts()
+    {
+        // Server side: an upload whose sender clock runs ahead, so every transit is below zero.
+        await using var lo = new Loopback();
+        using (var ctl = new TcpClient())
+        {
+            await ctl.ConnectAsync(IPAddress.Loopback, lo.Port);
+            var s = ctl.GetStream();
+            var lines = new StreamReader(s);
+            await s.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(lo.Config(TestProtocol.UDP, TestDirection.Upload, 10)) + "\nSTART\n"));
+            Assert.StartsWith("ACK", await lines.ReadLineAsync());
+            using var udp = new UdpClient();
+            udp.Connect(IPAddress.Loopback, int.Parse((await lines.ReadLineAsync())!));
+            await SendAheadOfTheClock(udp);
+            await s.WriteAsync("STOP\n"u8.ToArray());
+            var server = JsonSerializer.Deserialize<TestResult>((await lines.ReadLineAsync())!)!;
+            Assert.True(server.JitterMs > 0, "server jitter");
+        }
+
+        // Client side: a download from a server whose clock runs ahead.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var data = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var fake = Task.Run(async () =>
+        {
+            using var c = await listener.AcceptTcpClientAsync();
+            var s = c.GetStream();
+            var lines = new StreamReader(s);
+            await lines.ReadLineAsync();
+            await s.WriteAsync(Encoding.UTF8.GetBytes($"ACK\n{((IPEndPoint)data.Client.LocalEndPoint!).Port}\n"));
+            string? line;
+            while ((line = await lines.ReadLineAsync()) == "PING") await s.WriteAsync("PONG\n"u8.ToArray());
+            var punch = await data.ReceiveAsync();
+            await SendAheadOfTheClock(data, punch.RemoteEndPoint);
+            while ((line = await lines.ReadLineAsync()) != null)
+                if (line == "PING") await s.WriteAsync("PONG\n"u8.ToArray());
+        });
+        var cfg = new TestConfig
+        {
+            Host = "127.0.0.1",
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port,
+            Protocol = TestProtocol.UDP,
+            Direction = TestDirection.Download,
+            Duration = TimeSpan.FromSeconds(3),
+        };
+        var r = await Loopback.Run(cfg);
+        listener.Stop();
+        Assert.True(r.JitterMs > 0, "client jitter");
+    }
+
+    [Fact]
+    public async Task Tcp_latency_probe_goes_on_after_a_late_pong()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var server = await listener.AcceptTcpClientAsync();
+        listener.Stop();
+        int pings = 0;
+        // The first six pings are the idle measurement's; the eighth is answered after 2.5 s.
+        _ = Task.Run(async () =>
+        {
+            var s = server.GetStream();
+            var lines = new StreamReader(s);
+            while (await lines.ReadLineAsync() == "PING")
+            {
+                if (Interlocked.Increment(ref pings) == 8) await Task.Delay(2500);
+                await s.WriteAsync("PONG\n"u8.ToArray());
+            }
+        });
+
+        // No host for ICMP, so the probe falls back to the control stream as when ICMP gets no reply.
+        using var probe = new LatencyProbe("", 200);
+        probe.SetTcpFallback(client.GetStream());
+        Assert.True(await probe.MeasureIdleLatencyAsync() > 0);
+        probe.Start();
+        await Task.Delay(5000);
+        probe.Stop();
+
+        Assert.True(Volatile.Read(ref pings) > 12, $"{pings} pings");
     }
 }
