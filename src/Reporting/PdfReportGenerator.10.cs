@@ -292,12 +292,12 @@ public static class PdfReportGenerator
                                                 table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
                                                     .Text($"–").FontSize(8).FontColor(c.TextMed);
                                                 // The packet rate is the number of latency streams
-                                                // times 1000 divided by the interval field. For
-                                                // example, 4 streams at an interval of 10 give 4 ×
-                                                // 100 = 400.0 pkt/s. An interval of 0 makes the
-                                                // division produce infinity instead of throwing.
+                                                // divided by the interval in seconds. For example,
+                                                // 4 streams at an interval of 2 give 4 × 0.5 =
+                                                // 2.0 pkt/s. An interval of 0 makes the division
+                                                // produce infinity instead of throwing.
                                                 table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
-                                                    .Text($"{extraCfg.LatencyStreams * (1000.0 / extraCfg.ParallelPingIntervalSeconds):F1} pkt/s").FontSize(8).FontColor(c.TextMed);
+                                                    .Text($"{extraCfg.LatencyStreams * (1.0 / extraCfg.ParallelPingIntervalSeconds):F1} pkt/s").FontSize(8).FontColor(c.TextMed);
                                             }
                                         }
                                 });
@@ -414,7 +414,7 @@ public static class PdfReportGenerator
                                             table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
                                                 .Text($"–").FontSize(8).FontColor(c.TextMed);
                                             table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
-                                                .Text($"{extraCfg.LatencyStreams * (1000.0 / extraCfg.ParallelPingIntervalSeconds):F1} pkt/s").FontSize(8).FontColor(c.TextMed);
+                                                .Text($"{extraCfg.LatencyStreams * (1.0 / extraCfg.ParallelPingIntervalSeconds):F1} pkt/s").FontSize(8).FontColor(c.TextMed);
                                         }
                                     }
                                 });
@@ -524,7 +524,7 @@ public static class PdfReportGenerator
                                     cd.RelativeColumn(0.8f); // Download
                                     cd.RelativeColumn(0.9f); // Max Data (Sent/Received)
                                     cd.RelativeColumn(0.7f); // In Order
-                                    cd.RelativeColumn(0.8f); // Out of Order
+                                    cd.RelativeColumn(0.8f); // Packet Loss
                                     cd.RelativeColumn(0.8f); // Latency
                                     cd.RelativeColumn(0.8f);
                                     cd.RelativeColumn(0.8f); // Memory
@@ -541,9 +541,9 @@ public static class PdfReportGenerator
                                     HeaderCell("DOWNLOAD");
                                     HeaderCell("MAX DATA");
                                     HeaderCell("IN ORDER");
-                                    HeaderCell("OUT OF ORDER");
+                                    HeaderCell("PACKET LOSS");
                                     HeaderCell("LATENCY");
-                                    HeaderCell("CPU USAGE");
+                                    HeaderCell("JITTER");
                                     HeaderCell("MEMORY");
                                     HeaderCell("SCORE");
                                 });
@@ -644,14 +644,14 @@ public static class PdfReportGenerator
                                         {
                                             if (r == null) return;
                                             
-                                            // A row passes when either fixed TCP floor is met
-                                            // (upload 90 Mbps, download 95 Mbps) or when
+                                            // A row passes when its configured TCP minimum is
+                                            // met (MinTcpUploadMbps or MinTcpDownloadMbps) or when
                                             // CertificationVerdict accepts the result against the
                                             // thresholds. The same flag colours the score cell,
                                             // green for pass and orange otherwise.
                                             bool isPass = 
-                                                (r.Direction == TestDirection.Upload && r.Protocol == TestProtocol.TCP && r.AverageMbps >= 90.0) || 
-                                                (r.Direction == TestDirection.Download && r.Protocol == TestProtocol.TCP && r.AverageMbps >= 95.0) || 
+                                                (r.Direction == TestDirection.Upload && r.Protocol == TestProtocol.TCP && r.AverageMbps >= certThresholds.MinTcpUploadMbps) || 
+                                                (r.Direction == TestDirection.Download && r.Protocol == TestProtocol.TCP && r.AverageMbps >= certThresholds.MinTcpDownloadMbps) || 
                                                 SpeedTest.Models.CertificationVerdict.IsResultPass(r, certThresholds);
 
                                             table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
@@ -662,11 +662,11 @@ public static class PdfReportGenerator
                                                 });
 
                                             table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
-                                                .Text($"{r.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
+                                                .Text(r.Direction == TestDirection.Download ? "–" : $"{r.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
                                             
-                                            // DOWNLOAD column: AverageMbps
+                                            // DOWNLOAD column: AverageMbps, a dash on an upload row
                                             table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
-                                                .Text($"{r.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
+                                                .Text(r.Direction == TestDirection.Upload ? "–" : $"{r.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
                                             
                                             table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
                                                 .Text(FormatDataMetrics(r)).FontSize(8).FontColor(c.TextMed);
@@ -709,8 +709,8 @@ public static class PdfReportGenerator
                                         if (result == null) continue;
                                         
                                         bool isPass = 
-                                            (result.Direction == TestDirection.Upload && result.Protocol == TestProtocol.TCP && result.AverageMbps >= 90.0) || 
-                                            (result.Direction == TestDirection.Download && result.Protocol == TestProtocol.TCP && result.AverageMbps >= 95.0) || 
+                                            (result.Direction == TestDirection.Upload && result.Protocol == TestProtocol.TCP && result.AverageMbps >= certThresholds.MinTcpUploadMbps) || 
+                                            (result.Direction == TestDirection.Download && result.Protocol == TestProtocol.TCP && result.AverageMbps >= certThresholds.MinTcpDownloadMbps) || 
                                             SpeedTest.Models.CertificationVerdict.IsResultPass(result, certThresholds);
 
                                         static string FormatDataMetrics(TestResult? result)
@@ -777,11 +777,11 @@ public static class PdfReportGenerator
                                             });
 
                                         table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
-                                            .Text($"{result.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
+                                            .Text(result.Direction == TestDirection.Download ? "–" : $"{result.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
                                         
-                                        // DOWNLOAD column: AverageMbps
+                                        // DOWNLOAD column: AverageMbps, a dash on an upload row
                                         table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
-                                            .Text($"{result.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
+                                            .Text(result.Direction == TestDirection.Upload ? "–" : $"{result.AverageMbps:F2} Mbps").FontSize(8).FontColor(c.TextMed);
                                         
                                         table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(6)
                                             .Text(FormatDataMetrics(result)).FontSize(8).FontColor(c.TextMed);
@@ -903,7 +903,7 @@ public static class PdfReportGenerator
                                                     HeaderCell("FWD CORRUPT");
                                                 }
                                                 
-                                                HeaderCell(""); // Divider
+                                                thead.Cell().Background(c.TableHeaderBg); // Divider
                                                 
                                                 HeaderCell("REV MBPS");
                                                 HeaderCell("REV LAT (ms)");
@@ -1073,7 +1073,7 @@ public static class PdfReportGenerator
                                                 }
 
                                                 // Divider Column
-                                                table.Cell().Background(c.CardBg).PaddingVertical(4).PaddingHorizontal(1)
+                                                table.Cell().Background(c.CardBg).PaddingVertical(4)
                                                     .Text("").FontSize(8);
 
                                                 // Rev Columns

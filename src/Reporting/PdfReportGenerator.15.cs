@@ -184,7 +184,7 @@ public static partial class PdfReportGenerator
                     });
 
                     // Executive summary (This Test) for non-protocol-matrix tests
-                    if (!(results.All(r => r.Protocol != TestProtocol.TCP) || results.All(r => r.Protocol != TestProtocol.UDP)))
+                    if (results.All(r => r.Protocol != TestProtocol.TCP) || results.All(r => r.Protocol != TestProtocol.UDP))
                     {
                         root.Item().PaddingTop(4).PaddingLeft(2).Text("Executive Summary — This Test").FontSize(13).Bold().FontColor(brand.Colors.Primary);
 
@@ -638,7 +638,7 @@ public static partial class PdfReportGenerator
                         .Element(TcpRetransmitPaneFactory.Build(tcpRetransmitEvents, config, results, brand.Theme));
                 });
             }
-        });
+        }).GeneratePdf(output);
     }
 
     /// <summary>

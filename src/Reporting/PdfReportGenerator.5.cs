@@ -169,7 +169,7 @@ public static partial class PdfReportGenerator
             ("LATENCY", latencyScore, worstLatency > 0 ? $"{worstLatency:F1}ms vs {latencyThreshold:F1}ms threshold" : "No latency data (TCP)"),
             ("JITTER", jitterScore, worstJitter > 0 ? $"{worstJitter:F2}ms vs {jitterThreshold:F2}ms tolerance" : "No jitter data (TCP)"),
             ("PACKET LOSS", lossScore, udpResults.Count > 0 ? $"{FormatLoss(worstLoss)} loss rate" : "0% (TCP reliable)"),
-            ("INTEGRITY", integrityScore, integrityScore >= 100 ? $"{results.Sum(r => r.TotalPacketsChecked):N0} verified, 0 corrupt" : $"{totalCorrupt:N0} corrupt packets detected"),
+            ("INTEGRITY", integrityScore, integrityScore >= 100 ? $"{results.Sum(r => r.TotalPacketsChecked):N0} verified, {totalCorrupt:N0} corrupt" : $"{totalCorrupt:N0} corrupt packets detected"),
         };
 
         col.Item()
