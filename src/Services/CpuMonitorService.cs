@@ -106,12 +106,13 @@ public class CpuMonitorService : IDisposable
                         // Alerts fire only at or beyond the backoff interval, so a sustained spike
                         // produces an alert at the third reading and then at widening gaps instead
                         // of every second.
-                        OnHighCpuAlert?.Invoke(cpuValue);
                         _lastAlertTime = now;
                         _wasHighCpu = true;
                         
                         // Exponential backoff: double the backoff time for next alert
                         _currentBackoffSeconds = Math.Min(_currentBackoffSeconds * 2, MaxBackoffSeconds);
+                        // Raised after the backoff is set, so a throwing handler can't skip it.
+                        OnHighCpuAlert?.Invoke(cpuValue);
                     }
                 }
             }

@@ -50,7 +50,8 @@ public static class SplashScreenHost
             lock (_sync)
             {
                 if (_thread != null) return; // already showing (or shown once)
-                using var ready = new ManualResetEventSlim(false);
+                // Not disposed here: after a timed-out wait the splash thread still sets it.
+                var ready = new ManualResetEventSlim(false);
                 var thread = new Thread(() => RunSplashThread(ready))
                 {
                     IsBackground = true,

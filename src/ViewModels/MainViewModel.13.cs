@@ -229,7 +229,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Each stream gets its own copy of the settings with Streams = 1. Totals such as
             // bandwidth limits and termination counts are split evenly by integer division, so a
             // remainder is dropped. For example, 100000000 bps over 3 streams gives 33333333 each.
-            // A value of 0 means unlimited and stays 0.
+            // A value of 0 means unlimited and stays 0; a share below 1 is raised to 1, so it
+            // never turns into 0.
             var streamConfig = new TestConfig
             {
                 Protocol            = _config.Protocol,
@@ -242,15 +243,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 Streams             = 1,
                 PacketSize          = _config.PacketSize,
                 DontFragment        = _config.DontFragment,
-                BandwidthLimitBps   = _config.BandwidthLimitBps > 0L ? _config.BandwidthLimitBps / streams : 0L,
-                BandwidthLimitUpBps = _config.BandwidthLimitUpBps > 0L ? _config.BandwidthLimitUpBps / streams : 0L,
+                BandwidthLimitBps   = _config.BandwidthLimitBps > 0L ? Math.Max(1L, _config.BandwidthLimitBps / streams) : 0L,
+                BandwidthLimitUpBps = _config.BandwidthLimitUpBps > 0L ? Math.Max(1L, _config.BandwidthLimitUpBps / streams) : 0L,
                 RandomSeed          = _config.RandomSeed ^ idx,
                 OmitSeconds         = _config.OmitSeconds,
                 DscpValue           = _config.DscpValue,
                 SocketBufferSizeKB  = _config.SocketBufferSizeKB,
                 TerminationMode     = _config.TerminationMode,
-                TerminationBytes    = _config.TerminationBytes > 0L ? _config.TerminationBytes / streams : 0L,
-                TerminationPackets  = _config.TerminationPackets > 0L ? _config.TerminationPackets / streams : 0L,
+                TerminationBytes    = _config.TerminationBytes > 0L ? Math.Max(1L, _config.TerminationBytes / streams) : 0L,
+                TerminationPackets  = _config.TerminationPackets > 0L ? Math.Max(1L, _config.TerminationPackets / streams) : 0L,
                 BindAddress         = _config.BindAddress,
                 UdpRampUpMs         = _config.UdpRampUpMs,
             };

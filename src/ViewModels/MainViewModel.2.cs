@@ -278,7 +278,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
         // Backing fields are set directly here, so no PropertyChanged or save runs during
         // construction.
-        _selectedTabIndex = _isServerMode ? 1 : 2;
+        _selectedTabIndex = _isServerMode ? 1 : 0;
 
         // Show the current bind IPs at startup.  When the server is about
         // to auto-start, the start itself is deferred to RunPendingAutoStart.
@@ -785,11 +785,15 @@ public partial class MainViewModel : ObservableObject, IDisposable
             AddLog("Invalid save path — must be a rooted local path without '..' segments", "");
             return;
         }
-        if (!Directory.Exists(path))
+        try
         {
-            Directory.CreateDirectory(path);
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            Process.Start("explorer.exe", path);
         }
-        Process.Start("explorer.exe", path);
+        catch (Exception ex) { AddLog($"Failed to open save folder: {ex.Message}", ""); }
     }
 
     private static bool IsValidLocalPath(string path)

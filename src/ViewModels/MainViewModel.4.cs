@@ -212,7 +212,8 @@ public partial class MainViewModel
             await Task.Delay(200);
 
             await StartServerAsync();
-            AddLog("Server restarted successfully", "");
+            // A start that returned early (port taken) leaves IsServerRunning false.
+            AddLog(IsServerRunning ? "Server restarted successfully" : "Auto-restart failed: server did not start", "");
         }
         catch (Exception ex)
         {
@@ -316,8 +317,7 @@ public partial class MainViewModel
     {
         // Find the next available port after ServerPort (within 4096-65535)
         var currentPort = ServerPort;
-        // At most 100 ports are tried; if none is free, nextPort is left at the last one tested
-        // and the server still moves to it.
+        // At most 100 ports are tried; if none is free, the server stays where it is.
         var maxAttempts = 100; // Limit search to avoid infinite loop
         var attempts = 0;
         var nextPort = currentPort;
@@ -334,6 +334,12 @@ public partial class MainViewModel
             }
 
             attempts++;
+        }
+        if (attempts >= maxAttempts)
+        {
+            StatusText = "Could not find free port";
+            AddLog($"Cycle port failed: no free port found after {maxAttempts} attempts", "");
+            return;
         }
 
         try
