@@ -263,7 +263,7 @@ public class EngineTests
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         using var data = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var fake = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             using var c = await listener.AcceptTcpClientAsync();
             var s = c.GetStream();
@@ -277,14 +277,8 @@ public class EngineTests
             while ((line = await lines.ReadLineAsync()) != null)
                 if (line == "PING") await s.WriteAsync("PONG\n"u8.ToArray());
         });
-        var cfg = new TestConfig
-        {
-            Host = "127.0.0.1",
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port,
-            Protocol = TestProtocol.UDP,
-            Direction = TestDirection.Download,
-            Duration = TimeSpan.FromSeconds(3),
-        };
+        var cfg = lo.Config(TestProtocol.UDP, TestDirection.Download, 3);
+        cfg.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         var r = await Loopback.Run(cfg);
         listener.Stop();
         Assert.True(r.JitterMs > 0, "client jitter");
