@@ -47,7 +47,7 @@ namespace SpeedTest.ViewModels
             // At most four runs are kept. The oldest is removed from both PlotModel.Series and
             // _allSeries together so the two lists stay in step. With four shown, a fifth run
             // drops the first.
-            while (_allSeries.Count >= 4)
+            while (_allSeries.Count >= MaxSeriesCount)
             {
                 var oldest = _allSeries[0];
                 PlotModel.Series.Remove(oldest);
@@ -249,7 +249,7 @@ namespace SpeedTest.ViewModels
             _gaugeArcBackground = new PolygonAnnotation { Fill = OxyColor.FromRgb(230, 230, 230), Stroke = OxyColors.Transparent, StrokeThickness = 0 };
             // Angles run from 180° on the left to 0° on the right, so 0% sits left and 100% sits
             // right.
-            _gaugeArcBackground.Points.AddRange(CreateArcPoints(0, GaugeCenterY, GaugeInnerRadius, GaugeOuterRadius, 180, 0, 60));
+            _gaugeArcBackground.Points.AddRange(CreateArcPoints(GaugeCenterX, GaugeCenterY, GaugeInnerRadius, GaugeOuterRadius, 180, 0, 60));
             PlotModel.Annotations.Add(_gaugeArcBackground);
 
             _gaugeArcForeground = new PolygonAnnotation { Fill = OxyColor.FromRgb(30, 144, 255), Stroke = OxyColors.Transparent, StrokeThickness = 0 };
@@ -267,7 +267,7 @@ namespace SpeedTest.ViewModels
 
             _gaugeNeedleCenterHighlight = new EllipseAnnotation
             {
-                X = 0,
+                X = GaugeCenterX,
                 Y = GaugeCenterY,
                 Width = 0.18,
                 Height = 0.13,
@@ -279,7 +279,7 @@ namespace SpeedTest.ViewModels
 
             _gaugeNeedleCenter = new EllipseAnnotation
             {
-                X = 0,
+                X = GaugeCenterX,
                 Y = GaugeCenterY,
                 Width = 0.14,
                 Height = 0.1,
@@ -292,7 +292,7 @@ namespace SpeedTest.ViewModels
             _gaugeValueAnnotation = new TextAnnotation
             {
                 Text = "0",
-                TextPosition = new DataPoint(0, 0.07),
+                TextPosition = new DataPoint(GaugeCenterX, 0.07),
                 TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
                 TextVerticalAlignment = OxyPlot.VerticalAlignment.Middle,
                 FontSize = 36,
@@ -305,7 +305,7 @@ namespace SpeedTest.ViewModels
             _gaugeUnitAnnotation = new TextAnnotation
             {
                 Text = "Mbps",
-                TextPosition = new DataPoint(0, GaugeCenterY - 0.35),
+                TextPosition = new DataPoint(GaugeCenterX, GaugeCenterY - 0.35),
                 TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
                 TextVerticalAlignment = OxyPlot.VerticalAlignment.Middle,
                 FontSize = 14,
@@ -319,7 +319,7 @@ namespace SpeedTest.ViewModels
             _gaugeAnimationTimer?.Stop();
             _gaugeAnimationTimer = new System.Windows.Threading.DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(16)
+                Interval = TimeSpan.FromMilliseconds(GaugeAnimationIntervalMs)
             };
             _gaugeAnimationTimer.Tick += GaugeAnimationTick;
             _gaugeAnimationTimer.Start();
@@ -398,7 +398,7 @@ namespace SpeedTest.ViewModels
                 var label = new TextAnnotation
                 {
                     TextPosition = new DataPoint(
-                        0 + 0.97 * Math.Cos(angleRad),
+                        GaugeCenterX + 0.97 * Math.Cos(angleRad),
                         GaugeCenterY + 0.97 * Math.Sin(angleRad)
                     ),
                     TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
@@ -459,18 +459,18 @@ namespace SpeedTest.ViewModels
             // The tip stops 0.13 short of the outer radius. The tail reaches 0.06 behind the
             // center, giving a thin four-point diamond.
             var tipRadius = GaugeOuterRadius - 0.13;
-            var tipX = 0 + tipRadius * Math.Cos(angleRad);
+            var tipX = GaugeCenterX + tipRadius * Math.Cos(angleRad);
             var tipY = GaugeCenterY + tipRadius * Math.Sin(angleRad);
 
             var perpAngle = angleRad + Math.PI / 2;
             var halfWidth = 0.025;
-            var base1X = 0 + halfWidth * Math.Cos(perpAngle);
+            var base1X = GaugeCenterX + halfWidth * Math.Cos(perpAngle);
             var base1Y = GaugeCenterY + halfWidth * Math.Sin(perpAngle);
-            var base2X = 0 - halfWidth * Math.Cos(perpAngle);
+            var base2X = GaugeCenterX - halfWidth * Math.Cos(perpAngle);
             var base2Y = GaugeCenterY - halfWidth * Math.Sin(perpAngle);
 
             var tailOffset = 0.06;
-            var tailX = 0 - tailOffset * Math.Cos(angleRad);
+            var tailX = GaugeCenterX - tailOffset * Math.Cos(angleRad);
             var tailY = GaugeCenterY - tailOffset * Math.Sin(angleRad);
 
             _gaugeNeedle.Points.Clear();
@@ -549,7 +549,7 @@ namespace SpeedTest.ViewModels
         {
             if (_gaugeArcForeground == null || _gaugeValueAnnotation == null) return;
             var elapsed = Environment.TickCount64 - _gaugeAnimationStartTime;
-            var duration = 400.0;
+            double duration = GaugeAnimationDurationMs;
             // t is clamped to 1 after 400 ms, so later ticks hold the target. Ease-out cubic at
             // t=0.5 has covered 87.5% of the distance.
             var t = Math.Min(elapsed / duration, 1.0);
@@ -567,7 +567,7 @@ namespace SpeedTest.ViewModels
             {
                 _gaugeArcForeground.Points.Clear();
                 _gaugeArcForeground.Points.AddRange(
-                    CreateArcPoints(0, GaugeCenterY, GaugeInnerRadius, GaugeOuterRadius, 180, endAngle, Math.Max(3, (int)(gaugePercent / 100 * 60)))
+                    CreateArcPoints(GaugeCenterX, GaugeCenterY, GaugeInnerRadius, GaugeOuterRadius, 180, endAngle, Math.Max(3, (int)(gaugePercent / 100 * 60)))
                 );
                 _gaugeArcForeground.Fill = GetGaugeColor(gaugePercent);
             }
