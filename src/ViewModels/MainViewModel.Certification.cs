@@ -323,9 +323,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 });
 
                 // Tuning suggestions if any test failed
-                var failedUdpDownload = allResults.Any(r => !SpeedTest.Models.CertificationVerdict.IsTestPass(r.Result, _certThresholds));
+                var anyTestFailed = allResults.Any(r => !SpeedTest.Models.CertificationVerdict.IsTestPass(r.Result, _certThresholds));
 
-                if (failedUdpDownload)
+                if (anyTestFailed)
                 {
                     ResultLines.Add(new ResultLine { Text = "" });
                     ResultLines.Add(new ResultLine { Text = "  Hint: Try increasing the UDP Ramp-Up setting and run again.", ColorKey = "Warning" });

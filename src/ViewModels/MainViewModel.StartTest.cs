@@ -476,11 +476,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     logLines.Add($"Retransmits: {result.TcpRetransmits:N0}");
                 }
 
-                var isPass = !CertificationVerdict.IsTestPass(result, _certThresholds);
-                var passText = isPass ? "Result:      FAIL" : "Result:      PASS";
-                var passKey = isPass ? "Error" : "Success";
+                var isFail = !CertificationVerdict.IsTestPass(result, _certThresholds);
+                var passText = isFail ? "Result:      FAIL" : "Result:      PASS";
+                var passKey = isFail ? "Error" : "Success";
                 AddResultLine(passText, passKey);
-                logLines.Add(isPass ? "Result: FAIL" : "Result: PASS");
+                logLines.Add(isFail ? "Result: FAIL" : "Result: PASS");
 
                 ResultText += string.Join("\n", logLines) + "\n";
             }
