@@ -117,9 +117,9 @@ public partial class MainViewModel
         {
             _cpuMonitor?.Dispose();
             _cpuMonitor = new CpuMonitorService(settings.CpuWarningThreshold);
-            _cpuMonitor.OnCpuSample += cpu => ((DispatcherObject)Application.Current).Dispatcher.Invoke(() => UpdateCpuDisplay(cpu));
-            _cpuMonitor.OnHighCpuAlert += cpu => ((DispatcherObject)Application.Current).Dispatcher.Invoke(() => HandleHighCpuAlert(cpu, settings.CpuAlertBroadcastEnabled));
-            _cpuMonitor.OnCpuNormalized += () => ((DispatcherObject)Application.Current).Dispatcher.Invoke(HandleCpuNormalized);
+            _cpuMonitor.OnCpuSample += cpu => Application.Current.Dispatcher.Invoke(() => UpdateCpuDisplay(cpu));
+            _cpuMonitor.OnHighCpuAlert += cpu => Application.Current.Dispatcher.Invoke(() => HandleHighCpuAlert(cpu, settings.CpuAlertBroadcastEnabled));
+            _cpuMonitor.OnCpuNormalized += () => Application.Current.Dispatcher.Invoke(HandleCpuNormalized);
             _cpuMonitor.Start();
         }
 
@@ -140,7 +140,7 @@ public partial class MainViewModel
         if (!IsServerRunning || server == null) return;
         if (!server.IsHealthy())
         {
-            ((DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 AddLog("Server health check failed - restarting...", "");
                 // Goes through the dispatcher as a fire-and-forget call, so this timer thread
@@ -153,7 +153,7 @@ public partial class MainViewModel
     private void UpdateConnectionDurations(object? state)
     {
         // Update connection durations for live display
-        ((DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
             foreach (var conn in ServerConnections)
             {
@@ -235,7 +235,7 @@ public partial class MainViewModel
         {
             // A failure in the restart and a failure in the dispatch itself are logged apart, so
             // neither escapes as an unobserved exception.
-            _ = ((DispatcherObject)Application.Current).Dispatcher.InvokeAsync(async () =>
+            _ = Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 try { await AutoRestartServerAsync(); }
                 catch (Exception ex) { AddLog($"Auto-restart task failed: {ex.Message}", ""); }
