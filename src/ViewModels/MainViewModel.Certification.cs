@@ -28,8 +28,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         _lastCertificationResults = null;
         // The old token source is swapped out atomically before it is disposed, so another reader
         // of _cts gets either null or the live source and never a disposed one.
-        var oldCts = Interlocked.Exchange(ref _cts, null);
-        oldCts?.Dispose();
+        Interlocked.Exchange(ref _cts, null)?.Dispose();
         _cts = new CancellationTokenSource();
         CertifyTestIndex = 0;
 

@@ -83,8 +83,7 @@ public partial class MainViewModel
         // Swapping the field to null before disposing means no other path can see and reuse a
         // disposed source; a fresh one is created on the next line before any listener gets its
         // token.
-        var oldCts = Interlocked.Exchange(ref _serverCts, null);
-        oldCts?.Dispose();
+        Interlocked.Exchange(ref _serverCts, null)?.Dispose();
         _serverCts = new CancellationTokenSource();
 
         IsServerRunning = true;
