@@ -441,7 +441,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var limitUpMbps = (GetUploadShapingBps() > 0 ? GetUploadShapingBps() : GetShapingBps()) / 1e6;
         // Only 70% of the shaped rate is treated as reachable. Example: a 100 Mbit limit gives 70
         // Mbps, so a 90 Mbps min-throughput threshold is noted as lowered to 70.
-        double headroom = 0.7;
+        double headroom = CertificationVerdict.ShapingHeadroom;
 
         // "↓ 16.2 Mbps" — the threshold that would be lowered if the given
         // limit is active, or null if that direction has no limit / the
