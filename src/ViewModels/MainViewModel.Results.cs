@@ -68,17 +68,17 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (result.PacketLossEvents.Count > 0)
         {
             // Find the adjusted test start: earliest sample minus elapsed = windowStart at t=0
-            var adjustedStart = result.Samples.FirstOrDefault(s => s.Timestamp != null);
+            var firstStampedSample = result.Samples.FirstOrDefault(s => s.Timestamp != null);
             // When no sample carries a timestamp, the loss events and the loss percentage are kept
             // as they are.
-            if (adjustedStart != null)
+            if (firstStampedSample != null)
             {
                 // This rebuilds the test start as timestamp minus elapsed time, so the cutoff is
                 // measured on the same clock as the loss events. Example: a sample stamped
                 // 12:00:05 with 5s elapsed gives a start of 12:00:00, and omitting 3s gives a
                 // cutoff of 12:00:03.
-                var originalStart = adjustedStart.Timestamp!.Value
-                    - TimeSpan.FromSeconds(adjustedStart.ElapsedSeconds);
+                var originalStart = firstStampedSample.Timestamp!.Value
+                    - TimeSpan.FromSeconds(firstStampedSample.ElapsedSeconds);
                 var omitCutoff = originalStart + TimeSpan.FromSeconds(omitSeconds);
 
                 // Filter events that start at or after the omit cutoff

@@ -172,7 +172,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 };
 
                 // Per stream: bucket samples into 0.5s slots per direction, averaging within the stream.
-                var pointedSamples = results
+                var slottedSamples = results
                     .SelectMany(r => r.Samples
                         .GroupBy(s => (Math.Round(s.ElapsedSeconds * 2.0) / 2.0, s.Direction))
                         .Select(g => new BandwidthSample(
@@ -187,7 +187,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     .ToList();
 
                 // Across streams: for each elapsed-time slot and direction, sum throughput.
-                var grouped = pointedSamples
+                var grouped = slottedSamples
                     .GroupBy(s => (s.ElapsedSeconds, s.Direction))
                     .OrderBy(g => g.Key.ElapsedSeconds)
                     .ThenBy(g => g.Key.Direction);
