@@ -624,8 +624,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         ShowOpenReportLink = false;
         _rampUpCts = new CancellationTokenSource();
         var ct = _rampUpCts.Token;
-        // Tracked here so the outer finally can dispose it.
-        System.Threading.Timer? probeTimer = null;
         var probeNumber = 0;
 
         ProgressPercent = 0;
@@ -721,8 +719,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            // Dispose the probe timer even when the run was cancelled or failed.
-            probeTimer?.Dispose();
             Interlocked.Exchange(ref _rampUpCts, null)?.Dispose();
             IsAutoDetectingRampUp = false;
         }
