@@ -313,7 +313,7 @@ public class TestServer
 
             if (config == null) return;
 
-            // SEC-3: Clamp untrusted config values to safe ranges.
+            // Clamp untrusted config values to safe ranges.
             if (config.Duration < TimeSpan.FromSeconds(1)) config.Duration = TimeSpan.FromSeconds(1);
             if (config.Duration > TimeSpan.FromHours(24)) config.Duration = TimeSpan.FromHours(24);
             // The packet size minimum of 17 leaves at least one payload byte after the 16-byte UDP
@@ -841,7 +841,7 @@ public class TestServer
                     int diff = unchecked((int)seq - (int)expectedSeq);
                     if (diff >= 0)
                     {
-                        // SEC-2: Record very large gaps as a single loss event
+                        // Record very large gaps as a single loss event
                         // instead of one event per missing packet.
                         const int MaxGapRecord = 10000;
                         // A gap above 10000 becomes one event of that size, so a burst of loss
@@ -1049,7 +1049,7 @@ public class TestServer
                     }
                     catch (SocketException sendEx)
                     {
-                        // SCR-3: Log first-packet send failures for diagnostics;
+                        // Log first-packet send failures for diagnostics;
                         // continuation failures (e.g. buffer full) are expected and silent.
                         if (seq == 1)
                             OnLog?.Invoke($"UDP send failed on first packet: {sendEx.SocketErrorCode} - {sendEx.Message}");
