@@ -111,7 +111,7 @@ public class BandwidthTracker : IDisposable
         // fall into exactly one sample. Example: 1,250,000 bytes over 0.1 s gives 100,000,000 bits
         // per second.
         long bytes = Interlocked.Exchange(ref _byteCount, 0);
-        double rawMbps = (bytes * 8.0) / deltaTime;
+        double bitsPerSecond = (bytes * 8.0) / deltaTime;
         // Updated only after a sample is accepted; skipped ticks leave it unchanged, so their
         // bytes and time roll into the next window.
         _lastElapsed = elapsed;
@@ -150,7 +150,7 @@ public class BandwidthTracker : IDisposable
         {
             OnSample?.Invoke(new BandwidthSample(
                 elapsed,
-                rawMbps,
+                bitsPerSecond,
                 _direction,
                 latencyMs,
                 currentJitter,
