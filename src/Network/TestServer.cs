@@ -1007,7 +1007,7 @@ public class TestServer
                         // The next deadline is set before sending, so the time spent sending
                         // counts toward the interval.
                         var nextSendP1 = Stopwatch.GetTimestamp() + pacingInterval1Ticks;
-                        SendBdpPacket();
+                        SendRampPacket();
                         WaitForPacingInterval(nextSendP1);
                     }
 
@@ -1015,7 +1015,7 @@ public class TestServer
                            Stopwatch.GetTimestamp() < phase2Deadline)
                     {
                         var nextSendP2 = Stopwatch.GetTimestamp() + pacingInterval2Ticks;
-                        SendBdpPacket();
+                        SendRampPacket();
                         WaitForPacingInterval(nextSendP2);
                     }
 
@@ -1023,7 +1023,7 @@ public class TestServer
                     while (!ct.IsCancellationRequested &&
                            Stopwatch.GetTimestamp() < rampDeadline)
                     {
-                        SendBdpPacket();
+                        SendRampPacket();
                         Thread.Yield();
                     }
                 }
@@ -1057,7 +1057,7 @@ public class TestServer
                     }
                 }
 
-                void SendBdpPacket()
+                void SendRampPacket()
                 {
                     var wb = new Span<byte>(buffer, 0, 4);
                     System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(wb, seq++);
