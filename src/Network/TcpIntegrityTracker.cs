@@ -122,7 +122,7 @@ public class TcpIntegrityTracker
         byte expectedOdd = (byte)((first == 0xFF) ? 0x00 : 0xFF);
         for (int i = 1; i < data.Length; i++)
         {
-            byte expected = (byte)((i % 2 == 0) ? expectedEven : expectedOdd);
+            byte expected = (i % 2 == 0) ? expectedEven : expectedOdd;
             if (data[i] != expected)
                 return false;
         }
