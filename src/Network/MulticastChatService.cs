@@ -141,8 +141,7 @@ public class MulticastChatService : IDisposable
     {
         var groupEp = new IPEndPoint(IPAddress.Parse(MulticastGroup), MulticastPort);
         int relayed = 0;
-        string ingressName = "";
-        ingressName = _interfaces.FirstOrDefault(i => i.InterfaceIndex == ingressInterfaceIndex)?.Name
+        string ingressName = _interfaces.FirstOrDefault(i => i.InterfaceIndex == ingressInterfaceIndex)?.Name
                       ?? $"idx:{ingressInterfaceIndex}";
         // Relay as plain UDP multicast to all OTHER interfaces — NO framing header.
         foreach (var (ifaceIdx, sock) in _sendSockets)
