@@ -501,7 +501,7 @@ public class TcpTestClient
                                        BandwidthTracker tracker, CancellationToken ct,
                                        SeededPatternGenerator? seededGenerator = null)
     {
-        // Apply upload-specific cap, or the shared LimitBps
+        // Apply upload-specific cap, or the shared BandwidthLimitBps
         long effectiveLimit = config.EffectiveUploadBps;
 
         if (effectiveLimit > 0)

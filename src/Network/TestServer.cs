@@ -1163,7 +1163,7 @@ public class TestServer
             {
                 using var limiter = new BandwidthLimiter(config.BandwidthLimitBps, TestProtocol.TCP);
                 // Cap chunk size when a bandwidth limit is active, otherwise the
-                // TokenBucket busy-waits waiting for enough tokens to drain a multi-MB buffer.
+                // BandwidthLimiter busy-waits waiting for enough tokens to drain a multi-MB buffer.
                 // chunkSize targets ~10ms of data per chunk at the configured limit, in whole
                 // 256-byte pattern periods so each chunk carries the pattern on from the last.
                 int chunkSize = Math.Clamp((int)(config.BandwidthLimitBps / 800), 1400, buffer.Length) / 256 * 256;
