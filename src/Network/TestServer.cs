@@ -313,7 +313,7 @@ public class TestServer
 
             if (config == null) return;
 
-            // SEC-3: Clamp untrusted config values to safe ranges.
+            // Clamp untrusted config values to safe ranges.
             if (config.Duration < TimeSpan.FromSeconds(1)) config.Duration = TimeSpan.FromSeconds(1);
             if (config.Duration > TimeSpan.FromHours(24)) config.Duration = TimeSpan.FromHours(24);
             // The packet size minimum of 17 leaves at least one payload byte after the 16-byte UDP
@@ -841,7 +841,7 @@ public class TestServer
                     int diff = unchecked((int)seq - (int)expectedSeq);
                     if (diff >= 0)
                     {
-                        // SEC-2: Record very large gaps as a single loss event
+                        // Record very large gaps as a single loss event
                         // instead of one event per missing packet.
                         const int MaxGapRecord = 10000;
                         // A gap above 10000 becomes one event of that size, so a burst of loss
@@ -1007,7 +1007,7 @@ public class TestServer
                         // The next deadline is set before sending, so the time spent sending
                         // counts toward the interval.
                         var nextSendP1 = Stopwatch.GetTimestamp() + pacingInterval1Ticks;
-                        SendBdpPacket();
+                        SendRampPacket();
                         WaitForPacingInterval(nextSendP1);
                     }
 
@@ -1015,7 +1015,7 @@ public class TestServer
                            Stopwatch.GetTimestamp() < phase2Deadline)
                     {
                         var nextSendP2 = Stopwatch.GetTimestamp() + pacingInterval2Ticks;
-                        SendBdpPacket();
+                        SendRampPacket();
                         WaitForPacingInterval(nextSendP2);
                     }
 
@@ -1023,7 +1023,7 @@ public class TestServer
                     while (!ct.IsCancellationRequested &&
                            Stopwatch.GetTimestamp() < rampDeadline)
                     {
-                        SendBdpPacket();
+                        SendRampPacket();
                         Thread.Yield();
                     }
                 }
@@ -1049,7 +1049,7 @@ public class TestServer
                     }
                     catch (SocketException sendEx)
                     {
-                        // SCR-3: Log first-packet send failures for diagnostics;
+                        // Log first-packet send failures for diagnostics;
                         // continuation failures (e.g. buffer full) are expected and silent.
                         if (seq == 1)
                             OnLog?.Invoke($"UDP send failed on first packet: {sendEx.SocketErrorCode} - {sendEx.Message}");
@@ -1057,7 +1057,7 @@ public class TestServer
                     }
                 }
 
-                void SendBdpPacket()
+                void SendRampPacket()
                 {
                     var wb = new Span<byte>(buffer, 0, 4);
                     System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(wb, seq++);
@@ -1163,7 +1163,7 @@ public class TestServer
             {
                 using var limiter = new BandwidthLimiter(config.BandwidthLimitBps, TestProtocol.TCP);
                 // Cap chunk size when a bandwidth limit is active, otherwise the
-                // TokenBucket busy-waits waiting for enough tokens to drain a multi-MB buffer.
+                // BandwidthLimiter busy-waits waiting for enough tokens to drain a multi-MB buffer.
                 // chunkSize targets ~10ms of data per chunk at the configured limit, in whole
                 // 256-byte pattern periods so each chunk carries the pattern on from the last.
                 int chunkSize = Math.Clamp((int)(config.BandwidthLimitBps / 800), 1400, buffer.Length) / 256 * 256;
