@@ -35,8 +35,8 @@ namespace SpeedTest.Models
             double maxBps)
         {
             // Primary: CoV across the post-omit steady-state window.
-            double bestScore = double.MaxValue;
-            double? bestRawCov = null;
+            double worstScore = double.MaxValue;
+            double? worstRawCov = null;
             // A null or empty list skips straight to the min/max fallback.
             if (samples != null && samples.Count > 0)
             {
@@ -67,16 +67,16 @@ namespace SpeedTest.Models
                     // The (cov/ceiling)² curve is gentler near stable values
                     // than a linear map.
                     var score = Math.Max(0, 100 * (1 - Math.Pow(cov / COV_CEILING, 2)));
-                    if (score < bestScore)   // worst direction wins
+                    if (score < worstScore)   // worst direction wins
                     {
-                        bestScore = score;
-                        bestRawCov = cov;
+                        worstScore = score;
+                        worstRawCov = cov;
                     }
                 }
             }
 
             // The CoV is returned as a percentage, for example 0.1 becomes 10.
-            if (bestRawCov.HasValue) return (bestScore, bestRawCov * 100);
+            if (worstRawCov.HasValue) return (worstScore, worstRawCov * 100);
 
             // Fallback: min-vs-max spread across the whole test.
             double fallback = 100;
