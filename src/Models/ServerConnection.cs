@@ -40,7 +40,7 @@ public partial class ServerConnection : ObservableObject
  private bool _isActive = true;
 
  /// <summary>
- /// Current throughput in bytes per second (0 when idle).
+ /// Current throughput in bits per second (0 when idle).
  /// </summary>
  [ObservableProperty]
  private double _currentBps;

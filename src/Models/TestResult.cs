@@ -2,7 +2,7 @@ namespace SpeedTest.Models;
 
 /// <summary>
 /// One point in a jitter series: seconds since the test started and the jitter measured at that
-/// moment, in milliseconds. Used for plotting jitter over time. The TestResult record below keeps
+/// moment, in milliseconds. Used for plotting jitter over time. The TestResult class below keeps
 /// these points in JitterSamples, one per sample, alongside the single averaged JitterMs figure.
 /// </summary>
 public record JitterSample(double ElapsedSeconds, double JitterMs);
