@@ -1,6 +1,3 @@
-using System.Runtime.CompilerServices;
-using SpeedTest.Models;
-
 namespace SpeedTest.Models
 {
     /// <summary>
