@@ -48,10 +48,10 @@ public static partial class PdfReportGenerator
         // A persisted score wins outright, even when samples are present.
         if (r.BandwidthStabilityScore is double s) return s;
 
-        const double MinStableScore = 100.0;
+        const double MaxStabilityScore = 100.0;
 
         // Collect per-direction, per-slot stability scores; take the lowest.
-        double worstRatio = MinStableScore;
+        double worstScore = MaxStabilityScore;
         bool anyQualified = false;
 
         foreach (var directionGroup in r.Samples.GroupBy(s => s.Direction))
@@ -70,23 +70,23 @@ public static partial class PdfReportGenerator
             double ratio = Math.Clamp((peak - trough) / peak, 0.0, 1.0);
             // Squaring the spread softens small dips. For example, peak 100 and trough 80 give a
             // ratio of 0.2 and a score of 100 × (1 − 0.04) = 96, while a trough of 50 gives 75.
-            double score = Math.Max(0.0, MinStableScore * (1.0 - ratio * ratio));
+            double score = Math.Max(0.0, MaxStabilityScore * (1.0 - ratio * ratio));
 
-            if (score < worstRatio)
+            if (score < worstScore)
             {
-                worstRatio = score;
+                worstScore = score;
                 anyQualified = true;
             }
         }
 
         // This holds only when some direction scored below 100. When every direction is perfectly
         // flat, or none had data, the result falls through to the aggregate min/max spread.
-        if (anyQualified) return worstRatio;
+        if (anyQualified) return worstScore;
 
         // Fallback: min/max spread when no slot score fell below the maximum.
-        if (r.MaxBitsPerSecond <= 0) return MinStableScore;
+        if (r.MaxBitsPerSecond <= 0) return MaxStabilityScore;
         double fb = Math.Clamp((r.MaxBitsPerSecond - r.MinBitsPerSecond) / r.MaxBitsPerSecond, 0.0, 1.0);
-        return Math.Max(0.0, MinStableScore * (1.0 - fb * fb));
+        return Math.Max(0.0, MaxStabilityScore * (1.0 - fb * fb));
     }
 
     // Builds the Certification Checklist punch-list rows.
@@ -126,14 +126,14 @@ public static partial class PdfReportGenerator
         long tcpRetr = tcpRuns.Sum(r => r.TcpRetransmits);
         int lossyTcpRuns = tcpRuns.Count(r => r.TcpRetransmits > 0);
 
-        var tcpStats = results.Where(r => r.TotalBytes > 0).ToList();
+        var measuredResults = results.Where(r => r.TotalBytes > 0).ToList();
         // When neither floor is positive, the throughput row always passes with "No floor set".
         bool hasThroughputThresholds = t.ThroughputFailMbps > 0 || t.ThroughputUpFailMbps > 0;
         bool throughputMeetsTarget = !hasThroughputThresholds ||
-            tcpStats.All(r => CertificationVerdict.MeetsThroughputFloor(r, t));
+            measuredResults.All(r => CertificationVerdict.MeetsThroughputFloor(r, t));
         // Only the first failing result is named in the detail. The "Below floor" fallback applies
         // when no failing result can be found.
-        var throughputFailure = tcpStats.FirstOrDefault(r => !CertificationVerdict.MeetsThroughputFloor(r, t));
+        var throughputFailure = measuredResults.FirstOrDefault(r => !CertificationVerdict.MeetsThroughputFloor(r, t));
         string throughputTargetDetail = !hasThroughputThresholds
             ? "No floor set"
             : throughputMeetsTarget switch
