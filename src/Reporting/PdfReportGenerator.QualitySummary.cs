@@ -25,9 +25,9 @@ public static partial class PdfReportGenerator
                 // first. The loop below adds one divider cell before each metric after the first,
                 // keeping cells aligned with this layout for up to 5 metrics; a sixth metric would
                 // wrap onto a new row that starts with a divider.
-                for (int col = 0; col < 5; col++)
+                for (int i = 0; i < 5; i++)
                 {
-                    if (col > 0) cd.ConstantColumn(1);
+                    if (i > 0) cd.ConstantColumn(1);
                     cd.RelativeColumn(1);
                 }
             });

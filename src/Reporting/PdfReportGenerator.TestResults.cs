@@ -340,7 +340,7 @@ namespace SpeedTest.Reporting
             // unaltered lossThreshold.
             double effLossT = lossThreshold > 0 ? lossThreshold : 1;
             var lossPass = worstLoss <= lossWarn;
-            var lossWarn2 = !lossPass && worstLoss <= lossThreshold;
+            var lossWarning = !lossPass && worstLoss <= lossThreshold;
             var lossScore = worstLoss > 0 ? QuadraticScore(worstLoss, effLossT) : 100;
             // Any loss above the effective limit forces the score to 0, whatever QuadraticScore
             // returned.
@@ -374,7 +374,7 @@ namespace SpeedTest.Reporting
                 (hasLoad ? "Idle / Loaded" : "Latency", latValue, latPass, latWarn, latScore),
                 ("Latency Increase", incValue, incPass, incWarn, incScore),
                 ("Jitter", jitValue, jitPass, jitWarn, jitScore),
-                ("Packet Loss", lossValue, lossPass, lossWarn2, lossScore),
+                ("Packet Loss", lossValue, lossPass, lossWarning, lossScore),
                 ("Data Integrity", integValue, integPass, integWarn, integScore),
             };
         }

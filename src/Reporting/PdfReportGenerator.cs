@@ -1075,8 +1075,8 @@ public static partial class PdfReportGenerator
 
                         // The number of distinct protocol and direction pairs is passed in with the time
                         // span, so the bucket width can scale with how many flows share the table.
-                        var protectDirCount = lossEvents.Select(e => (e.Protocol, e.Direction)).Distinct().Count();
-                        var lossBucketSeconds = ChooseLossBucketSeconds(duration.TotalSeconds, protectDirCount);
+                        var protocolDirCount = lossEvents.Select(e => (e.Protocol, e.Direction)).Distinct().Count();
+                        var lossBucketSeconds = ChooseLossBucketSeconds(duration.TotalSeconds, protocolDirCount);
                         var lossBucketTicks = (long)(lossBucketSeconds * TimeSpan.TicksPerSecond);
 
                         // Events in the same bucket and flow share a row. Count records how many
