@@ -66,7 +66,7 @@ public static partial class PdfReportGenerator
         };
         foreach (var s in chartSamples.Where(s => s.JitterMs > 0))
         {
-            jitterSeries.Points.Add(new DataPoint((double)s.ElapsedSeconds, s.JitterMs));
+            jitterSeries.Points.Add(new DataPoint(s.ElapsedSeconds, s.JitterMs));
         }
         plotModel.Series.Add(jitterSeries);
 
