@@ -28,9 +28,9 @@ public static partial class PdfReportGenerator
     private const double StableThroughputScore = 80.0;
 
     // ── Placeholder icon and badge art ──
-    // The icon drawings are not in the sources, so every icon is a plain ring in the accent colour
-    // that RecolorIcon swaps. The calendar and document icons carry the colours the header replaces
-    // literally (#546E7A, #78909C); a badge is a rounded box with its label.
+    // Every icon is a plain ring in the accent colour that RecolorIcon swaps. The calendar and
+    // document icons carry the colours the header replaces literally (#546E7A, #78909C); a badge
+    // is a rounded box with its label.
     private const string IconPlaceholder = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 24 24\"><circle cx=\"12\" cy=\"12\" r=\"8\" fill=\"none\" stroke=\"#1565C0\" stroke-width=\"3\"/></svg>";
     private const string IconProtocol = IconPlaceholder, IconDirection = IconPlaceholder, IconPattern = IconPlaceholder,
         IconStreams = IconPlaceholder, IconPacketSize = IconPlaceholder, IconDfBit = IconPlaceholder,
@@ -626,14 +626,14 @@ public static partial class PdfReportGenerator
 
                     col.Item().PaddingTop(4).Table(overviewTable =>
                     {
-                        overviewTable.ColumnsDefinition(c =>
+                        overviewTable.ColumnsDefinition(cd =>
                         {
-                            c.ConstantColumn(50);
-                            c.RelativeColumn(1.2f);
-                            c.RelativeColumn(1.4f);
-                            c.RelativeColumn(1.5f);
-                            c.RelativeColumn(1.2f);
-                            c.ConstantColumn(66);
+                            cd.ConstantColumn(50);
+                            cd.RelativeColumn(1.2f);
+                            cd.RelativeColumn(1.4f);
+                            cd.RelativeColumn(1.5f);
+                            cd.RelativeColumn(1.2f);
+                            cd.ConstantColumn(66);
                         });
 
                         TableHeader(overviewTable, "Test", c);
@@ -835,10 +835,10 @@ public static partial class PdfReportGenerator
                 for (int i = 0; i < results.Count; i++)
                 {
                     // The index is copied to a local so the lambda captures this iteration's value.
-                    var miLocal = i;
+                    var testIndex = i;
                     col.Item().ShowEntire().Column(methodCol =>
                     {
-                        var result = results[miLocal];
+                        var result = results[testIndex];
 
                         // Tile-style box (PDF version of the HTML .metric-section).
                         // Each test's metrics live in their own bordered card with a
@@ -857,7 +857,7 @@ public static partial class PdfReportGenerator
                                         .FontSize(11).Bold().FontColor(c.Primary);
                                     // The badge shows the test's 1-based position, always on a green
                                     // background.
-                                    header.AutoItem().AlignRight().Width(50).AlignCenter().Background(c.PassGreen).Padding(3).Text($"#{miLocal + 1}").Bold().FontSize(11).FontColor(Colors.White);
+                                    header.AutoItem().AlignRight().Width(50).AlignCenter().Background(c.PassGreen).Padding(3).Text($"#{testIndex + 1}").Bold().FontSize(11).FontColor(Colors.White);
                                 });
 
                                 // Configuration row (duration + thresholds)
