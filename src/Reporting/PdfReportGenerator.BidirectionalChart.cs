@@ -136,7 +136,7 @@ public static partial class PdfReportGenerator
 
         // The x extent comes from the unfiltered samples of both directions, so the axis, and the
         // right-aligned labels placed at 98% of it, span the whole run including warm-up.
-        var previewWindowSeconds = samples.Count > 0 ? samples.Max(s => s.ElapsedSeconds) : 1.0;
+        var maxElapsed = samples.Count > 0 ? samples.Max(s => s.ElapsedSeconds) : 1.0;
 
         var xAxis = new LinearAxis
         {
@@ -154,7 +154,7 @@ public static partial class PdfReportGenerator
         };
         // The time axis is given the supersampled pixel width because that is the width the
         // exporter renders at.
-        ConfigureTimeAxis(xAxis, previewWindowSeconds, width * scale);
+        ConfigureTimeAxis(xAxis, maxElapsed, width * scale);
         model.Axes.Add(xAxis);
 
         model.Axes.Add(new LinearAxis
@@ -219,7 +219,7 @@ public static partial class PdfReportGenerator
                 Text = uploadLabel,
                 TextColor = OxyColor.FromAColor(180, UploadColor),
                 FontSize = 9 * scale,
-                TextPosition = new DataPoint(previewWindowSeconds * 0.98, uploadAvgRaw),
+                TextPosition = new DataPoint(maxElapsed * 0.98, uploadAvgRaw),
                 TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Right,
                 TextVerticalAlignment = uploadIsTop ? OxyPlot.VerticalAlignment.Bottom : OxyPlot.VerticalAlignment.Top,
                 StrokeThickness = 0
@@ -242,7 +242,7 @@ public static partial class PdfReportGenerator
                 Text = downloadLabel,
                 TextColor = OxyColor.FromAColor(180, DownloadColor),
                 FontSize = 9 * scale,
-                TextPosition = new DataPoint(previewWindowSeconds * 0.98, downloadAvgRaw),
+                TextPosition = new DataPoint(maxElapsed * 0.98, downloadAvgRaw),
                 TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Right,
                 TextVerticalAlignment = uploadIsTop ? OxyPlot.VerticalAlignment.Top : OxyPlot.VerticalAlignment.Bottom,
                 StrokeThickness = 0
@@ -257,7 +257,7 @@ public static partial class PdfReportGenerator
             // right-aligned at the same x as the average labels.
             model.Annotations.Add(new TextAnnotation
             {
-                TextPosition = new DataPoint(previewWindowSeconds * 0.98, ySoftMax * 1.15 * 0.97),
+                TextPosition = new DataPoint(maxElapsed * 0.98, ySoftMax * 1.15 * 0.97),
                 Text = rawMaxMbps >= 1000.0 ? $"Peak: {rawMaxMbps / 1000.0:F2} Gbps (off-scale)" : $"Peak: {rawMaxMbps:F1} Mbps (off-scale)",
                 TextColor = omitText,
                 FontSize = 9 * scale,
