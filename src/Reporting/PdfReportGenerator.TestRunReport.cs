@@ -65,7 +65,7 @@ public static partial class PdfReportGenerator
                             // Copies the loop index so the column lambda, which QuestPDF runs
                             // later during layout, sees this iteration's value rather than the
                             // final count.
-                            int miLocal = i;
+                            int testIndex = i;
                             // Each result after the first starts on a new page, so every test's
                             // metrics open at the top of a page.
                             if (i > 0)
@@ -83,7 +83,7 @@ public static partial class PdfReportGenerator
                                     {
                                         metricsCol.Item()
                                             .PaddingTop(4)
-                                            .Text($"{results[miLocal].Protocol} — {results[miLocal].Direction}")
+                                            .Text($"{results[testIndex].Protocol} — {results[testIndex].Direction}")
                                             .FontSize(10)
                                             .Bold()
                                             .FontColor(c.TextMed);
@@ -91,7 +91,7 @@ public static partial class PdfReportGenerator
 
                                     // configs is indexed in step with results, so it must hold at
                                     // least as many entries as results, in the same order.
-                                    RenderTestResults(metricsCol, results[miLocal], configs[miLocal],
+                                    RenderTestResults(metricsCol, results[testIndex], configs[testIndex],
                                         latencyThreshold, lossThreshold, c);
                                 });
                         }
