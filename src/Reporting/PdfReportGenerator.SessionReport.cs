@@ -616,12 +616,12 @@ public static class PdfReportGenerator
                                             return result.PacketLossPercent.ToString("F4", inv) + "%";
                                         }
 
-                                        static string FormatLatencyCorrect(TestResult map)
+                                        static string FormatLatencyCorrect(TestResult result)
                                         {
-                                            if (map.LatencyMedianMs <= 0) return "–";
-                                            string p50 = $"{map.LatencyMedianMs:F1}/";
-                                            string p95 = $"{map.LatencyP95Ms:F1}/";
-                                            string p99 = $"{map.LatencyP99Ms:F1} ms";
+                                            if (result.LatencyMedianMs <= 0) return "–";
+                                            string p50 = $"{result.LatencyMedianMs:F1}/";
+                                            string p95 = $"{result.LatencyP95Ms:F1}/";
+                                            string p99 = $"{result.LatencyP99Ms:F1} ms";
                                             
                                             // Bidirectional results with per-direction latency
                                             // recorded show two lines, one per direction, each as
@@ -629,11 +629,10 @@ public static class PdfReportGenerator
                                             // combined percentiles on separate lines. A median of
                                             // zero or less means there is no latency data and
                                             // prints a dash.
-                                            if (map.Direction == TestDirection.Bidirectional && map.BidirLatencyUpMedianMs > 0)
+                                            if (result.Direction == TestDirection.Bidirectional && result.BidirLatencyUpMedianMs > 0)
                                             {
-                                                string plus = "+";
-                                                return $"Dir {plus} {map.BidirLatencyUpMedianMs:F1}/{map.BidirLatencyUpP95Ms:F1}/{map.BidirLatencyUpP99Ms:F1} ms" + Environment.NewLine +
-                                                       $"Dwn {plus} {map.BidirLatencyDownMedianMs:F1}/{map.BidirLatencyDownP95Ms:F1}/{map.BidirLatencyDownP99Ms:F1} ms";
+                                                return $"Dir + {result.BidirLatencyUpMedianMs:F1}/{result.BidirLatencyUpP95Ms:F1}/{result.BidirLatencyUpP99Ms:F1} ms" + Environment.NewLine +
+                                                       $"Dwn + {result.BidirLatencyDownMedianMs:F1}/{result.BidirLatencyDownP95Ms:F1}/{result.BidirLatencyDownP99Ms:F1} ms";
                                             }
                                             return p50 + Environment.NewLine + p95 + Environment.NewLine + p99;
                                         }
@@ -751,18 +750,17 @@ public static class PdfReportGenerator
                                             return result.PacketLossPercent.ToString("F4", inv) + "%";
                                         }
 
-                                        static string FormatLatencyCorrect(TestResult map)
+                                        static string FormatLatencyCorrect(TestResult result)
                                         {
-                                            if (map.LatencyMedianMs <= 0) return "–";
-                                            string p50 = $"{map.LatencyMedianMs:F1}/";
-                                            string p95 = $"{map.LatencyP95Ms:F1}/";
-                                            string p99 = $"{map.LatencyP99Ms:F1} ms";
+                                            if (result.LatencyMedianMs <= 0) return "–";
+                                            string p50 = $"{result.LatencyMedianMs:F1}/";
+                                            string p95 = $"{result.LatencyP95Ms:F1}/";
+                                            string p99 = $"{result.LatencyP99Ms:F1} ms";
                                             
-                                            if (map.Direction == TestDirection.Bidirectional && map.BidirLatencyUpMedianMs > 0)
+                                            if (result.Direction == TestDirection.Bidirectional && result.BidirLatencyUpMedianMs > 0)
                                             {
-                                                string plus = "+";
-                                                return $"Dir {plus} {map.BidirLatencyUpMedianMs:F1}/{map.BidirLatencyUpP95Ms:F1}/{map.BidirLatencyUpP99Ms:F1} ms" + Environment.NewLine +
-                                                       $"Dwn {plus} {map.BidirLatencyDownMedianMs:F1}/{map.BidirLatencyDownP95Ms:F1}/{map.BidirLatencyDownP99Ms:F1} ms";
+                                                return $"Dir + {result.BidirLatencyUpMedianMs:F1}/{result.BidirLatencyUpP95Ms:F1}/{result.BidirLatencyUpP99Ms:F1} ms" + Environment.NewLine +
+                                                       $"Dwn + {result.BidirLatencyDownMedianMs:F1}/{result.BidirLatencyDownP95Ms:F1}/{result.BidirLatencyDownP99Ms:F1} ms";
                                             }
                                             return p50 + Environment.NewLine + p95 + Environment.NewLine + p99;
                                         }
